@@ -8,7 +8,6 @@ using Annecto.CursedBlocks;
 using DaldeDex.Logic;
 using Microsoft.Xna.Framework;
 using System.Linq;
-using Annecto.Lifeforms;
 #endregion
 
 namespace Annecto

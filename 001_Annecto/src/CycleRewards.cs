@@ -6,13 +6,10 @@ namespace Annecto
 
     using DaldeDex;
     using DaldeDex.Control;
-    using DaldeDex.Tweens;
-    using DaldeDex.Scene;
-    using DaldeDex.Utility;
     using DaldeDex.Logic;
     using DaldeDex.Graphics;
     using DaldeDex.Graphics.Particles;
-    using Annecto.Gameplay;
+    using static Annecto.Gameplay;
 
     using Microsoft.Xna.Framework;
 
@@ -93,19 +90,19 @@ namespace Annecto
                         // 0.25, shrink to 0.75 scale over 0.25 to 0.45, hold until 1.45, fade out
                         // until 1.95, then the entity is killed.
                         aq.QAction(rewardTextEntity,
-                            new FadeText(1f), e: offset + 0.0d, m: 0.125d);
+                            new FadeText(1f), delay: offset + 0.0d, duration: 0.125d);
 
                         aq.QAction(rewardTextEntity,
                             new Scale(Vector2.One * 0.01f, Vector2.One * 1.00f,
-                                new Linear()), e: offset + 0.0d, m: 0.25d);
+                                new Linear()), delay: offset + 0.0d, duration: 0.25d);
                         aq.QAction(rewardTextEntity,
                             new Scale(Vector2.One * 1.00f, Vector2.One * 0.75f,
-                                new Linear()), e: offset + 0.25d, m: 0.2d);
+                                new Linear()), delay: offset + 0.25d, duration: 0.2d);
 
                         aq.QAction(rewardTextEntity,
-                            new FadeText(0f), e: offset + 0.25d + 0.2d + 1.00d, m: 0.5d);
+                            new FadeText(0f), delay: offset + 0.25d + 0.2d + 1.00d, duration: 0.5d);
                         aq.QKill(rewardTextEntity.Id,
-                             e: offset + 0.25d + 0.2d + 1.00d + 0.5d);
+                             delay: offset + 0.25d + 0.2d + 1.00d + 0.5d);
                         // Linking the text to lifeLink lets it be cleaned up along with its owner
                         // if it is torn down before the kill fires.
                         lifeLink.AddChild(rewardTextEntity.Id);

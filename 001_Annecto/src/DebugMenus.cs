@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using DaldeDex;
-using DaldeDex.Content;
 using DaldeDex.Graphics;
 using DaldeDex.Graphics.Particles;
 

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DaldeDex.Logic;
 using System.Diagnostics;
-using DaldeDex.Profiler;
-using DaldeDex.Input;
+using static DaldeDex.Profiler;
 using DaldeDex.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
@@ -24,6 +23,7 @@ namespace Annecto
         public const int MIN_Y = -5;
         public const int BOARD_DIM = 11;
         public const float BLOCK_SCALE = 0.6923077f;    // Size of one board cell in worldspace
+        public const float REGULAR_BLOCK_DRAW_SCALE = BLOCK_SCALE;
         public const float BLOCK_Z = 0.5f;              // Z-order of blocks in the board state                                                      
         // Note that a cell's block contains all of the information needed to draw that block, including
         // normal/diffuse/glow maps and all. Technically, we just need to store the `Block.EdgeType' in
@@ -373,7 +373,7 @@ namespace Annecto
             return handle.Id;
         }
         static public uint CreateGlowyLineSegment(Vector2 p0, Vector2 p1, float z, Color color,
-            float width, float glow, float crep)
+            float width, float glow = 0f, float crep = 0f)
         {
             uint h = Entity.Create().Id;
 

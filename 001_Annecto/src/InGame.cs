@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Annecto.CursedBlocks;
-using Annecto_ContentReader.XmlTypes;
 using DaldeDex;
 using DaldeDex.Graphics;
 using DaldeDex.Logic;
@@ -171,7 +170,7 @@ namespace Annecto
 				if (completedCycle.Winding != Block.CycleWinding.CCW)
 				{
 					Coord diff = Block.FromId(blocks[prevIndex]).GridPosition - thisBlock.GridPosition;
-					completedCycle.SpellPattern[i].StepToNextNode = (Direction)diff;
+					completedCycle.SpellPattern[i].StepToNextNode = (SpellDirection)(Block.Direction)diff;
 				}
 
 				// Get the bendy polyline as a set of points
@@ -429,7 +428,7 @@ namespace Annecto
         {
             public uint Id;
             public System.Action OnLand;
-            public PreSpawnedBlock(uint id, System.Action onLand)
+            public PreSpawnedBlock(uint id, System.Action onLand = null)
             {
                 Id = id;
                 OnLand = onLand;
@@ -470,7 +469,7 @@ namespace Annecto
             // Blow away the level, without cycle detection
             using (new TimedBlock("RWPRB.ClearBoard"))
             {
-                m_Board.Clear(deepKill: true);
+                m_Board.Clear(killEntities: true, unsealAll: true);
             }
 
             using (new TimedBlock("RWPRB.LingeringBlocks"))
@@ -598,7 +597,7 @@ namespace Annecto
 				Coord blockPos = block.GridPosition;
 				// Rotated blocks can't be moved, that's just cheating
 				block.BlockState = Block.BlockGameState.UI_SELECTABLE;
-				block.LogicalRotate(m_Board, rotationType);
+				block.LogicalRotate(m_Board, rotationType, false);
 				// Scaling constants
 				Vector2 idleScale = Vector2.One * Gameplay.REGULAR_BLOCK_DRAW_SCALE;
 				Vector2 poppedScale = Vector2.One * Gameplay.REGULAR_BLOCK_DRAW_SCALE * 1.15f;
@@ -710,7 +709,7 @@ namespace Annecto
 					if (blockInProgress != null && rb.SpinActions[0].RemainingDuration > 0)
 					{
 						// Rotate the block and extend the actions
-						blockInProgress.LogicalRotate(m_Board, rotationType);
+						blockInProgress.LogicalRotate(m_Board, rotationType, false);
 						rb.DoubleRotated = true;
 
 						// Take care of the weird typing problems; rotate is an action too
@@ -990,7 +989,7 @@ namespace Annecto
             {
                 // Prepare a new temporary board to temporarily store our board in:
                 generatedBoard = new Board();
-                generatedBoard.Clear(deepKill: true);
+                generatedBoard.Clear(killEntities: true, unsealAll: true);
             }
 
             List<PreSpawnedBlock[]> spawnedColumns;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DaldeDex;
 using DaldeDex.Logic;
+using Action = System.Action;
 using Microsoft.Xna.Framework.Content;
 using Block = DaldeDex.Logic.Block;
 
@@ -18,6 +19,7 @@ namespace Annecto
     /// </summary>
     internal static class LevelManager
     {
+        public const int LEVELED_AREA_RADIUS = Board.MAX_Y;
         public delegate void LevelCompleteDelegate(int newLevelIndex);
         
         public static LevelCompleteDelegate OnLevelChange = (int l) => {};

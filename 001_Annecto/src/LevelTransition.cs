@@ -8,9 +8,9 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using DaldeDex;
-using DaldeDex.Content;
 using DaldeDex.Control;
 using DaldeDex.Graphics;
+using Effect = DaldeDex.Graphics.Particles.Effect;
 using DaldeDex.Graphics.Particles;
 
 using ActionFunc = System.Action;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DaldeDex.Messages;
 using DaldeDex.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -5,7 +5,6 @@ using System.Threading;
 using DaldeDex.Graphics;
 using DaldeDex.Graphics.Particles;
 using System.Reflection;
-using DaldeDex.Utility;
 using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Content;

@@ -34,9 +34,9 @@ namespace Annecto
 
             private int m_Index;
 
-            public Action OnChoose;
+            public System.Action OnChoose;
 
-            public MenuChoice(String label, int index, Action onChoose)
+            public MenuChoice(String label, int index, System.Action onChoose)
             {
                 this.m_Index = index;
                 this.Label = label;
@@ -255,13 +255,13 @@ namespace Annecto
             this.m_TransitionActions.QAction(new LocalData.IdleWhileLoading());
 
             {
-                Action actionBackgroundFade = new FadeAlpha(1f);
+                DaldeDex.Action actionBackgroundFade = new FadeAlpha(1f);
 
                 this.m_TransitionActions.QAction(this.m_Background,
                     actionBackgroundFade,
                     null, BACKGROUND_MOVE_DURATION);
 
-                Action actionMoveBackground = new Translate(
+                DaldeDex.Action actionMoveBackground = new Translate(
                     BACKGROUND_REST_POSITION,
                     new SineDown());
                 this.m_TransitionActions.QAction(
@@ -275,7 +275,7 @@ namespace Annecto
                     // Each choice starts 1/16 second after the previous one, once the background
                     // has finished its quarter second.
                     double offset = i * CHOICE_FADE_DELAY;
-                    Action actionFade = new FadeText(1f);
+                    DaldeDex.Action actionFade = new FadeText(1f);
 
                     this.m_TransitionActions.QAction(m_Choices[i].EntityId,
                         actionFade,
@@ -451,7 +451,7 @@ namespace Annecto
                 // The bottom entry fades first; each entry above it starts 0.05 seconds later.
                 double time = (m_Choices.Count - i - 1) * choiceDelay;
 
-                Action actionFade = new FadeText(0f);
+                DaldeDex.Action actionFade = new FadeText(0f);
 
                 this.m_TransitionActions.QAction(m_Choices[i].EntityId,
                                                     actionFade,
@@ -463,14 +463,14 @@ namespace Annecto
             }
 
             // Now send the background away
-            Action actionBackgroundFade = new FadeAlpha(0f);
+            DaldeDex.Action actionBackgroundFade = new FadeAlpha(0f);
             uint entityBackground = this.m_Background;
             this.m_TransitionActions.QAction(entityBackground,
                 actionBackgroundFade,
                 delayTillGone,
                 BACKGROUND_MOVE_DURATION);
 
-            Action actionMoveBackground = new Translate(
+            DaldeDex.Action actionMoveBackground = new Translate(
                 BACKGROUND_HIDE_POSITION,
                 new SmoothStep());
 

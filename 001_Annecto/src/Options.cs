@@ -6,6 +6,7 @@ using DaldeDex;
 using DaldeDex.Control;
 using DaldeDex.Graphics;
 using Microsoft.Xna.Framework;
+using Action = System.Action;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 

@@ -35,5 +35,10 @@ namespace Annecto
                 return target;
             return val + delta;
         }
+        // Board cells to world units.
+        public static Vector3 ToAnnectoUnits(this Vector3 v)
+        {
+            return v * Gameplay.BLOCK_SCALE;
+        }
     }
 }

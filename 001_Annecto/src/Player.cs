@@ -257,7 +257,7 @@ namespace Annecto
 
                     // do action to make it fade in (fade & scale at the same time)
                     m_SpellMotion.QAction(newSpellCurrentPicEnt, new FadeAlpha(0, 1), 0, 0.25);
-                    m_SpellMotion.QAction(newSpellCurrentPicEnt, new Scale(SPELL_PIC_SCALE), 0.25, 0.25);
+                    m_SpellMotion.QAction(newSpellCurrentPicEnt, new Scale(SPELL_PIC_SCALE, new Linear()), 0.25, 0.25);
 
                     // Fired only when a spell is gained, never when the slot is cleared.
                     if (OnAcquireSpell != null)
@@ -1040,18 +1040,18 @@ namespace Annecto
 
             // fade in panel/glow & fade out all other stuff
             // fade panel
-            m_SpellMotion.QAction(panel, new FadeAlpha(0, 1, new SmoothStep()), time: 0.5);
+            m_SpellMotion.QAction(panel, new FadeAlpha(0, 1, new SmoothStep()), duration: 0.5);
             
             // fade out all other stuff (including cloned spell entity)
-            m_SpellMotion.QAction(m_StatusPanelId, new FadeAlpha(amount: 0, interpolation: new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(m_GamerPicEntityId, new FadeAlpha(amount: 0, interpolation: new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(m_SpiderEntityId, new FadeAlpha(amount: 0, interpolation: new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(m_GamerTagEntityId, new FadeText(0, new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(GetShadowText(m_GamerTagEntityId), new FadeText(0, new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(m_SpellTextEntityId, new FadeText(0, new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(GetShadowText(m_SpellTextEntityId), new FadeText(0, new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(m_ScoreTextEntityId, new FadeText(0, new SmoothStep()), time: 0.5);
-            m_SpellMotion.QAction(GetShadowText(m_ScoreTextEntityId), new FadeText(0, new SmoothStep()), time: 0.5);
+            m_SpellMotion.QAction(m_StatusPanelId, new FadeAlpha(endAlpha: 0, interp: new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(m_GamerPicEntityId, new FadeAlpha(endAlpha: 0, interp: new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(m_SpiderEntityId, new FadeAlpha(endAlpha: 0, interp: new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(m_GamerTagEntityId, new FadeText(0, new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(GetShadowText(m_GamerTagEntityId), new FadeText(0, new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(m_SpellTextEntityId, new FadeText(0, new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(GetShadowText(m_SpellTextEntityId), new FadeText(0, new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(m_ScoreTextEntityId, new FadeText(0, new SmoothStep()), duration: 0.5);
+            m_SpellMotion.QAction(GetShadowText(m_ScoreTextEntityId), new FadeText(0, new SmoothStep()), duration: 0.5);
 
             m_State = State.MakingWish;
             m_WishSelection = WishSelection.None;
@@ -1268,7 +1268,7 @@ namespace Annecto
                 spider.Drawable.GlowCoefficient = 0.0f;
                 spider.Drawable.ZOrder = 0.999f;
 
-                UInt32 spiderAnimId = AnnectoGame.TheGame.Graphics.CreateAnimation("Textures/Animations/spider", 11, 11, 101, frameDelta: 3.36f);
+                UInt32 spiderAnimId = AnnectoGame.TheGame.Graphics.CreateAnimation("Textures/Animations/spider", 11, 11, 101, playTime: 3.36f);
                 spider.Drawable.AnimationID = spiderAnimId;
                 spider.Drawable.Alpha = 0;
                 
@@ -1669,15 +1669,15 @@ namespace Annecto
                 m_WishPanelId = 0;
 
                 // fade back in all their other stuff
-                m_SpellMotion.QAction(m_StatusPanelId, new FadeAlpha(amount: 1, interpolation: new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(m_GamerPicEntityId, new FadeAlpha(amount: 1, interpolation: new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(m_SpiderEntityId, new FadeAlpha(amount: 1, interpolation: new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(m_GamerTagEntityId, new FadeText(1, new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(GetShadowText(m_GamerTagEntityId), new FadeText(1, new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(m_SpellTextEntityId, new FadeText(1, new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(GetShadowText(m_SpellTextEntityId), new FadeText(1, new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(m_ScoreTextEntityId, new FadeText(1, new SmoothStep()), time: 0.5);
-                m_SpellMotion.QAction(GetShadowText(m_ScoreTextEntityId), new FadeText(1, new SmoothStep()), time: 0.5);
+                m_SpellMotion.QAction(m_StatusPanelId, new FadeAlpha(endAlpha: 1, interp: new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(m_GamerPicEntityId, new FadeAlpha(endAlpha: 1, interp: new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(m_SpiderEntityId, new FadeAlpha(endAlpha: 1, interp: new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(m_GamerTagEntityId, new FadeText(1, new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(GetShadowText(m_GamerTagEntityId), new FadeText(1, new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(m_SpellTextEntityId, new FadeText(1, new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(GetShadowText(m_SpellTextEntityId), new FadeText(1, new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(m_ScoreTextEntityId, new FadeText(1, new SmoothStep()), duration: 0.5);
+                m_SpellMotion.QAction(GetShadowText(m_ScoreTextEntityId), new FadeText(1, new SmoothStep()), duration: 0.5);
 
                 m_State = State.NormalPlay;
             }

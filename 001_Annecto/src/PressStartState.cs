@@ -3,8 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using DaldeDex;
 using DaldeDex.Graphics;
-using DaldeDex.Collision;
-using DaldeDex.Particles;
 using DaldeDex.Control;
 
 namespace Annecto

@@ -245,7 +245,7 @@ namespace Annecto
             // Do the transition actions.
             s_TransitionActions.QAction(s_Background, new FadeAlpha(1.0F), delay: null, duration: BG_FADE_TIME);
             s_TransitionActions.QAction(s_Background, new Translate(Vector2.Zero,
-                interpolation: new SmoothStep()), delay: null, duration: BG_SLIDE_TIME);
+                controller: new SmoothStep()), delay: null, duration: BG_SLIDE_TIME);
 
             s_TransitionActions.QFunc(delegate
             {

@@ -12,15 +12,9 @@ using Microsoft.Xna.Framework.Storage;
 
 using DaldeDex;
 using DaldeDex.Control;
-using DaldeDex.Drawing;
 using DaldeDex.Graphics;
-using DaldeDex.Keywords;
 using DaldeDex.Logic;
-using DaldeDex.Physics.Character;
-using DaldeDex.Physics.Collision;
-using DaldeDex.Physics.Forces;
-using DaldeDex.Profiler;
-using DaldeDex.Scripting;
+using static DaldeDex.Profiler;
 
 
 namespace Annecto
@@ -767,7 +761,7 @@ namespace Annecto
 
         void Core_PreMoveAround(InGame inGameState)
         {
-            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnCursorMove += new Action(OnPlayerCursorMove);
+            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnCursorMove += new System.Action(OnPlayerCursorMove);
         }
 
         bool Core_IsMoveAroundComplete(TimeSpan elapsedStepTime, InGame inGameState)
@@ -780,12 +774,12 @@ namespace Annecto
 
         void Core_PostMoveAround(InGame inGameState)
         {
-            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnCursorMove -= new Action(OnPlayerCursorMove);
+            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnCursorMove -= new System.Action(OnPlayerCursorMove);
         }
 
         void Core_PreRotateBlocks(InGame inGameState)
         {
-            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnBlockRotate += new Action(OnPlayerBlockRotate);
+            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnBlockRotate += new System.Action(OnPlayerBlockRotate);
         }
 
         bool Core_IsRotateBlocksComplete(TimeSpan elapsedStepTime, InGame inGameState)
@@ -798,7 +792,7 @@ namespace Annecto
 
         void Core_PostRotateBlocks(InGame inGameState)
         {
-            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnBlockRotate -= new Action(OnPlayerBlockRotate);
+            inGameState.Players[Gameplay.PrimaryPlayerIndex].OnBlockRotate -= new System.Action(OnPlayerBlockRotate);
         }
 
         void Core_PreDoubleTap(InGame inGameState)
@@ -882,7 +876,7 @@ namespace Annecto
             {
                 BoardDescription.Block blockDesc = desc.Blocks[i];
                 Entity block = Entity.Create();
-                block.Attach(new Block(blockDesc.Type, blockDesc.Orient));
+                block.Attach(new Block((Block.EdgeType)blockDesc.Type, (Block.Direction)blockDesc.Orient));
                 // Every described block spawns at row 8 in its column. Its final cell comes from
                 // the (X, Y) key passed on to the board.
                 block.Block.GridPosition = new Coord(blockDesc.X, 8);

@@ -78,10 +78,10 @@ namespace Annecto
 
             Entity _label = Entity.Create();
             this.LifeLink.AddChild( _label );
-            _label.Attach( new TextObject( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+            _label.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
             _label.TextObject.Text = label;
             _label.TextObject.TextColor = Color.LightGray;
-            _label.TextObject.Justification = TextObject.JustificationType.Bottom | TextObject.JustificationType.HCenter;
+            _label.TextObject.Justification = TextObject.JustificationType.BottomCenter;
             _label.Position = _box.Position + new Vector2( 0.0f, _box.Scale.Y * 0.5f );
             _label.Scale = Vector2.One * BOX_TEXT_SCALE * 0.5f;
             
@@ -89,7 +89,7 @@ namespace Annecto
             // The value text is parsed back as an integer by TweakCurChannelBox, so it must hold
             // only the channel number; OnColorChange overwrites the label placed here.
             m_ColorBoxTextIds[ channel ] = _tweakValue.Id;
-            _tweakValue.Attach( new TextObject( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+            _tweakValue.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
             _tweakValue.TextObject.Text = label;
             _tweakValue.TextObject.TextColor = Color.White;
             _tweakValue.TextObject.Justification = TextObject.JustificationType.Center;
@@ -120,10 +120,10 @@ namespace Annecto
 
                 Entity _pickerLabel = Entity.Create();
                 this.LifeLink.AddChild( _pickerLabel );
-                _pickerLabel.Attach( new TextObject( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _pickerLabel.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
                 _pickerLabel.TextObject.Text = m_PickerLabels[ i ];
                 _pickerLabel.TextObject.TextColor = Color.LightGray;
-                _pickerLabel.TextObject.Justification = TextObject.JustificationType.VCenter | TextObject.JustificationType.Right;
+                _pickerLabel.TextObject.Justification = TextObject.JustificationType.MiddleRight;
                 // Label sits just past the slider's left edge (0.55 of width against the 0.5
                 // half-width).
                 _pickerLabel.Position = m_LinearishPickers[ i ].Position - new Vector2( PICKER_SIZE.X * 0.55f, 0.0f );
@@ -155,7 +155,7 @@ namespace Annecto
 
             Entity _swatch = Entity.Create();
             m_SwatchId = _swatch.Id;
-            _swatch.Attach( new Drawable( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+            _swatch.Attach( new Drawable( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
             _swatch.Drawable.IsDiffuseMapped = true;
             _swatch.Drawable.IsGlowMapped = false;
             _swatch.Drawable.IsLit = false;
@@ -171,7 +171,7 @@ namespace Annecto
             {
                 Entity _pickerArrow = Entity.Create();
                 m_PickerArrowId = _pickerArrow.Id;
-                _pickerArrow.Attach( new Drawable( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _pickerArrow.Attach( new Drawable( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
                 _pickerArrow.Drawable.IsDiffuseMapped = true;
                 _pickerArrow.Drawable.IsGlowMapped = false;
                 _pickerArrow.Drawable.IsLit = false;
@@ -189,10 +189,10 @@ namespace Annecto
             {
                 Entity _e = Entity.Create();
                 this.LifeLink.AddChild( _e );
-                _e.Attach( new TextObject( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _e.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
                 _e.TextObject.Text = "TWEAK MODE";
                 _e.TextObject.TextColor = Color.White;
-                _e.TextObject.Justification = TextObject.JustificationType.HCenter;
+                _e.TextObject.Justification = TextObject.JustificationType.Center;
                 _e.Position = TITLE_ORIGIN;
                 _e.Scale = Vector2.One * TITLE_TEXT_SCALE;
             }
@@ -201,7 +201,7 @@ namespace Annecto
             {
                 Entity _e = Entity.Create();
                 m_CurVarNameTextId = _e.Id;
-                _e.Attach( new TextObject( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _e.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
                 _e.TextObject.Text = "???";
                 _e.TextObject.TextColor = Color.White;
                 _e.TextObject.Justification = TextObject.JustificationType.Left;
@@ -212,10 +212,10 @@ namespace Annecto
             {
                 Entity _e = Entity.Create();
                 this.LifeLink.AddChild( _e );
-                _e.Attach( new TextObject( Graphics.Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _e.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
                 _e.TextObject.Text = "Color To Tweak:";
                 _e.TextObject.TextColor = Color.LightGray;
-                _e.TextObject.Justification = TextObject.JustificationType.Base | TextObject.JustificationType.Left;
+                _e.TextObject.Justification = TextObject.JustificationType.LeftBaseline;
                 // Shares position and scale with the name text; base versus left justification
                 // keeps this caption on a separate line from the name.
                 _e.Position = Entity.Find( m_CurVarNameTextId ).Position;
@@ -323,12 +323,12 @@ namespace Annecto
 
             // Each RGB bar shows what the colour would become across that channel's full range,
             // holding the other two channels fixed.
-            m_LinearishPickers[ 0 ].Left  = new Color(   0,  _true.G, _true.B, _true.A );
-            m_LinearishPickers[ 0 ].Right = new Color( 255,  _true.G, _true.B, _true.A );
-            m_LinearishPickers[ 1 ].Left  = new Color( _true.R,   0,  _true.B, _true.A );
-            m_LinearishPickers[ 1 ].Right = new Color( _true.R, 255,  _true.B, _true.A );
-            m_LinearishPickers[ 2 ].Left  = new Color( _true.R, _true.G,   0,  _true.A );
-            m_LinearishPickers[ 2 ].Right = new Color( _true.R, _true.G, 255,  _true.A );
+            m_LinearishPickers[ 0 ].Left  = new Color( (byte)0,  _true.G, _true.B, _true.A );
+            m_LinearishPickers[ 0 ].Right = new Color( (byte)255,  _true.G, _true.B, _true.A );
+            m_LinearishPickers[ 1 ].Left  = new Color( _true.R, (byte)0,  _true.B, _true.A );
+            m_LinearishPickers[ 1 ].Right = new Color( _true.R, (byte)255,  _true.B, _true.A );
+            m_LinearishPickers[ 2 ].Left  = new Color( _true.R, _true.G, (byte)0,  _true.A );
+            m_LinearishPickers[ 2 ].Right = new Color( _true.R, _true.G, (byte)255,  _true.A );
 
 
             // Hue bar ends and five mid stops at sixths use the current saturation and value, so

@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using DaldeDex;
 using DaldeDex.Control;
 using DaldeDex.Graphics;
+using Effect = DaldeDex.Graphics.Particles.Effect;
 using DaldeDex.Graphics.Particles;
 
 namespace Annecto

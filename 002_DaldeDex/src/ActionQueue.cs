@@ -269,7 +269,7 @@ namespace DaldeDex
 		/// <param name="delay">How long to wait until this action is executed.</param>
 		/// <param name="duration">How long will this action last. If empty, it will last until the action returns.</param>
 		/// <returns>The queued action.</returns>
-		public Action QAction(Entity subject, Action action, double? delay, double? duration)
+		public Action QAction(Entity subject, Action action, double? delay = null, double? duration = null)
 		{
 			if(action.RequiresSubject && subject == null)
 				throw new System.InvalidOperationException("The action you queued requires a 'subject' entity!");
@@ -304,7 +304,7 @@ namespace DaldeDex
 		/// Queues a generic action, which executes after a delay, for a specified duration. Red-headed stepchild version.
 		/// </summary>
 		/// <returns>The queued action.</returns>
-		public Action QAction(uint subjectId, Action action, double? delay, double? duration)
+		public Action QAction(uint subjectId, Action action, double? delay = null, double? duration = null)
 		{
 			// If the id no longer resolves, Find's result goes on as the subject, and an action
 			// that needs a subject then throws.
@@ -315,7 +315,7 @@ namespace DaldeDex
 		/// Queues a generic action, which executes after a delay, for a specified duration. Red-headed stepchild version.
 		/// </summary>
 		/// <returns>The queued action.</returns>
-		public Action QAction(Action action, double? delay, double? duration)
+		public Action QAction(Action action, double? delay = null, double? duration = null)
 		{
 			return QAction((Entity)null, action, delay, duration);
 		}
@@ -324,7 +324,7 @@ namespace DaldeDex
 		///  Queues an anonymous method (scary stuff)
 		/// </summary>
 		/// <returns>The queued action.</returns>
-		public Action QFunc(System.Action func, double? delay)
+		public Action QFunc(System.Action func, double? delay = null)
 		{
 			return QAction(new Arbitrary(func), delay, null );
 		}
@@ -335,7 +335,7 @@ namespace DaldeDex
 		/// <param name="subjectId">The task target.</param>
 		/// <param name="delay">The delay for the action.</param>
 		/// <returns>The queued action.</returns>
-		public Action QKill(uint subjectId, double? delay)
+		public Action QKill(uint subjectId, double? delay = null)
 		{
 			return QAction(subjectId, new Terminate(), delay, null);
 		}
@@ -346,7 +346,7 @@ namespace DaldeDex
 		/// <param name="actionQueue">The action queue to be queued.</param>
 		/// <param name="delay">The delay for the action.</param>
 		/// <returns>The queued action.</returns>
-		public Action QQ(ActionQueue actionQueue, double? delay)
+		public Action QQ(ActionQueue actionQueue, double? delay = null)
 		{
 			return QAction(new Composite(actionQueue), delay, null);
 		}
@@ -535,7 +535,7 @@ namespace DaldeDex
 		/// <param name="delay">How long to wait until this action is executed.</param>
 		/// <param name="duration">How long will this action last. If empty, it will last until the action returns.</param>
 		/// <returns>The queued action.</returns>
-		public Action QAction(Entity subject, Action action, double? delay, double? duration)
+		public Action QAction(Entity subject, Action action, double? delay = null, double? duration = null)
 		{
 			return m_Queue.QAction(subject, action, delay, duration);
 		}
@@ -548,7 +548,7 @@ namespace DaldeDex
 		/// <param name="delay">How long to wait until this action is executed.</param>
 		/// <param name="duration">How long will this action last. If empty, it will last until the action returns.</param>
 		/// <returns>The queued action.</returns>
-		public Action QAction(uint subjectId, Action action, double? delay, double? duration)
+		public Action QAction(uint subjectId, Action action, double? delay = null, double? duration = null)
 		{
 			return m_Queue.QAction(subjectId, action, delay, duration);
 		}
@@ -560,7 +560,7 @@ namespace DaldeDex
 		/// <param name="delay">How long to wait until this action is executed.</param>
 		/// <param name="duration">How long will this action last. If empty, it will last until the action returns.</param>
 		/// <returns>The queued action.</returns>
-		public Action QAction(Action action, double? delay, double? duration)
+		public Action QAction(Action action, double? delay = null, double? duration = null)
 		{
 			return m_Queue.QAction(action, delay, duration);
 		}
@@ -569,7 +569,7 @@ namespace DaldeDex
 		/// Queues an anonymous method (scary stuff)
 		/// </summary>
 		/// <returns>The queued action.</returns>
-		public Action QFunc(System.Action func, double? delay)
+		public Action QFunc(System.Action func, double? delay = null)
 		{
 			return m_Queue.QFunc(func, delay);
 		}
@@ -580,7 +580,7 @@ namespace DaldeDex
 		/// <param name="actionQueue">The action queue to be queued.</param>
 		/// <param name="delay">The delay for the action.</param>
 		/// <returns>The queued action.</returns>
-		public Action QQ(ActionQueue actionQueue, double? delay)
+		public Action QQ(ActionQueue actionQueue, double? delay = null)
 		{
 			return m_Queue.QQ(actionQueue, delay);
 		}
@@ -602,7 +602,7 @@ namespace DaldeDex
 		/// <param name="subjectId">The task target.</param>
 		/// <param name="delay">The delay for the action.</param>
 		/// <returns>The queued action.</returns>
-		public Action QKill(uint subjectId, double? delay)
+		public Action QKill(uint subjectId, double? delay = null)
 		{
 			return m_Queue.QKill(subjectId, delay);
 		}

@@ -145,6 +145,7 @@ namespace DaldeDex
         /// Ids start at 1 so 0 stays free as the empty value used by Board.
         /// </summary>
         static uint s_NextId = 1;
+        public const uint Invalid = 0;
 
         static Dictionary<uint, Entity> s_AllEntities = new Dictionary<uint, Entity>();
 

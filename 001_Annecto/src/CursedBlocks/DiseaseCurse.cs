@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 
+using DaldeDex;
 using DaldeDex.Logic;
 using DaldeDex.Control;
 using DaldeDex.Graphics;

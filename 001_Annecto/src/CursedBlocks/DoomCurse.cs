@@ -6,8 +6,6 @@ using DaldeDex.Control;
 using DaldeDex.Graphics;
 using DaldeDex.Graphics.Particles;
 using DaldeDex.Logic;
-using DaldeDex.Tweens;
-using DaldeDex.Utility;
 
 using Microsoft.Xna.Framework;
 
@@ -61,10 +59,10 @@ namespace Annecto.CursedBlocks
                     // comes at 3 seconds, and only if the block is still cursed at that point, so
                     // lifting the curse during the animation avoids it.
                     Actions.QAction(OverlayEntity, new Translate(Vector2.Zero, new PowerCurve(2.0)), 0.0d, 1.5);
-                    Actions.QAction(OverlayEntity, new Scale(Vector2.One*15.230769f, new SmoothStep()), e: 0.0d, m: 3.0d);
-                    Actions.QAction(OverlayEntity, new FadeGlow(0f), e: 2.5d, m: 0.5d);
-                    Actions.QAction(OverlayEntity, new FadeAlpha(0f), e: 0.0d, m: 3.0d);
-                    Actions.QAction(m_CountdownEntityId, new FadeText(0f), m: 0.5d);
+                    Actions.QAction(OverlayEntity, new Scale(Vector2.One*15.230769f, new SmoothStep()), delay: 0.0d, duration: 3.0d);
+                    Actions.QAction(OverlayEntity, new FadeGlow(0f), delay: 2.5d, duration: 0.5d);
+                    Actions.QAction(OverlayEntity, new FadeAlpha(0f), delay: 0.0d, duration: 3.0d);
+                    Actions.QAction(m_CountdownEntityId, new FadeText(0f), duration: 0.5d);
                     Actions.QFunc(() => { if (Curse.IsCursed(BlockId)) { GameState.Push(new GameOver(inGameState.Players)); } }, 3.0d);
                 }
                 else
@@ -80,11 +78,11 @@ namespace Annecto.CursedBlocks
                         Actions,
                         inGameState.LifeLink);
 
-                    Actions.QFunc(() => { AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/DoomCountdown"); }, e: null);
+                    Actions.QFunc(() => { AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/DoomCountdown"); }, delay: null);
                     // A quick pulse to about 1.04 scale, then a return to the resting 0.69 scale
                     // set in Init.
-                    Actions.QAction(m_CountdownEntityId, new Scale(1.0384616f * Vector2.One, new Linear()), e: 0.0d, m: 0.125d);
-                    Actions.QAction(m_CountdownEntityId, new Scale(0.6923077f * Vector2.One, new Linear()), e: 0.125d, m: 0.25d);
+                    Actions.QAction(m_CountdownEntityId, new Scale(1.0384616f * Vector2.One, new Linear()), delay: 0.0d, duration: 0.125d);
+                    Actions.QAction(m_CountdownEntityId, new Scale(0.6923077f * Vector2.One, new Linear()), delay: 0.125d, duration: 0.25d);
                 }
             }
         }
@@ -96,8 +94,8 @@ namespace Annecto.CursedBlocks
             OverlayDrawable.Alpha = 0.0f;
            OverlayDrawable.GlowColor = Color.Yellow;
             
-            Actions.QAction(OverlayEntity, new FadeAlpha(0f, 1f), m: 1.0d);
-            Actions.QAction(OverlayEntity, new FadeGlow(0f, 0.25f), 1.0d, m: 1.0d);
+            Actions.QAction(OverlayEntity, new FadeAlpha(0f, 1f), duration: 1.0d);
+            Actions.QAction(OverlayEntity, new FadeGlow(0f, 0.25f), 1.0d, duration: 1.0d);
             ShakeOminously(1.5d);
 
             Entity numberEntity = Entity.Create();
@@ -125,8 +123,8 @@ namespace Annecto.CursedBlocks
             // The text fades while it follows the block for 0.5 seconds and is killed at 1 second,
             // so it outlives the curse briefly.
             Curse.MakeSureThisThingDies(m_CountdownEntityId);
-            Actions.QAction(m_CountdownEntityId, new FadeText(0f), m: 0.5d);
-            Actions.QAction(new SyncPosition(BlockId, m_CountdownEntityId), m: 0.5d);
+            Actions.QAction(m_CountdownEntityId, new FadeText(0f), duration: 0.5d);
+            Actions.QAction(new SyncPosition(BlockId, m_CountdownEntityId), duration: 0.5d);
             Actions.QKill(m_CountdownEntityId, 1.0d);
             base.ShutDown();
         }

@@ -2,12 +2,8 @@ namespace Annecto.CursedBlocks
 {
     using DaldeDex;
     using DaldeDex.Control;
-    using DaldeDex.Tweens;
-    using DaldeDex.Scene;
     using DaldeDex.Graphics;
     using DaldeDex.Graphics.Particles;
-    using DaldeDex.Utility;
-    using DaldeDex.Input;
     using Microsoft.Xna.Framework;
 
     using Color = Microsoft.Xna.Framework.Color;

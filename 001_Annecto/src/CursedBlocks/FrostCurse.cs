@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using DaldeDex.Control;
 using System.Collections.Generic;
 using DaldeDex.Logic;
-using Annecto.Lifeforms;
 #endregion
 
 namespace Annecto.CursedBlocks

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using DaldeDex;
 using DaldeDex.Logic;
 using DaldeDex.Control;
-using DaldeDex.Utility;
 using Microsoft.Xna.Framework;
 
 using Color = Microsoft.Xna.Framework.Color;
@@ -74,8 +73,8 @@ namespace Annecto.CursedBlocks
 
             OverlayDrawable.Alpha = 0.0f;
             // The glow starts only once the alpha fade-in has finished.
-            Actions.QAction(OverlayEntity, new FadeAlpha(0.2f), e: m_FadeInDelay, m: 0.125d);
-            Actions.QAction(OverlayEntity, new FadeGlow(0.5f), e: m_FadeInDelay + 0.125, m: 0.125d);
+            Actions.QAction(OverlayEntity, new FadeAlpha(0.2f), delay: m_FadeInDelay, duration: 0.125d);
+            Actions.QAction(OverlayEntity, new FadeGlow(0.5f), delay: m_FadeInDelay + 0.125, duration: 0.125d);
             OverlayEntity.Rotation = 0.0f;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DaldeDex;
-using DaldeDex.Geometry;
 using Microsoft.Xna.Framework;
 using DaldeDex.Graphics;
 using DaldeDex.Logic;

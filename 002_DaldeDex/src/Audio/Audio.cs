@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Media;
 using System;
 using System.Collections.Generic;
-using DaldeDex.Script;
 
 
 namespace DaldeDex.Audio
@@ -184,7 +183,6 @@ namespace DaldeDex.Audio
       MediaPlayer.IsMuted = false;
       MediaPlayer.IsRepeating = m_IsRepeating;
       MediaPlayer.IsShuffled = false;
-      MediaPlayer.IsVisualizationEnabled = false;
       MediaPlayer.Volume = DEFAULT_BGM_VOLUME;
       // A stop event moves the playlist on while it is enabled, including stops made by the
       // fade-outs.

@@ -7,7 +7,7 @@ namespace DaldeDex.Control
     /// Rocks the subject's rotation sinusoidally around the angle it had on the first update that
     /// saw a subject; completion is left to the base Action.
     /// </summary>
-    public class Shake : Control.Action
+    public class Shake : DaldeDex.Action
     {
         private float? m_BaseAngle = null; // Stores the initial subject angle when first applied so that we can shake around that point.
 

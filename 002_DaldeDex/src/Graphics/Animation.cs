@@ -11,7 +11,8 @@ namespace DaldeDex.Graphics
         public enum LoopStyle
         {
             Forever,
-            Finish
+            Finish,
+            Loop = Forever, Once = Finish, Pause = Finish
         }
         public enum PlayDirection
         {

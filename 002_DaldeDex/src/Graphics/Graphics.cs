@@ -4,8 +4,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using DaldeDex.Graphics.Particles;
+using Effect = Microsoft.Xna.Framework.Graphics.Effect;
 
-using Profiler = Rallario_ContentTypes.DebugUtils.DiagnosticsProfiler;
 
 namespace DaldeDex.Graphics
 {
@@ -20,7 +20,14 @@ namespace DaldeDex.Graphics
 			BackgroundLayer = 0,
 			GameBoardLayer,
 			ForegroundLayer,
-			HUDLayer
+			HUDLayer,
+
+			// Names the screens use for the four layers above.
+			Backdrop = BackgroundLayer,
+			PARTICLE_EFFECTS = GameBoardLayer, LightWorld = GameBoardLayer,
+			Foreground = ForegroundLayer, Background = ForegroundLayer,
+			UI = HUDLayer, Ui = HUDLayer, PostUi = HUDLayer, Start = HUDLayer, OrthographicProjection = HUDLayer,
+			COLOR_CONTROL_LAYER = HUDLayer, LOW = HUDLayer, Unlitted = HUDLayer, Effects = HUDLayer, Effects1 = HUDLayer
 		}
 		#endregion
 

@@ -4,6 +4,7 @@ namespace DaldeDex.Graphics
     using System.Text;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
+    using static DaldeDex.Graphics.Graphics;
 
     /// <summary>
     /// Text drawn so its height is one world unit before owner scaling, with the origin set by
@@ -28,6 +29,14 @@ namespace DaldeDex.Graphics
             BottomLeft,
             BottomCenter,
             BottomRight,
+
+            // Names the screens use for the nine above.
+            Center = MiddleCenter, XCenterYCenter = MiddleCenter,
+            Left = MiddleLeft, CenterLeft = MiddleLeft, LeftMiddle = MiddleLeft, XLeftYCenter = MiddleLeft,
+            CenterRight = MiddleRight, XRightYCenter = MiddleRight,
+            LeftBottom = BottomLeft, LeftBaseline = BottomLeft, XLeftYBottom = BottomLeft,
+            RightBottom = BottomRight, XRightYBottom = BottomRight,
+            XLeftYTop = TopLeft, XRightYTop = TopRight,
         }
 
         public delegate SpriteFont GetFontDelegate(string n);

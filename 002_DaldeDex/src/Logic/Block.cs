@@ -4,12 +4,8 @@ using System.Diagnostics;
 using System.Linq;
 using DaldeDex;
 using DaldeDex.Control;
-using DaldeDex.Graphics.Cameras;
-using DaldeDex.Graphics.Layers;
-using DaldeDex.Input;
 using DaldeDex.Logic;
-using DaldeDex.Logic.Controllers;
-using DaldeDex.Profiler;
+using static DaldeDex.Profiler;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
@@ -38,7 +34,11 @@ namespace DaldeDex.Logic
             Rotating,
             Falling,
             CyclePath,
-            CycleInterior
+            CycleInterior,
+
+            // Names the game uses for the states above.
+            UI_SELECTABLE = Rotating, COMPACTING = Falling, Cleared = Falling, TICKING = Normal,
+            UI_BLOCK = CyclePath, UI_INTERIOR_BLOCK = CycleInterior
         };
 
         /// <summary>
@@ -64,6 +64,12 @@ namespace DaldeDex.Logic
             DiagonalTwo = 5,
             DiagonalThree = 6,
             DiagonalFour = 7,
+
+            // Names the game uses for the types above.
+            CLEAR = None, STRAIGHT = Vertical, OrthoFour = OrthogonalFour, ConstantFive = DiagonalTwo,
+            RAINBOW = OrthogonalFour, DIAGONAL = DiagonalFour,
+            // The wish panel's four choices, "transform 1" to "transform 4".
+            UP = Vertical, RIGHT = OrthogonalTwo, LEFT = OrthogonalThree, DOWN = OrthogonalFour,
         }
 
         // The directions that the block could be rotated in. The blocks are
@@ -80,6 +86,9 @@ namespace DaldeDex.Logic
             Up = 1,
             Left = 2,
             Down = 3,
+
+            // Names the game uses: the north side, and the ends that a walk round the sides wraps to.
+            NORTH = Up, DownLeft = Down, UpLeft = Right,
         }
 
         public enum RotationType : int
@@ -90,14 +99,18 @@ namespace DaldeDex.Logic
             /// </summary>
             Left = 0,
             Right = 1,
-            None
+            None,
+
+            // Names the game uses: a player's turn, and the diagonal edge walk (Gameplay).
+            LEFT = Left, RIGHT = Right, Clockwise = Right, AvoidCompletion = Right, NoRotation = None
         }
 
         public enum CycleWinding
         {
             Counterclockwise,
             Clockwise,
-            FigureEight
+            FigureEight,
+            CCW = Counterclockwise, CLOCKWISE = Clockwise
         }
 
         /// <summary>

@@ -221,8 +221,8 @@ namespace DaldeDex.Logic
                     BoardDescription.Block descBlock;
                     descBlock.X = b.GridPosition.x;
                     descBlock.Y = b.GridPosition.y;
-                    descBlock.Orient = b.Orientation;
-                    descBlock.Type = b.Type;
+                    descBlock.Orient = (BoardDescription.Direction)b.Orientation;
+                    descBlock.Type = (BoardDescription.EdgeType)b.Type;
                     blocks.Add(descBlock);
                 }
             }
@@ -277,8 +277,8 @@ namespace DaldeDex.Logic
         {
             foreach (var blockDesc in desc.Blocks)
             {
-                Block.EdgeType type = blockDesc.Type;
-                Block.Direction orient = blockDesc.Orient;
+                Block.EdgeType type = (Block.EdgeType)blockDesc.Type;
+                Block.Direction orient = (Block.Direction)blockDesc.Orient;
                 Coord postion = new Coord(blockDesc.X, blockDesc.Y);
                 var entity = Entity.Create();
                 entity.Attach(new Block(type, orient));

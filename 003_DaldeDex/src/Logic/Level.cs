@@ -22,6 +22,10 @@ namespace DaldeDex.Logic
         CurseDisease,
         CurseDoom,
         CurseSpite,
+
+        // Names the game uses: the curses, and where they start after the plain blocks.
+        FrostyCrumbler = CurseFrost, DiseaseCrumbler = CurseDisease, DoomCrumbler = CurseDoom,
+        STANDARD_MAX = CurseFrost,
     }
 
     public class LevelConfiguration

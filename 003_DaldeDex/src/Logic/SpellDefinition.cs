@@ -6,6 +6,8 @@ namespace DaldeDex.Logic
         Up = 1,
         Left = 2,
         Down = 3,
+        // A node that no step was found for.
+        NoDirection = -1,
     }
 
     public enum SpellConnectionType
@@ -20,5 +22,9 @@ namespace DaldeDex.Logic
         DiagonalTwo = 5,
         DiagonalThree = 6,
         DiagonalFour = 7,
+
+        // Names the game uses for the types above.
+        NothingFound = Invalid, CardinalThrough = Vertical, CardinalTurn = OrthogonalTwo,
+        DiagonalTurn = DiagonalTwo, DiagonalToCardinal = DiagonalThree, DiagonalToDiagonal = DiagonalFour,
     }
 }

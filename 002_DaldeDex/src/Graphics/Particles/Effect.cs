@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using DaldeDex.Graphics.Graphics;
+using static DaldeDex.Graphics.Graphics;
 
 namespace DaldeDex.Graphics.Particles
 {

@@ -527,7 +527,7 @@ namespace DaldeDex.Graphics.Particles
 
 		// Custom effect for drawing particles. This computes the particle
 		// animation entirely in the vertex shader: no per-particle CPU work required!
-		private Effect									m_ParticleEffect;
+		private Microsoft.Xna.Framework.Graphics.Effect									m_ParticleEffect;
 		private EffectParameter							m_EffectTimeParameter;
 
 		// Array of particles, treated as a circular queue.
