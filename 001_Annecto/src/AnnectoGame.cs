@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using DaldeDex;
@@ -75,9 +76,12 @@ namespace Annecto
 
         protected override void Draw(GameTime gameTime)
         {
-            lock (GraphicsLock)
+            // MonoGame runs the worker's graphics calls on this thread between frames, so a frame
+            // that finds the lock taken is skipped rather than waited for.
+            if (Monitor.TryEnter(GraphicsLock))
             {
-                Graphics.Draw();
+                try { Graphics.Draw(); }
+                finally { Monitor.Exit(GraphicsLock); }
             }
             Profiler.FlushAndDraw(GraphicsDevice, gameTime);
             base.Draw(gameTime);

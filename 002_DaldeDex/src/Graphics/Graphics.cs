@@ -1241,7 +1241,7 @@ namespace DaldeDex.Graphics
 				false,
 				m_Graphics.GraphicsDevice.PresentationParameters.BackBufferFormat,
 				m_Graphics.GraphicsDevice.PresentationParameters.DepthStencilFormat,
-				1,
+				0, // no multisampling: MonoGame makes a count of 1 a multisampled target
 				RenderTargetUsage.DiscardContents
 			);
 		}

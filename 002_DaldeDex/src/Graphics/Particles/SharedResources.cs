@@ -105,7 +105,7 @@ namespace DaldeDex.Graphics.Particles
                 indices[i * 6 + 5] = (ushort)(i * 4 + 2);
                 indices[i * 6 + 4] = (ushort)(i * 4 + 3);
             }
-            s_StaticIndexBuffer = new IndexBuffer(gd, typeof(ushort), indices.Length, BufferUsage.WriteOnly);
+            s_StaticIndexBuffer = new IndexBuffer(gd, IndexElementSize.SixteenBits, indices.Length, BufferUsage.WriteOnly);
             s_StaticIndexBuffer.SetData<ushort>(indices);
         }
 
