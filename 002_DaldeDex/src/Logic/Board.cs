@@ -79,9 +79,13 @@ namespace DaldeDex.Logic
         {
             return m_SealCountGrid[CoordToIndex(gridLocation)] > 0;
         }
+        /// <summary>
+        /// Takes every block off the board and leaves the entities alive (a deep kill is
+        /// Clear(true, true)).
+        /// </summary>
         public void Clear()
         {
-            Clear(true, false);
+            Clear(false, false);
         }
 
         /// <summary>
