@@ -1,0 +1,122 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Annecto;
+using DaldeDex;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Annecto.Tests
+{
+    /// <summary>The rules the screens and the board rest on.</summary>
+    [Collection("game")]
+    public class RulesTests
+    {
+        readonly GameHost m_Host;
+        public RulesTests(GameHost host) { m_Host = host; }
+
+        class Recorder : GameState
+        {
+            public static List<string> Log = new List<string>();
+            readonly string m_Name;
+            readonly System.Action m_OnInit;
+            public Recorder(string name, System.Action onInit = null) { m_Name = name; m_OnInit = onInit; }
+            protected override void Init() { Log.Add(m_Name + ".Init"); if (m_OnInit != null) m_OnInit(); }
+            protected override void Wake() { Log.Add(m_Name + ".Wake"); }
+            protected override void Update(GameTime gameTime) { }
+            protected override void Sleep() { Log.Add(m_Name + ".Sleep"); }
+            protected override void ShutDown() { Log.Add(m_Name + ".ShutDown"); }
+            public override string GetProfilingName() { return m_Name; }
+        }
+
+        [Fact]
+        public void TheStateStackSleepsWakesAndShutsDownInOrderAndDefersPushesMadeInInit()
+        {
+            m_Host.Run(() =>
+            {
+                var below = GameState.Active();
+                Recorder.Log.Clear();
+                GameState.Push(new Recorder("A"));
+                GameState.Push(new Recorder("B", () => GameState.Push(new Recorder("C"))));
+                GameState.Run(new GameTime());
+                Assert.Equal(new[] { "A.Init", "A.Sleep", "B.Init" }, Recorder.Log);
+                GameState.Run(new GameTime());   // C, pushed from B's Init, comes a frame later
+                Assert.Equal("C", GameState.Active().GetProfilingName());
+
+                Recorder.Log.Clear();
+                Assert.True(GameState.PopTo<Recorder>());   // already on top: nothing to pop
+                Assert.False(GameState.PopTo<GaldalinState>());
+                GameState.Pop();
+                GameState.Pop();
+                GameState.Run(new GameTime());
+                Assert.Equal(new[] { "C.ShutDown", "B.Wake", "B.ShutDown", "A.Wake" }, Recorder.Log);
+                GameState.Pop();
+                GameState.Run(new GameTime());
+                Assert.Same(below, GameState.Active());
+            });
+        }
+
+        [Fact]
+        public void AnActionQueueRunsDelaysDurationsAndWaitsAtASync()
+        {
+            var log = new List<string>();
+            var queue = new ActionQueue();
+            queue.QFunc(() => log.Add("late"), 0.5);
+            queue.QFunc(() => log.Add("now"));
+            queue.QSync();
+            queue.QFunc(() => log.Add("after"));
+            var step = new GameTime(System.TimeSpan.Zero, System.TimeSpan.FromSeconds(0.25));
+            queue.Update(step);
+            queue.Update(step);
+            Assert.Equal(new[] { "now" }, log);   // "after" waits at the sync for "late"
+            for (int i = 0; i < 3; ++i) queue.Update(step);
+            Assert.Equal(new[] { "now", "late", "after" }, log);
+        }
+
+        [Fact]
+        public void AScoreMakesTheTableOnlyAboveTheTenthAndTheTableKeepsTen()
+        {
+            m_Host.ToMainMenu();
+            m_Host.Run(() =>
+            {
+                var player = new Player(Gameplay.PrimaryPlayerIndex);
+                IEnumerable<int> rows;
+                player.Score = LocalData.Data.HighScores.Min(r => r.Score) - 1;
+                Assert.False(HighScores.EarnedHighScore(new[] { player }, 1, out rows));
+
+                player.Score = LocalData.Data.HighScores.Max(r => r.Score) + 1;
+                Assert.True(HighScores.EarnedHighScore(new[] { player }, 3, out rows));
+                Assert.Equal(new[] { 0 }, rows);
+                Assert.Equal(10, LocalData.Data.HighScores.Length);
+                Assert.Equal(player.Score, LocalData.Data.HighScores[0].Score);
+                Assert.Equal(3, LocalData.Data.HighScores[0].LevelReached);
+                player.ShutDown();
+            });
+        }
+
+        [Fact]
+        public void LocalDataIsSavedToTheStorageDeviceAndLoadedAgain()
+        {
+            m_Host.ToMainMenu();
+            string file = Path.Combine(m_Host.SaveFolder, "Annecto", "Annecto_LocalData.sav");
+            m_Host.Run(() =>
+            {
+                LocalData.Data.Options.RenderScale = 0.75f;
+                LocalData.Save();
+            });
+            for (int i = 0; i < 100 && !(File.Exists(file) && File.ReadAllText(file).Contains("0.75")); ++i) Thread.Sleep(50);
+
+            m_Host.Run(() => { LocalData.Data.Options.RenderScale = 1f; LocalData.Load(); });
+            m_Host.Until(() => !LocalData.IsLoading, 100);
+            m_Host.Run(() =>
+            {
+                Assert.Equal(0.75f, LocalData.Data.Options.RenderScale);
+                Assert.Equal(0.75f, AnnectoGame.TheGame.Graphics.RenderToScale);
+                LocalData.Data.Options.RenderScale = 1f;
+                AnnectoGame.TheGame.Graphics.RenderToScale = 1f;
+                LocalData.Save();
+            });
+        }
+    }
+}
