@@ -35,7 +35,7 @@ namespace Annecto.Tests
             Environment.SetEnvironmentVariable("ANNECTO_STORAGE_DIR", SaveFolder);
             m_Thread = new Thread(() => { foreach (var work in m_Work.GetConsumingEnumerable()) work(); });
             m_Thread.Start();
-            Run(() => { Game = new AnnectoGame(); Step(); });
+            Run(() => { Game = new AnnectoGame(); Game.RunOneFrame(); });
             Until(() => GameState.Active() is PressStartState, 3000);
         }
 
@@ -51,10 +51,32 @@ namespace Annecto.Tests
             if (error != null) throw new Exception("on the game thread", error);
         }
 
+        static readonly MethodInfo s_Update = typeof(Microsoft.Xna.Framework.Game).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly MethodInfo s_Draw = typeof(Microsoft.Xna.Framework.Game).GetMethod("Draw", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly TimeSpan FRAME = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
+        const int SPEED_UP = 4;
+        TimeSpan m_Time;
+        readonly System.Diagnostics.Stopwatch m_Clock = new System.Diagnostics.Stopwatch();
+        int m_Frame;
+
+        /// <summary>
+        /// One frame of the game's own Update, a sixtieth of a second long, and every few frames
+        /// its Draw, as MonoGame's own loop would run them. The game runs up to four times faster
+        /// than the clock, no more: sounds play in real time and only so many may play at once.
+        /// </summary>
         void Step()
         {
-            Game.RunOneFrame();
+            m_Clock.Start();
+            m_Time += FRAME;
+            var gameTime = new Microsoft.Xna.Framework.GameTime(m_Time, FRAME);
+            Microsoft.Xna.Framework.FrameworkDispatcher.Update();   // recycles finished sounds
+            s_Update.Invoke(Game, new object[] { gameTime });
+            if (++m_Frame % SPEED_UP == 0)
+                s_Draw.Invoke(Game, new object[] { gameTime });
             s_RunQueuedWork.Invoke(null, null);
+            var ahead = TimeSpan.FromTicks((m_Time.Ticks - m_Clock.Elapsed.Ticks * SPEED_UP) / SPEED_UP);
+            if (ahead > TimeSpan.Zero)
+                Thread.Sleep(ahead);
         }
 
         public T Get<T>(Func<T> func)
@@ -107,6 +129,26 @@ namespace Annecto.Tests
             });
             Until(() => GameState.Active() is MainMenu && !LocalData.IsLoading, 600);
             Frames(30);
+        }
+
+        /// <summary>Moves the main menu's bracket to an item with the arrow keys and picks it.</summary>
+        public void Choose(int item)
+        {
+            int at = Get(() => (int)Field(GameState.Active(), "m_SelectedIndex"));
+            for (int i = 0; i < (item - at + 7) % 7; ++i) Press(Keys.Down);
+            Press(Keys.Enter);
+        }
+
+        /// <summary>Every text on screen.</summary>
+        public List<string> Texts()
+        {
+            return Get(() =>
+            {
+                var texts = new List<string>();
+                foreach (var layer in (List<DaldeDex.Graphics.TextObject>[])Field(Game.Graphics, "m_TextObjectLayers"))
+                    foreach (var text in layer) texts.Add(text.Text);
+                return texts;
+            });
         }
 
         public static object Field(object target, string name)

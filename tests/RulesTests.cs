@@ -95,6 +95,13 @@ namespace Annecto.Tests
             });
         }
 
+        /// <summary>Whether the file holds the text yet; the save thread may be writing it.</summary>
+        public static bool Saved(string file, string text)
+        {
+            try { return File.Exists(file) && File.ReadAllText(file).Contains(text); }
+            catch (IOException) { return false; }
+        }
+
         [Fact]
         public void LocalDataIsSavedToTheStorageDeviceAndLoadedAgain()
         {
@@ -105,7 +112,7 @@ namespace Annecto.Tests
                 LocalData.Data.Options.RenderScale = 0.75f;
                 LocalData.Save();
             });
-            for (int i = 0; i < 100 && !(File.Exists(file) && File.ReadAllText(file).Contains("0.75")); ++i) Thread.Sleep(50);
+            for (int i = 0; i < 100 && !Saved(file, "0.75"); ++i) Thread.Sleep(50);
 
             m_Host.Run(() => { LocalData.Data.Options.RenderScale = 1f; LocalData.Load(); });
             m_Host.Until(() => !LocalData.IsLoading, 100);

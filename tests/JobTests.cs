@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Annecto;
+using Annecto.CursedBlocks;
+using DaldeDex;
+using DaldeDex.Logic;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace Annecto.Tests
+{
+    /// <summary>Each job of the game, played from the main menu with the keyboard.</summary>
+    [Collection("game")]
+    public class JobTests
+    {
+        const int SINGLE_PLAYER = 0, MULTI_PLAYER = 1, SPELLBOOK = 2, HIGH_SCORES = 3, OPTIONS = 4, CREDITS = 5;
+        readonly GameHost m_Host;
+        public JobTests(GameHost host) { m_Host = host; }
+
+        InGame StartGame(int menuItem, LocalData.TutorialState lessons = LocalData.TutorialState.Disabled)
+        {
+            m_Host.ToMainMenu();
+            m_Host.Run(() =>
+            {
+                for (int i = 0; i < LocalData.Data.Lessons.Length; ++i) LocalData.Data.Lessons[i].State = lessons;
+            });
+            m_Host.Choose(menuItem);
+            m_Host.Until(() => GameState.Active() is InGame, 120);
+            m_Host.Frames(600);   // the board falls in
+            return m_Host.Get(() => (InGame)GameState.Active());
+        }
+
+        Player Primary(InGame game) { return m_Host.Get(() => game.Players[Gameplay.PrimaryPlayerIndex]); }
+
+        Board BoardOf(InGame game) { return (Board)GameHost.Field(game, "m_Board"); }
+
+        /// <summary>A new board with a 2x2 ring of corners at (0..1, 0..1) that the corner at (0,1)
+        /// closes with one turn right.</summary>
+        void DropAlmostClosedRing(InGame game)
+        {
+            m_Host.Run(() =>
+            {
+                var corners = new[] { (0, 0, Block.Direction.Right), (1, 0, Block.Direction.Up), (1, 1, Block.Direction.Left), (0, 1, Block.Direction.Right) };
+                game.ReplaceWithPartialRandomBoard(corners.Select(c =>
+                {
+                    var e = Entity.Create();
+                    e.Attach(new Block(Block.EdgeType.OrthogonalTwo, c.Item3));
+                    e.Block.GridPosition = new Coord(c.Item1, InGame.SPAWN_Y);
+                    e.Position = Gameplay.BlockToWorld(e.Block.GridPosition);
+                    return new KeyValuePair<Coord, InGame.PreSpawnedBlock>(new Coord(c.Item1, c.Item2), new InGame.PreSpawnedBlock(e.Id));
+                }).ToArray());
+            });
+            m_Host.Frames(600);
+        }
+
+        void MoveCursorTo(Player player, Coord target)
+        {
+            while (m_Host.Get(() => player.CursorTarget.x) < target.x) m_Host.Press(Keys.L);
+            while (m_Host.Get(() => player.CursorTarget.x) > target.x) m_Host.Press(Keys.J);
+            while (m_Host.Get(() => player.CursorTarget.y) < target.y) m_Host.Press(Keys.I);
+            while (m_Host.Get(() => player.CursorTarget.y) > target.y) m_Host.Press(Keys.K);
+        }
+
+        void CloseRing(InGame game, Player player)
+        {
+            DropAlmostClosedRing(game);
+            MoveCursorTo(player, new Coord(0, 1));
+            m_Host.Press(Keys.D);
+            m_Host.Until(() => LevelManager.CurrentCyclesCompleted >= 1, 600);
+        }
+
+        void SeeText(string text, int maxFrames)
+        {
+            for (int i = 0; !m_Host.Texts().Contains(text); i += 10)
+            {
+                Assert.True(i < maxFrames, "never shown: " + text);
+                m_Host.Frames(10);
+            }
+        }
+
+        [Fact]
+        public void SinglePlayerRotatesBlocksClosesACycleScoresItAndMovesOnThroughTheLevels()
+        {
+            var game = StartGame(SINGLE_PLAYER);
+            var player = Primary(game);
+            Assert.Equal(1, m_Host.Get(() => LevelManager.LevelNumber));
+            CloseRing(game, player);
+            Assert.Equal(4 * 101, m_Host.Get(() => player.Score));
+            Assert.Contains("Level 1", m_Host.Texts());
+
+            // The level ends at its CyclesNeeded, with the transition's single player stats.
+            m_Host.Run(() => { while (LevelManager.LevelNumber == 1) LevelManager.IncrementCyclesCompleted(); });
+            SeeText("Level Score:", 900);
+            m_Host.Frames(900);
+            Assert.Contains("Level 2", m_Host.Texts());
+
+            // After the regular levels come the endgame levels, whose cycle counts grow.
+            m_Host.Run(() =>
+            {
+                int regular = ((List<LevelConfiguration>)GameHost.Field(typeof(LevelManager), "s_Levels")).Count;
+                LevelManager.JumpTo(regular);
+                Assert.True(LevelManager.IsEndgameLevel);
+                Assert.Equal((int)(10 * Math.Pow(regular, 1.1)), LevelManager.CurrentCyclesNeeded);
+                LevelManager.Reset();
+            });
+            m_Host.ToMainMenu();
+        }
+
+        [Fact]
+        public void MultiplayerPlaysTheSameBoardWithTheSignedInPlayersAndItsOwnLevelStats()
+        {
+            var game = StartGame(MULTI_PLAYER);
+            Assert.Equal(Gameplay.Mode.Multiplayer, m_Host.Get(() => (Gameplay.Mode)GameHost.Field(game, "m_StartingMode")));
+            Assert.NotNull(Primary(game));
+            m_Host.Run(() => { while (LevelManager.LevelNumber == 1) LevelManager.IncrementCyclesCompleted(); });
+            SeeText("Most Points:", 900);
+            m_Host.ToMainMenu();
+        }
+
+        [Fact]
+        public void SpellsComeFromACycleOfTheirShapeAndCastOrAreRefused()
+        {
+            var game = StartGame(SINGLE_PLAYER);
+            var player = Primary(game);
+            CloseRing(game, player);   // four corners: the shape of Brew
+            m_Host.Until(() => player.SpellSlot != null, 600);
+            Assert.Equal("Brew", m_Host.Get(() => player.SpellSlot.Name));
+            Assert.Contains(m_Host.Get(() => LocalData.Data.KnownSpells), s => s.Name == "Brew");
+            m_Host.Frames(300);
+
+            int blocksBefore = m_Host.Get(() => BoardOf(game).Blocks.Count());
+            m_Host.Press(Keys.Space);   // Brew dissolves the cursor's column
+            Assert.Null(m_Host.Get(() => player.SpellSlot));
+            m_Host.Frames(30);
+            Assert.True(m_Host.Get(() => BoardOf(game).Blocks.Count()) < blocksBefore);
+
+            // Cure with no disease on the board is refused, and the spell stays.
+            m_Host.Frames(900);
+            m_Host.Run(() => player.SpellSlot = SpellManager.Find("Cure"));
+            m_Host.Press(Keys.Space);
+            Assert.Equal("Cure", m_Host.Get(() => player.SpellSlot.Name));
+
+            // Shield shields the column under the cursor.
+            m_Host.Run(() => player.SpellSlot = SpellManager.Find("Shield"));
+            m_Host.Press(Keys.Space);
+            Assert.Null(m_Host.Get(() => player.SpellSlot));
+            m_Host.Frames(60);
+            Assert.Contains(m_Host.Get(() => Curse.AllCursedBlocks.Select(c => c.Value).ToList()), c => c is Shielded);
+            m_Host.ToMainMenu();
+        }
+    }
+}
