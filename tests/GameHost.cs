@@ -37,7 +37,11 @@ namespace Annecto.Tests
             m_Thread.Start();
             Run(() => { Game = new AnnectoGame(); Game.RunOneFrame(); });
             Until(() => GameState.Active() is PressStartState, 3000);
+            MusicAtTitle = Get(() => Microsoft.Xna.Framework.Media.MediaPlayer.State);
         }
+
+        /// <summary>What the music was doing when "Press Start" came up.</summary>
+        public Microsoft.Xna.Framework.Media.MediaState MusicAtTitle { get; private set; }
 
         /// <summary>Runs on the game's thread and hands back what it throws.</summary>
         public void Run(System.Action action)

@@ -206,7 +206,14 @@ namespace Annecto
 
         private static readonly string[] preloadSongs = new string[]
         {
-            "Audio/BGM/MagicHour"
+            "Audio/BGM/MagicHour",
+            // The songs GaldalinState cycles through.
+            "Audio/BGM/BGM0",
+            "Audio/BGM/BGM1",
+            "Audio/BGM/BGM2",
+            "Audio/BGM/BGM3",
+            "Audio/BGM/FailSong",
+            "Audio/BGM/MainMenuSong"
         };
 
         private static readonly string[] preloadSounds = new string[]
