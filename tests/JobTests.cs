@@ -149,5 +149,54 @@ namespace Annecto.Tests
             Assert.Contains(m_Host.Get(() => Curse.AllCursedBlocks.Select(c => c.Value).ToList()), c => c is Shielded);
             m_Host.ToMainMenu();
         }
+        int CursesOf<T>() where T : Annecto.Curse
+        {
+            return m_Host.Get(() => Annecto.Curse.AllCursedBlocks.Count(c => c.Value is T));
+        }
+
+        void AddCurse(InGame game, Coord at, System.Func<uint, Annecto.Curse> curse)
+        {
+            m_Host.Run(() =>
+            {
+                uint id = BoardOf(game)[at].OwnerId;
+                Annecto.Curse.Add(id, curse(id), BoardOf(game), Annecto.Curse.AddFlags.PlaySound);
+            });
+        }
+
+        [Fact]
+        public void CursesSpreadAndEndTheGameUnlessShieldedAndDiseaseSpoilsACycle()
+        {
+            var game = StartGame(SINGLE_PLAYER);
+            var player = Primary(game);
+
+            // A diseased block in a cycle makes it worth nothing.
+            DropAlmostClosedRing(game);
+            AddCurse(game, new Coord(0, 0), id => new DiseaseCurse(id));
+            MoveCursorTo(player, new Coord(0, 1));
+            m_Host.Press(Keys.D);
+            m_Host.Until(() => LevelManager.CurrentCyclesCompleted >= 1, 600);
+            Assert.Equal(0, m_Host.Get(() => player.Score));
+            m_Host.Frames(600);
+
+            // Frost spreads as blocks turn, but not past a shield; doom counts sixteen turns down.
+            AddCurse(game, new Coord(-3, 3), id => new FrostCurse(id));
+            AddCurse(game, new Coord(-2, 3), id => new Shielded(id, 0));
+            AddCurse(game, new Coord(3, -3), id => new DoomCurse(id));
+            MoveCursorTo(player, new Coord(0, 0));
+            for (int turn = 1; turn <= 16; ++turn)
+            {
+                m_Host.Press(Keys.A);
+                m_Host.Frames(30);
+                if (turn == 8)
+                {
+                    Assert.True(CursesOf<FrostCurse>() > 1);
+                    Assert.False(m_Host.Get(() => Annecto.Curse.Find(BoardOf(game)[new Coord(-2, 3)].OwnerId)) is FrostCurse);
+                }
+            }
+            Assert.Subset(m_Host.Get(() => LocalData.Data.KnownCurses.Select(c => c.Name).ToHashSet()),
+                new[] { "DiseaseCurse", "FrostCurse", "DoomCurse", "Shielded" }.ToHashSet());
+            m_Host.Until(() => GameState.Active() is GameOver, 400);
+            m_Host.ToMainMenu();
+        }
     }
 }
