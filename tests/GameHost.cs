@@ -58,15 +58,16 @@ namespace Annecto.Tests
         static readonly MethodInfo s_Update = typeof(Microsoft.Xna.Framework.Game).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly MethodInfo s_Draw = typeof(Microsoft.Xna.Framework.Game).GetMethod("Draw", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly TimeSpan FRAME = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
-        const int SPEED_UP = 4;
+        const int SPEED_UP = 8, DRAW_EVERY = 60;
         TimeSpan m_Time;
         readonly System.Diagnostics.Stopwatch m_Clock = new System.Diagnostics.Stopwatch();
         int m_Frame;
 
         /// <summary>
-        /// One frame of the game's own Update, a sixtieth of a second long, and every few frames
-        /// its Draw, as MonoGame's own loop would run them. The game runs up to four times faster
-        /// than the clock, no more: sounds play in real time and only so many may play at once.
+        /// One frame of the game's own Update, a sixtieth of a second long, with what MonoGame's
+        /// loop does around it; the frame is drawn once a second, as drawing is slow here. The game
+        /// runs up to eight times faster than the clock, no more: sounds play in real time and
+        /// only so many may play at once.
         /// </summary>
         void Step()
         {
@@ -75,7 +76,7 @@ namespace Annecto.Tests
             var gameTime = new Microsoft.Xna.Framework.GameTime(m_Time, FRAME);
             Microsoft.Xna.Framework.FrameworkDispatcher.Update();   // recycles finished sounds
             s_Update.Invoke(Game, new object[] { gameTime });
-            if (++m_Frame % SPEED_UP == 0)
+            if (++m_Frame % DRAW_EVERY == 0)
                 s_Draw.Invoke(Game, new object[] { gameTime });
             s_RunQueuedWork.Invoke(null, null);
             var ahead = TimeSpan.FromTicks((m_Time.Ticks - m_Clock.Elapsed.Ticks * SPEED_UP) / SPEED_UP);

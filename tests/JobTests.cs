@@ -198,5 +198,71 @@ namespace Annecto.Tests
             m_Host.Until(() => GameState.Active() is GameOver, 400);
             m_Host.ToMainMenu();
         }
+        void Turn(Player player, Coord at, Keys key, int times = 1)
+        {
+            MoveCursorTo(player, at);
+            for (int i = 0; i < times; ++i) { m_Host.Press(key); m_Host.Frames(30); }
+        }
+
+        [Fact]
+        public void TheTutorialsThreeLessonsRunFinishAreSavedAndCanBeReplayed()
+        {
+            var game = StartGame(SINGLE_PLAYER, LocalData.TutorialState.FirstPlay);
+            var player = Primary(game);
+            System.Func<string> lesson = () => game.Tutorial.ActiveLesson == null ? null : game.Tutorial.ActiveLesson.Name;
+            System.Action<int> step = index => { m_Host.Until(() => (int)GameHost.Field(game.Tutorial.ActiveLesson, "m_CurrentStepIndex") == index, 3000); m_Host.Frames(120); };
+
+            m_Host.Until(() => lesson() == "Core Gameplay", 600);
+            step(0);
+            for (int i = 0; i < 10; ++i) m_Host.Press(i % 2 == 0 ? Keys.L : Keys.J);
+            step(1);
+            for (int i = 0; i < 3; ++i) { m_Host.Press(Keys.A); m_Host.Frames(30); }
+            step(2);
+            for (int i = 0; i < 2; ++i)
+            {
+                m_Host.Press(Keys.D);   // twice within 0.3 s
+                m_Host.Press(Keys.D);
+                m_Host.Frames(60);
+            }
+            step(3);
+            m_Host.Frames(900);   // the lesson's small ring falls in
+            Turn(player, new Coord(0, 0), Keys.A, 2);
+            Turn(player, new Coord(1, 0), Keys.D);
+            Turn(player, new Coord(1, 1), Keys.A);
+            Turn(player, new Coord(0, 1), Keys.D);
+            step(7);
+            m_Host.Frames(900);   // the big cycle's board falls in
+            Turn(player, new Coord(-2, -4), Keys.A);
+            m_Host.Until(() => lesson() != "Core Gameplay", 4000);
+
+            // A spell found while no lesson runs starts the spells lesson. It wants the
+            // spellbook, which the pad's Back button opens during it.
+            DropAlmostClosedRing(game);
+            Turn(player, new Coord(0, 1), Keys.D);
+            m_Host.Until(() => lesson() == "Spells", 600);
+            step(1);
+            m_Host.Run(() => GameState.Push(new Spellbook(Gameplay.PrimaryPlayerIndex, game.Tutorial.TutorialSpell, game)));
+            m_Host.Until(() => lesson() != "Spells", 6000);
+
+            m_Host.Run(() =>
+            {
+                uint id = BoardOf(game)[new Coord(2, 2)].OwnerId;
+                Annecto.Curse.Add(id, new FrostCurse(id), BoardOf(game), Annecto.Curse.AddFlags.PlaySound);
+            });
+            m_Host.Until(() => lesson() == "Curses", 600);
+            m_Host.Until(() => lesson() == null, 3000);
+            Assert.All(m_Host.Get(() => LocalData.Data.Lessons), l => Assert.Equal(LocalData.TutorialState.Disabled, l.State));
+
+            // Options > Replay Tutorial plays them again.
+            m_Host.ToMainMenu();
+            m_Host.Choose(4);
+            m_Host.Until(() => GameState.Active() is Options, 60);
+            m_Host.Press(Keys.Down);
+            m_Host.Press(Keys.Enter);
+            m_Host.Until(() => GameState.Active() is InGame, 120);
+            game = m_Host.Get(() => (InGame)GameState.Active());
+            m_Host.Until(() => lesson() == "Core Gameplay", 900);
+            m_Host.ToMainMenu();
+        }
     }
 }
