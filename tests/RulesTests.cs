@@ -103,24 +103,39 @@ namespace Annecto.Tests
         }
 
         [Fact]
-        public void LocalDataIsSavedToTheStorageDeviceAndLoadedAgain()
+        public void EverythingSavedThroughTheStorageDeviceIsThereWhenItIsLoadedAgain()
         {
             m_Host.ToMainMenu();
             string file = Path.Combine(m_Host.SaveFolder, "Annecto", "Annecto_LocalData.sav");
             m_Host.Run(() =>
             {
-                LocalData.Data.Options.RenderScale = 0.75f;
+                var data = LocalData.Data;
+                data.Options.RenderScale = 0.75f;
+                data.HighScores[9] = new LocalData.HighScoreRecord("Saver", 7, 4242);
+                data.KnownSpells = new[] { new LocalData.Unlockable { Name = "Shield" } };
+                data.KnownCurses = new[] { new LocalData.Unlockable { Name = "DoomCurse" } };
+                data.Lessons[1].State = LocalData.TutorialState.Replay;
                 LocalData.Save();
             });
-            for (int i = 0; i < 100 && !Saved(file, "0.75"); ++i) Thread.Sleep(50);
+            for (int i = 0; i < 100 && !Saved(file, "Saver"); ++i) Thread.Sleep(50);
 
-            m_Host.Run(() => { LocalData.Data.Options.RenderScale = 1f; LocalData.Load(); });
+            m_Host.Run(() =>
+            {
+                LocalData.Data.Options.RenderScale = 1f;
+                LocalData.Data.KnownSpells = new LocalData.Unlockable[0];
+                LocalData.Load();
+            });
             m_Host.Until(() => !LocalData.IsLoading, 100);
             m_Host.Run(() =>
             {
-                Assert.Equal(0.75f, LocalData.Data.Options.RenderScale);
+                var data = LocalData.Data;
+                Assert.Equal(0.75f, data.Options.RenderScale);
                 Assert.Equal(0.75f, AnnectoGame.TheGame.Graphics.RenderToScale);
-                LocalData.Data.Options.RenderScale = 1f;
+                Assert.Equal(4242, data.HighScores[9].Score);
+                Assert.Equal("Shield", data.KnownSpells.Single().Name);
+                Assert.Equal("DoomCurse", data.KnownCurses.Single().Name);
+                Assert.Equal(LocalData.TutorialState.Replay, data.Lessons[1].State);
+                data.Options.RenderScale = 1f;
                 AnnectoGame.TheGame.Graphics.RenderToScale = 1f;
                 LocalData.Save();
             });
