@@ -68,6 +68,7 @@ namespace Annecto.Tests
             MoveCursorTo(player, new Coord(0, 1));
             m_Host.Press(Keys.D);
             m_Host.Until(() => LevelManager.CurrentCyclesCompleted >= 1, 600);
+            SeeText("spell", 60);   // the ring has Brew's shape: its reward shows
         }
 
         void SeeText(string text, int maxFrames)
@@ -87,7 +88,9 @@ namespace Annecto.Tests
             Assert.Equal(1, m_Host.Get(() => LevelManager.LevelNumber));
             CloseRing(game, player);
             Assert.Equal(4 * 101, m_Host.Get(() => player.Score));
+            m_Host.Until(() => BoardOf(game).Blocks.Count() == Board.BOARD_DIM * Board.BOARD_DIM, 600);   // refilled
             Assert.Contains("Level 1", m_Host.Texts());
+            Assert.Contains("1/8", m_Host.Texts());
 
             // The level ends at its CyclesNeeded, with the transition's single player stats.
             m_Host.Run(() => { while (LevelManager.LevelNumber == 1) LevelManager.IncrementCyclesCompleted(); });
