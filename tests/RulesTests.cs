@@ -140,5 +140,48 @@ namespace Annecto.Tests
                 LocalData.Save();
             });
         }
+        [Fact]
+        public void ASaveFromAnotherVersionIsReplacedByTheDefaults()
+        {
+            m_Host.ToMainMenu();
+            string file = Path.Combine(m_Host.SaveFolder, "Annecto", "Annecto_LocalData.sav");
+            m_Host.Run(() =>
+            {
+                LocalData.Data.HighScores[0] = new LocalData.HighScoreRecord("Old", 1, 999999);
+                LocalData.Data.VersionNumber = 7;
+                LocalData.Save();
+            });
+            for (int i = 0; i < 100 && !Saved(file, "Old"); ++i) Thread.Sleep(50);
+            m_Host.Run(() => LocalData.Load());
+            m_Host.Until(() => !LocalData.IsLoading, 100);
+            m_Host.Run(() =>
+            {
+                Assert.Equal(8, LocalData.Data.VersionNumber);
+                Assert.Equal("RuneRunner", LocalData.Data.HighScores[0].Gamertag);
+            });
+        }
+
+        [Fact]
+        public void ALevelWhoseSpawnOddsDoNotMakeAHundredIsRefused()
+        {
+            m_Host.Run(() =>
+            {
+                var levels = (List<DaldeDex.Logic.LevelConfiguration>)GameHost.Field(typeof(LevelManager), "s_Levels");
+                var entries = levels[0].SpawnEntries;
+                var first = entries[0];
+                try
+                {
+                    entries[0] = new DaldeDex.Logic.LevelConfiguration.SpawnEntry(first.Percent - 1, first.SpawnType);
+                    Assert.Throws<System.Exception>(() => LevelManager.JumpTo(0));
+                    entries[0] = new DaldeDex.Logic.LevelConfiguration.SpawnEntry(first.Percent + 1, first.SpawnType);
+                    Assert.Throws<System.Exception>(() => LevelManager.JumpTo(0));
+                }
+                finally
+                {
+                    entries[0] = first;
+                    LevelManager.Reset();
+                }
+            });
+        }
     }
 }
