@@ -66,5 +66,19 @@ namespace Annecto.Tests
                 board.Clear(true, true);
             });
         }
+        [Fact]
+        public void EveryBuiltAssetLoadsThroughTheGamesContentManager()
+        {
+            string root = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Content");
+            var names = System.IO.Directory.GetFiles(root, "*.xnb", System.IO.SearchOption.AllDirectories)
+                .Select(f => System.IO.Path.ChangeExtension(System.IO.Path.GetRelativePath(root, f), null).Replace('\\', '/'))
+                .ToList();
+            Assert.True(names.Count >= 231);
+            m_Host.Run(() =>
+            {
+                foreach (var name in names)
+                    Assert.NotNull(AnnectoGame.TheGame.Content.Load<object>(name));
+            });
+        }
     }
 }
