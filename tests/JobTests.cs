@@ -144,12 +144,31 @@ namespace Annecto.Tests
             m_Host.Press(Keys.Space);
             Assert.Equal("Cure", m_Host.Get(() => player.SpellSlot.Name));
 
+            // Cure lifts disease and Flame burns frost.
+            AddCurse(game, new Coord(4, 4), id => new DiseaseCurse(id));
+            AddCurse(game, new Coord(-4, 4), id => new FrostCurse(id));
+            m_Host.Frames(60);
+            m_Host.Press(Keys.Space);
+            Assert.Null(m_Host.Get(() => player.SpellSlot));
+            m_Host.Frames(120);
+            Assert.Equal(0, CursesOf<DiseaseCurse>());
+            m_Host.Run(() => player.SpellSlot = SpellManager.Find("Flame"));
+            m_Host.Press(Keys.Space);
+            Assert.Null(m_Host.Get(() => player.SpellSlot));
+            m_Host.Frames(120);
+            Assert.Equal(0, CursesOf<FrostCurse>());
+
             // Shield shields the column under the cursor.
             m_Host.Run(() => player.SpellSlot = SpellManager.Find("Shield"));
             m_Host.Press(Keys.Space);
             Assert.Null(m_Host.Get(() => player.SpellSlot));
             m_Host.Frames(60);
-            Assert.Contains(m_Host.Get(() => Curse.AllCursedBlocks.Select(c => c.Value).ToList()), c => c is Shielded);
+            Assert.True(CursesOf<Shielded>() > 0);
+
+            // Wish opens the picker of blocks (its choices are the gamepad's).
+            m_Host.Run(() => player.SpellSlot = SpellManager.Find("Wish"));
+            m_Host.Press(Keys.Space);
+            Assert.Equal("MakingWish", m_Host.Get(() => GameHost.Field(player, "m_State").ToString()));
             m_Host.ToMainMenu();
         }
         int CursesOf<T>() where T : Annecto.Curse
