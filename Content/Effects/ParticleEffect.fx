@@ -1,7 +1,7 @@
 // Stand-in particle shader (the renderer is not rebuilt). Each particle is a quad at its position,
 // moved by its velocity (slowing to EndVelocity) and by gravity over its age, sized from StartSize
 // to EndSize, turned by RotateSpeed, textured and coloured between MinColor and MaxColor, faded by
-// the Gradient texture over its life. World units: 16 x 9 across the screen, y pointing down.
+// the Gradient texture over its life. World units: 16 x 9 across the screen, y pointing up.
 float CurrentTime;
 float Duration;
 float DurationRandomness;
@@ -48,7 +48,7 @@ VSOutput ParticleVS(VSInput input)
     float2x2 turn = float2x2(cos(angle), -sin(angle), sin(angle), cos(angle));
     position += mul(input.Corner, turn) * size;
 
-    output.Position = float4(position.x / 8, -position.y / 4.5, 0, 1);
+    output.Position = float4(position.x / 8, position.y / 4.5, 0, 1);
     output.Color = lerp(MinColor, MaxColor, input.Random.z);
     output.TexCoordAge = float3((input.Corner + 1) / 2, normalizedAge);
     return output;
