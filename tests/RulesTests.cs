@@ -95,11 +95,15 @@ namespace Annecto.Tests
             });
         }
 
-        /// <summary>Whether the file holds the text yet; the save thread may be writing it.</summary>
+        static readonly object s_SaveLock = typeof(LocalData).GetNestedType("Storage", System.Reflection.BindingFlags.NonPublic)
+            .GetField("s_DeviceLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+
+        /// <summary>Whether the file holds the text yet. It is read under the lock the save thread
+        /// writes under, so the two never have the file open at once.</summary>
         public static bool Saved(string file, string text)
         {
-            try { return File.Exists(file) && File.ReadAllText(file).Contains(text); }
-            catch (IOException) { return false; }
+            lock (s_SaveLock)
+                return File.Exists(file) && File.ReadAllText(file).Contains(text);
         }
 
         [Fact]
