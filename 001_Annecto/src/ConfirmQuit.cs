@@ -67,16 +67,25 @@ namespace Annecto
             if (Gameplay.IsTriggered(m_PlayerIndex, Buttons.Y) || Gameplay.IsTriggered(Keys.Space))
             {
                 AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/QuitPause");
-                // Pops the whole stack down to the main menu first, so the high-score screen, if
-                // any, is pushed on top of the main menu.
-                GameState.PopTo<MainMenu>();
+                LeaveGame(m_PlayerIndex, m_InGamePlayers);
+            }
+        }
 
-                IEnumerable<int> highScorePlayers;
-                // Uses the current level number, so it must run before any level state changes.
-                if (HighScores.EarnedHighScore(m_InGamePlayers, LevelManager.LevelNumber, out highScorePlayers))
-                {
-                    GameState.Push(new YouGotAHighScore(m_PlayerIndex, highScorePlayers));
-                }
+        /// <summary>
+        /// Ends the game in play: back to the main menu, by way of the high score screens when a
+        /// player's score made the table. GameOver leaves the same way.
+        /// </summary>
+        internal static void LeaveGame(int playerIndex, IEnumerable<Player> playersInGame)
+        {
+            // Pops the whole stack down to the main menu first, so the high-score screen, if
+            // any, is pushed on top of the main menu.
+            GameState.PopTo<MainMenu>();
+
+            IEnumerable<int> highScorePlayers;
+            // Uses the current level number, so it must run before any level state changes.
+            if (HighScores.EarnedHighScore(playersInGame, LevelManager.LevelNumber, out highScorePlayers))
+            {
+                GameState.Push(new YouGotAHighScore(playerIndex, highScorePlayers));
             }
         }
 

@@ -42,18 +42,7 @@ namespace Annecto
             m_Text = text.Id;
 
             m_TransitionActions.QAction(m_Text, new FadeText(1f), null, 0.5);
-            m_TransitionActions.QFunc(LeaveToMainMenu, SHOW_TIME);
-        }
-
-        private void LeaveToMainMenu()
-        {
-            GameState.PopTo<MainMenu>();
-
-            IEnumerable<int> highScorePlayers;
-            if (HighScores.EarnedHighScore(m_InGamePlayers, LevelManager.LevelNumber, out highScorePlayers))
-            {
-                GameState.Push(new YouGotAHighScore(Gameplay.PrimaryPlayerIndex, highScorePlayers));
-            }
+            m_TransitionActions.QFunc(() => ConfirmQuit.LeaveGame(Gameplay.PrimaryPlayerIndex, m_InGamePlayers), SHOW_TIME);
         }
 
         protected override void Wake()
