@@ -229,6 +229,9 @@ namespace Annecto.Tests
         [Fact]
         public void TheTutorialsThreeLessonsRunFinishAreSavedAndCanBeReplayed()
         {
+            // With this seed the lesson's small ring used to fall in beside random blocks that closed
+            // a ring through it with no player behind it, and the game died.
+            m_Host.Run(() => Gameplay.Rand = new Random(13));
             var game = StartGame(SINGLE_PLAYER, LocalData.TutorialState.FirstPlay);
             var player = Primary(game);
             System.Func<string> lesson = () => game.Tutorial.ActiveLesson == null ? null : game.Tutorial.ActiveLesson.Name;

@@ -485,7 +485,7 @@ namespace Annecto
                 Entity.Kill(thisBlock.OwnerId);
             }
 
-            List<PreSpawnedBlock[]> spawnedColumns = GenerateRandomBoard();
+            List<PreSpawnedBlock[]> spawnedColumns = GenerateRandomBoard(desiredBlocks);
 
             // Refill blocks land within the 2s column delay, and any cycle found during that
             // window throws in OnCycleFound.
@@ -502,9 +502,6 @@ namespace Annecto
                 foreach (KeyValuePair<Coord, PreSpawnedBlock> kvPair in desiredBlocks)
                 {
                     PreSpawnedBlock[] blocks = spawnedColumns[kvPair.Key.x + LevelManager.LEVELED_AREA_RADIUS];
-                    // The generated block at that position is killed so the desired block can take
-                    // its slot.
-                    Entity.Kill(blocks[kvPair.Key.y + LevelManager.LEVELED_AREA_RADIUS].Id);
                     blocks[kvPair.Key.y + LevelManager.LEVELED_AREA_RADIUS] = kvPair.Value;
                 }
             }
@@ -976,9 +973,10 @@ namespace Annecto
 
 		/// <summary>
 		/// The result is indexed by x + LEVELED_AREA_RADIUS, then y + LEVELED_AREA_RADIUS. Every
-		/// cell is filled with a block that closes no cycle on the temporary board.
+		/// cell but the desired blocks' is filled with a block that closes no cycle with them on
+		/// the temporary board.
 		/// </summary>
-		List<PreSpawnedBlock[]> GenerateRandomBoard()
+		List<PreSpawnedBlock[]> GenerateRandomBoard(IEnumerable<KeyValuePair<Coord, PreSpawnedBlock>> desiredBlocks)
         {
             using (new TimedBlock("GenerateRandomBoard"))
             {
@@ -1005,18 +1003,29 @@ namespace Annecto
             List<Coord> insertBlocksHere;
             using (new TimedBlock("GRB.insertBlocksHere"))
             {
+                // The desired blocks go on first, so every cycle is closed by a generated block
+                if (desiredBlocks != null)
+                {
+                    foreach (KeyValuePair<Coord, PreSpawnedBlock> kvPair in desiredBlocks)
+                    {
+                        generatedBoard[kvPair.Key] = Block.FromId(kvPair.Value.Id);
+                    }
+                }
+
                 // Insert a bunch of random blocks into the temporary board and remove any cycles they make
                 insertBlocksHere = new List<Coord>();
                 for (int x = -LevelManager.LEVELED_AREA_RADIUS; x <= LevelManager.LEVELED_AREA_RADIUS; x++)
                 {
                     for (int y = -LevelManager.LEVELED_AREA_RADIUS; y <= LevelManager.LEVELED_AREA_RADIUS; y++)
                     {
-                        insertBlocksHere.Add(new Coord(x, y));
+                        if (generatedBoard[new Coord(x, y)] == null)
+                            insertBlocksHere.Add(new Coord(x, y));
                     }
                 }
             }
 
 			// Once a cycle is found, remove it and then keep going with the list
+            List<uint> desiredIds = desiredBlocks == null ? new List<uint>() : desiredBlocks.Select(kvPair => kvPair.Value.Id).ToList();
             Board.CycleCallback onCycle = delegate(Path cyclePath, List<Block> interiorBlocks, Block.CycleWinding cycleWinding)
             {
                 using (new TimedBlock("GRB.onCycle"))
@@ -1031,14 +1040,20 @@ namespace Annecto
                     }
                 }
 
-                // Release the blocks in the cycle, and the blocks they replace
+                // Release the blocks in the cycle, and the blocks they replace; a desired block
+                // goes back in its cell, as the cycle stays broken without its generated blocks
                 foreach (uint id in cyclePath.Blocks)
                 {
                     Block thisBlock = Block.FromId(id);
                     if (thisBlock != null)
                     {
-                        insertBlocksHere.Add(thisBlock.GridPosition);
                         generatedBoard[thisBlock.GridPosition] = null;
+                        if (desiredIds.Contains(id))
+                        {
+                            generatedBoard[thisBlock.GridPosition] = thisBlock;
+                            continue;
+                        }
+                        insertBlocksHere.Add(thisBlock.GridPosition);
                         Entity.Kill(id);
                     }
                 }
@@ -1046,9 +1061,14 @@ namespace Annecto
                 // Release the blocks in the interior, and the blocks they replace
                 foreach (Block thisBlock in interiorBlocks)
                 {
-                    insertBlocksHere.Add(thisBlock.GridPosition);
                     generatedBoard.UnSeal(thisBlock.GridPosition);
                     generatedBoard[thisBlock.GridPosition] = null;
+                    if (desiredIds.Contains(thisBlock.OwnerId))
+                    {
+                        generatedBoard[thisBlock.GridPosition] = thisBlock;
+                        continue;
+                    }
+                    insertBlocksHere.Add(thisBlock.GridPosition);
                     Entity.Kill(thisBlock.OwnerId);
                 }
             }
