@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.Input;
 
 namespace Microsoft.Xna.Framework.GamerServices
 {
-    public enum MessageBoxIcon { None, Error, Warning, Alert }
+    public enum MessageBoxIcon { Error, Warning }
 
     public class GuideAlreadyVisibleException : Exception { }
 

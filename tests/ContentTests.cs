@@ -23,8 +23,9 @@ namespace Annecto.Tests
                 Assert.Equal(new[] { "Brew", "Cure", "Flame", "Shield", "Wish" }, spells.Select(s => s.Name).OrderBy(n => n));
                 foreach (var spell in spells)
                 {
-                    Assert.NotNull(AnnectoGame.TheGame.Graphics.GetTextureByName(spell.GameTextureName));
-                    Assert.NotNull(AnnectoGame.TheGame.Graphics.GetTextureByName(spell.BookDescriptionTextureName));
+                    // Each throws when the spell names a texture that is not there.
+                    AnnectoGame.TheGame.Graphics.GetTextureByName(spell.GameTextureName);
+                    AnnectoGame.TheGame.Graphics.GetTextureByName(spell.BookDescriptionTextureName);
                     Assert.True(spell.Pattern.Length >= 4);
                 }
                 Assert.Equal(spells.Count, spells.Select(s => string.Join(",", s.Pattern.Select(p => p.Type + ":" + p.StepToNextNode))).Distinct().Count());

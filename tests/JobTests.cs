@@ -203,18 +203,19 @@ namespace Annecto.Tests
             // Frost spreads as blocks turn, but not past a shield; doom counts sixteen turns down.
             AddCurse(game, new Coord(-3, 3), id => new FrostCurse(id));
             AddCurse(game, new Coord(-2, 3), id => new Shielded(id, 0));
-            AddCurse(game, new Coord(3, -3), id => new DoomCurse(id));
             MoveCursorTo(player, new Coord(0, 0));
-            for (int turn = 1; turn <= 16; ++turn)
+            for (int turn = 1; turn <= 25; ++turn)
             {
+                if (turn == 10)
+                    AddCurse(game, new Coord(3, -3), id => new DoomCurse(id));
                 m_Host.Press(Keys.A);
                 m_Host.Frames(30);
-                if (turn == 8)
-                {
-                    Assert.True(CursesOf<FrostCurse>() > 1);
-                    Assert.False(m_Host.Get(() => Annecto.Curse.Find(BoardOf(game)[new Coord(-2, 3)].OwnerId)) is FrostCurse);
-                }
             }
+            // Twenty-five turns take the frost past two blocks: not to (-1, 3) behind the shield,
+            // but to (-3, 5), as far from it.
+            System.Func<int, int, bool> frosted = (x, y) => m_Host.Get(() => Annecto.Curse.AllCursedBlocks.Any(c => c.Value is FrostCurse && c.Value.Block.GridPosition.Equals(new Coord(x, y))));
+            Assert.False(frosted(-1, 3));
+            Assert.True(frosted(-3, 5));
             Assert.Subset(m_Host.Get(() => LocalData.Data.KnownCurses.Select(c => c.Name).ToHashSet()),
                 new[] { "DiseaseCurse", "FrostCurse", "DoomCurse", "Shielded" }.ToHashSet());
             m_Host.Until(() => GameState.Active() is GameOver, 400);

@@ -170,8 +170,9 @@ namespace Annecto.Tests
 
             m_Host.Press(Keys.F2);
             Expect<GaldalinState>();
-            m_Host.Press(Keys.Enter);   // next song
-            Assert.NotNull(m_Host.Get(() => MediaPlayer.Queue.ActiveSong));
+            var titleSong = m_Host.Get(() => MediaPlayer.Queue.ActiveSong);
+            m_Host.Press(Keys.Enter);   // next song, once the title music has faded out
+            m_Host.Until(() => MediaPlayer.Queue.ActiveSong != null && MediaPlayer.Queue.ActiveSong != titleSong, 180);
             m_Host.Press(Keys.Right);
             Assert.True(m_Host.Get(() => AnnectoGame.TheGame.Graphics.RenderToPositionOffset.X) > 0);
             m_Host.Run(() => AnnectoGame.TheGame.Graphics.RenderToPositionOffset = Vector2.Zero);

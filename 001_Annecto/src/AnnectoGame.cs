@@ -80,8 +80,14 @@ namespace Annecto
             // that finds the lock taken is skipped rather than waited for.
             if (Monitor.TryEnter(GraphicsLock))
             {
-                try { Graphics.Draw(); }
-                finally { Monitor.Exit(GraphicsLock); }
+                try
+                {
+                    Graphics.Draw();
+                }
+                finally
+                {
+                    Monitor.Exit(GraphicsLock);
+                }
             }
             Profiler.FlushAndDraw(GraphicsDevice, gameTime);
             base.Draw(gameTime);

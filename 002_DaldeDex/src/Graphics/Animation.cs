@@ -12,7 +12,9 @@ namespace DaldeDex.Graphics
         {
             Forever,
             Finish,
-            Loop = Forever, Once = Finish, Pause = Finish
+            Loop = Forever,
+            Once = Finish,
+            Pause = Finish
         }
         public enum PlayDirection
         {

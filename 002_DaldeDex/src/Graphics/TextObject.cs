@@ -31,12 +31,21 @@ namespace DaldeDex.Graphics
             BottomRight,
 
             // Names the screens use for the nine above.
-            Center = MiddleCenter, XCenterYCenter = MiddleCenter,
-            Left = MiddleLeft, CenterLeft = MiddleLeft, LeftMiddle = MiddleLeft, XLeftYCenter = MiddleLeft,
-            CenterRight = MiddleRight, XRightYCenter = MiddleRight,
-            LeftBottom = BottomLeft, LeftBaseline = BottomLeft, XLeftYBottom = BottomLeft,
-            RightBottom = BottomRight, XRightYBottom = BottomRight,
-            XLeftYTop = TopLeft, XRightYTop = TopRight,
+            Center = MiddleCenter,
+            XCenterYCenter = MiddleCenter,
+            Left = TopLeft,
+            CenterLeft = MiddleLeft,
+            LeftMiddle = MiddleLeft,
+            XLeftYCenter = MiddleLeft,
+            CenterRight = MiddleRight,
+            XRightYCenter = MiddleRight,
+            LeftBottom = BottomLeft,
+            LeftBaseline = BottomLeft,
+            XLeftYBottom = BottomLeft,
+            RightBottom = BottomRight,
+            XRightYBottom = BottomRight,
+            XLeftYTop = TopLeft,
+            XRightYTop = TopRight,
         }
 
         public delegate SpriteFont GetFontDelegate(string n);

@@ -37,8 +37,12 @@ namespace DaldeDex.Logic
             CycleInterior,
 
             // Names the game uses for the states above.
-            UI_SELECTABLE = Rotating, COMPACTING = Falling, Cleared = Falling, TICKING = Normal,
-            UI_BLOCK = CyclePath, UI_INTERIOR_BLOCK = CycleInterior
+            UI_SELECTABLE = Rotating,
+            COMPACTING = Falling,
+            Cleared = Falling,
+            TICKING = Normal,
+            UI_BLOCK = CyclePath,
+            UI_INTERIOR_BLOCK = CycleInterior
         };
 
         /// <summary>
@@ -66,10 +70,17 @@ namespace DaldeDex.Logic
             DiagonalFour = 7,
 
             // Names the game uses for the types above.
-            CLEAR = None, STRAIGHT = Vertical, OrthoFour = OrthogonalFour, ConstantFive = DiagonalTwo,
-            RAINBOW = OrthogonalFour, DIAGONAL = DiagonalFour,
+            CLEAR = None,
+            STRAIGHT = Vertical,
+            OrthoFour = OrthogonalFour,
+            ConstantFive = DiagonalTwo,
+            RAINBOW = OrthogonalFour,
+            DIAGONAL = DiagonalFour,
             // The wish panel's four choices, "transform 1" to "transform 4".
-            UP = Vertical, RIGHT = OrthogonalTwo, LEFT = OrthogonalThree, DOWN = OrthogonalFour,
+            UP = Vertical,
+            RIGHT = OrthogonalTwo,
+            LEFT = OrthogonalThree,
+            DOWN = OrthogonalFour,
         }
 
         // The directions that the block could be rotated in. The blocks are
@@ -88,7 +99,9 @@ namespace DaldeDex.Logic
             Down = 3,
 
             // Names the game uses: the north side, and the ends that a walk round the sides wraps to.
-            NORTH = Up, DownLeft = Down, UpLeft = Right,
+            NORTH = Up,
+            DownLeft = Down,
+            UpLeft = Right,
         }
 
         public enum RotationType : int
@@ -102,7 +115,11 @@ namespace DaldeDex.Logic
             None,
 
             // Names the game uses: a player's turn, and the diagonal edge walk (Gameplay).
-            LEFT = Left, RIGHT = Right, Clockwise = Right, AvoidCompletion = Right, NoRotation = None
+            LEFT = Left,
+            RIGHT = Right,
+            Clockwise = Right,
+            AvoidCompletion = Right,
+            NoRotation = None
         }
 
         public enum CycleWinding
@@ -110,7 +127,8 @@ namespace DaldeDex.Logic
             Counterclockwise,
             Clockwise,
             FigureEight,
-            CCW = Counterclockwise, CLOCKWISE = Clockwise
+            CCW = Counterclockwise,
+            CLOCKWISE = Clockwise
         }
 
         /// <summary>

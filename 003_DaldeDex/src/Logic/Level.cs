@@ -24,7 +24,9 @@ namespace DaldeDex.Logic
         CurseSpite,
 
         // Names the game uses: the curses, and where they start after the plain blocks.
-        FrostyCrumbler = CurseFrost, DiseaseCrumbler = CurseDisease, DoomCrumbler = CurseDoom,
+        FrostyCrumbler = CurseFrost,
+        DiseaseCrumbler = CurseDisease,
+        DoomCrumbler = CurseDoom,
         STANDARD_MAX = CurseFrost,
     }
 

@@ -24,7 +24,11 @@ namespace DaldeDex.Logic
         DiagonalFour = 7,
 
         // Names the game uses for the types above.
-        NothingFound = Invalid, CardinalThrough = Vertical, CardinalTurn = OrthogonalTwo,
-        DiagonalTurn = DiagonalTwo, DiagonalToCardinal = DiagonalThree, DiagonalToDiagonal = DiagonalFour,
+        NothingFound = Invalid,
+        CardinalThrough = Vertical,
+        CardinalTurn = OrthogonalTwo,
+        DiagonalTurn = DiagonalTwo,
+        DiagonalToCardinal = DiagonalThree,
+        DiagonalToDiagonal = DiagonalFour,
     }
 }

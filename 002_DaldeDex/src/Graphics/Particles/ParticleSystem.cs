@@ -2,6 +2,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
+using XnaEffect = Microsoft.Xna.Framework.Graphics.Effect;
 
 namespace DaldeDex.Graphics.Particles
 {
@@ -527,7 +528,7 @@ namespace DaldeDex.Graphics.Particles
 
 		// Custom effect for drawing particles. This computes the particle
 		// animation entirely in the vertex shader: no per-particle CPU work required!
-		private Microsoft.Xna.Framework.Graphics.Effect									m_ParticleEffect;
+		private XnaEffect								m_ParticleEffect;
 		private EffectParameter							m_EffectTimeParameter;
 
 		// Array of particles, treated as a circular queue.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
+using XnaEffect = Microsoft.Xna.Framework.Graphics.Effect;
 
 namespace DaldeDex.Graphics.Particles
 {
@@ -26,8 +27,8 @@ namespace DaldeDex.Graphics.Particles
         private const int LARGE_VBUFFER_POOL_SIZE = 8;
 
         private static ContentManager s_Content = null;
-        private static Microsoft.Xna.Framework.Graphics.Effect s_ParticleShader = null;
-        private static List<Microsoft.Xna.Framework.Graphics.Effect> s_ClonedEffectPool = null;
+        private static XnaEffect s_ParticleShader = null;
+        private static List<XnaEffect> s_ClonedEffectPool = null;
 
         private static IndexBuffer s_StaticIndexBuffer = null;
         private static List<DynamicVertexBuffer> s_SmallVertexBufferPool = null;
@@ -60,7 +61,7 @@ namespace DaldeDex.Graphics.Particles
 
         static SharedResources()
         {
-            s_ClonedEffectPool = new List<Microsoft.Xna.Framework.Graphics.Effect>(STARTING_SHADER_EFFECT_POOL_SIZE);
+            s_ClonedEffectPool = new List<XnaEffect>(STARTING_SHADER_EFFECT_POOL_SIZE);
             s_SmallVertexBufferPool = new List<DynamicVertexBuffer>(SMALL_VBUFFER_POOL_SIZE);
             s_LargeVertexBufferPool = new List<DynamicVertexBuffer>(LARGE_VBUFFER_POOL_SIZE);
         }
@@ -73,7 +74,7 @@ namespace DaldeDex.Graphics.Particles
         public static void Init(ContentManager contentManager, GraphicsDevice gd)
         {
             s_Content = contentManager;
-            s_ParticleShader = contentManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("Effects/ParticleEffect");
+            s_ParticleShader = contentManager.Load<XnaEffect>("Effects/ParticleEffect");
 
             // Effects are cloned up front so every emitter can hold its own parameter values
             // without altering the loaded shader.
@@ -109,14 +110,14 @@ namespace DaldeDex.Graphics.Particles
             s_StaticIndexBuffer.SetData<ushort>(indices);
         }
 
-        internal static Microsoft.Xna.Framework.Graphics.Effect AllocShaderEffect()
+        internal static XnaEffect AllocShaderEffect()
         {
             // The pool is used as a stack, taking from the end so the removal does not shift the
             // list. When empty a fresh clone is made, so allocation never fails but the pool may
             // grow past its starting size once effects are freed.
             if (s_ClonedEffectPool.Count > 0)
             {
-                Microsoft.Xna.Framework.Graphics.Effect temp = s_ClonedEffectPool[s_ClonedEffectPool.Count-1];
+                XnaEffect temp = s_ClonedEffectPool[s_ClonedEffectPool.Count-1];
                 s_ClonedEffectPool.RemoveAt(s_ClonedEffectPool.Count - 1);
                 return temp;
             }
@@ -126,7 +127,7 @@ namespace DaldeDex.Graphics.Particles
         /// Returned effects go back to the pool for reuse; callers must stop using an effect after
         /// freeing it.
         /// </summary>
-        internal static void FreeShaderEffect(Microsoft.Xna.Framework.Graphics.Effect effect)
+        internal static void FreeShaderEffect(XnaEffect effect)
         {
             s_ClonedEffectPool.Add(effect);
         }
