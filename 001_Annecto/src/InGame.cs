@@ -1047,13 +1047,13 @@ namespace Annecto
                     Block thisBlock = Block.FromId(id);
                     if (thisBlock != null)
                     {
-                        generatedBoard[thisBlock.GridPosition] = null;
                         if (desiredIds.Contains(id))
                         {
                             generatedBoard[thisBlock.GridPosition] = thisBlock;
                             continue;
                         }
                         insertBlocksHere.Add(thisBlock.GridPosition);
+                        generatedBoard[thisBlock.GridPosition] = null;
                         Entity.Kill(id);
                     }
                 }
@@ -1062,13 +1062,13 @@ namespace Annecto
                 foreach (Block thisBlock in interiorBlocks)
                 {
                     generatedBoard.UnSeal(thisBlock.GridPosition);
-                    generatedBoard[thisBlock.GridPosition] = null;
                     if (desiredIds.Contains(thisBlock.OwnerId))
                     {
                         generatedBoard[thisBlock.GridPosition] = thisBlock;
                         continue;
                     }
                     insertBlocksHere.Add(thisBlock.GridPosition);
+                    generatedBoard[thisBlock.GridPosition] = null;
                     Entity.Kill(thisBlock.OwnerId);
                 }
             }
