@@ -15,14 +15,19 @@ namespace Annecto.Tests
     public class JobTests
     {
         const int SINGLE_PLAYER = 0, MULTI_PLAYER = 1, SPELLBOOK = 2, HIGH_SCORES = 3, OPTIONS = 4, CREDITS = 5;
+        // The random blocks that fall in come from Gameplay.Rand: from this seed the same ones fall each
+        // run, and none close a cycle of their own that would add to the counts and scores checked here.
+        const int SEED = 13;
         readonly GameHost m_Host;
         public JobTests(GameHost host) { m_Host = host; }
 
-        InGame StartGame(int menuItem, LocalData.TutorialState lessons = LocalData.TutorialState.Disabled)
+        /// <summary>Starts a game on a board that falls in the same way each run, from the seed.</summary>
+        InGame StartGame(int menuItem, int seed, LocalData.TutorialState lessons = LocalData.TutorialState.Disabled)
         {
             m_Host.ToMainMenu();
             m_Host.Run(() =>
             {
+                Gameplay.Rand = new Random(seed);
                 for (int i = 0; i < LocalData.Data.Lessons.Length; ++i) LocalData.Data.Lessons[i].State = lessons;
             });
             m_Host.Choose(menuItem);
@@ -83,7 +88,7 @@ namespace Annecto.Tests
         [Fact]
         public void SinglePlayerRotatesBlocksClosesACycleScoresItAndMovesOnThroughTheLevels()
         {
-            var game = StartGame(SINGLE_PLAYER);
+            var game = StartGame(SINGLE_PLAYER, SEED);
             var player = Primary(game);
             Assert.Equal(1, m_Host.Get(() => LevelManager.LevelNumber));
             CloseRing(game, player);
@@ -113,7 +118,7 @@ namespace Annecto.Tests
         [Fact]
         public void MultiplayerPlaysTheSameBoardWithTheSignedInPlayersAndItsOwnLevelStats()
         {
-            var game = StartGame(MULTI_PLAYER);
+            var game = StartGame(MULTI_PLAYER, SEED);
             Assert.Equal(Gameplay.Mode.Multiplayer, m_Host.Get(() => (Gameplay.Mode)GameHost.Field(game, "m_StartingMode")));
             Assert.NotNull(Primary(game));
             m_Host.Run(() => { while (LevelManager.LevelNumber == 1) LevelManager.IncrementCyclesCompleted(); });
@@ -124,7 +129,7 @@ namespace Annecto.Tests
         [Fact]
         public void SpellsComeFromACycleOfTheirShapeAndCastOrAreRefused()
         {
-            var game = StartGame(SINGLE_PLAYER);
+            var game = StartGame(SINGLE_PLAYER, SEED);
             var player = Primary(game);
             CloseRing(game, player);   // four corners: the shape of Brew
             m_Host.Until(() => player.SpellSlot != null, 600);
@@ -188,7 +193,7 @@ namespace Annecto.Tests
         [Fact]
         public void CursesSpreadAndEndTheGameUnlessShieldedAndDiseaseSpoilsACycle()
         {
-            var game = StartGame(SINGLE_PLAYER);
+            var game = StartGame(SINGLE_PLAYER, SEED);
             var player = Primary(game);
 
             // A diseased block in a cycle makes it worth nothing.
@@ -232,8 +237,7 @@ namespace Annecto.Tests
         {
             // With this seed the lesson's small ring used to fall in beside random blocks that closed
             // a ring through it with no player behind it, and the game died.
-            m_Host.Run(() => Gameplay.Rand = new Random(13));
-            var game = StartGame(SINGLE_PLAYER, LocalData.TutorialState.FirstPlay);
+            var game = StartGame(SINGLE_PLAYER, 13, LocalData.TutorialState.FirstPlay);
             var player = Primary(game);
             System.Func<string> lesson = () => game.Tutorial.ActiveLesson == null ? null : game.Tutorial.ActiveLesson.Name;
             System.Action<int> step = index => { m_Host.Until(() => (int)GameHost.Field(game.Tutorial.ActiveLesson, "m_CurrentStepIndex") == index, 3000); m_Host.Frames(120); };

@@ -14,6 +14,7 @@ namespace Annecto.Tests
     public class ScreenTests
     {
         const int SINGLE_PLAYER = 0, SPELLBOOK = 2, HIGH_SCORES = 3, OPTIONS = 4, CREDITS = 5;
+        const int SEED = 13;   // the same random board each run
         readonly GameHost m_Host;
         public ScreenTests(GameHost host) { m_Host = host; }
 
@@ -22,6 +23,7 @@ namespace Annecto.Tests
             m_Host.ToMainMenu();
             m_Host.Run(() =>
             {
+                Gameplay.Rand = new System.Random(SEED);
                 for (int i = 0; i < LocalData.Data.Lessons.Length; ++i) LocalData.Data.Lessons[i].State = LocalData.TutorialState.Disabled;
             });
             m_Host.Choose(SINGLE_PLAYER);
