@@ -136,6 +136,25 @@ namespace Annecto.Tests
             Frames(30);
         }
 
+        // The random blocks that fall in come from Gameplay.Rand: from this seed the same ones fall each
+        // run, and none close a cycle of their own that would add to the counts and scores checked.
+        public const int SEED = 13;
+
+        /// <summary>Starts a game from the main menu on a board that falls in the same way each run, from the seed.</summary>
+        internal InGame StartGame(int menuItem, int seed, LocalData.TutorialState lessons = LocalData.TutorialState.Disabled)
+        {
+            ToMainMenu();
+            Run(() =>
+            {
+                Gameplay.Rand = new Random(seed);
+                for (int i = 0; i < LocalData.Data.Lessons.Length; ++i) LocalData.Data.Lessons[i].State = lessons;
+            });
+            Choose(menuItem);
+            Until(() => GameState.Active() is InGame, 120);
+            Frames(600);   // the board falls in
+            return Get(() => (InGame)GameState.Active());
+        }
+
         /// <summary>Moves the main menu's bracket to an item with the arrow keys and picks it.</summary>
         public void Choose(int item)
         {

@@ -14,27 +14,9 @@ namespace Annecto.Tests
     [Collection("game")]
     public class JobTests
     {
-        const int SINGLE_PLAYER = 0, MULTI_PLAYER = 1, SPELLBOOK = 2, HIGH_SCORES = 3, OPTIONS = 4, CREDITS = 5;
-        // The random blocks that fall in come from Gameplay.Rand: from this seed the same ones fall each
-        // run, and none close a cycle of their own that would add to the counts and scores checked here.
-        const int SEED = 13;
+        const int SINGLE_PLAYER = 0, MULTI_PLAYER = 1, OPTIONS = 4;
         readonly GameHost m_Host;
         public JobTests(GameHost host) { m_Host = host; }
-
-        /// <summary>Starts a game on a board that falls in the same way each run, from the seed.</summary>
-        InGame StartGame(int menuItem, int seed, LocalData.TutorialState lessons = LocalData.TutorialState.Disabled)
-        {
-            m_Host.ToMainMenu();
-            m_Host.Run(() =>
-            {
-                Gameplay.Rand = new Random(seed);
-                for (int i = 0; i < LocalData.Data.Lessons.Length; ++i) LocalData.Data.Lessons[i].State = lessons;
-            });
-            m_Host.Choose(menuItem);
-            m_Host.Until(() => GameState.Active() is InGame, 120);
-            m_Host.Frames(600);   // the board falls in
-            return m_Host.Get(() => (InGame)GameState.Active());
-        }
 
         Player Primary(InGame game) { return m_Host.Get(() => game.Players[Gameplay.PrimaryPlayerIndex]); }
 
@@ -88,7 +70,7 @@ namespace Annecto.Tests
         [Fact]
         public void SinglePlayerRotatesBlocksClosesACycleScoresItAndMovesOnThroughTheLevels()
         {
-            var game = StartGame(SINGLE_PLAYER, SEED);
+            var game = m_Host.StartGame(SINGLE_PLAYER, GameHost.SEED);
             var player = Primary(game);
             Assert.Equal(1, m_Host.Get(() => LevelManager.LevelNumber));
             CloseRing(game, player);
@@ -118,7 +100,7 @@ namespace Annecto.Tests
         [Fact]
         public void MultiplayerPlaysTheSameBoardWithTheSignedInPlayersAndItsOwnLevelStats()
         {
-            var game = StartGame(MULTI_PLAYER, SEED);
+            var game = m_Host.StartGame(MULTI_PLAYER, GameHost.SEED);
             Assert.Equal(Gameplay.Mode.Multiplayer, m_Host.Get(() => (Gameplay.Mode)GameHost.Field(game, "m_StartingMode")));
             Assert.NotNull(Primary(game));
             m_Host.Run(() => { while (LevelManager.LevelNumber == 1) LevelManager.IncrementCyclesCompleted(); });
@@ -129,7 +111,7 @@ namespace Annecto.Tests
         [Fact]
         public void SpellsComeFromACycleOfTheirShapeAndCastOrAreRefused()
         {
-            var game = StartGame(SINGLE_PLAYER, SEED);
+            var game = m_Host.StartGame(SINGLE_PLAYER, GameHost.SEED);
             var player = Primary(game);
             CloseRing(game, player);   // four corners: the shape of Brew
             m_Host.Until(() => player.SpellSlot != null, 600);
@@ -193,7 +175,7 @@ namespace Annecto.Tests
         [Fact]
         public void CursesSpreadAndEndTheGameUnlessShieldedAndDiseaseSpoilsACycle()
         {
-            var game = StartGame(SINGLE_PLAYER, SEED);
+            var game = m_Host.StartGame(SINGLE_PLAYER, GameHost.SEED);
             var player = Primary(game);
 
             // A diseased block in a cycle makes it worth nothing.
@@ -237,7 +219,7 @@ namespace Annecto.Tests
         {
             // With this seed the lesson's small ring used to fall in beside random blocks that closed
             // a ring through it with no player behind it, and the game died.
-            var game = StartGame(SINGLE_PLAYER, 13, LocalData.TutorialState.FirstPlay);
+            var game = m_Host.StartGame(SINGLE_PLAYER, 13, LocalData.TutorialState.FirstPlay);
             var player = Primary(game);
             System.Func<string> lesson = () => game.Tutorial.ActiveLesson == null ? null : game.Tutorial.ActiveLesson.Name;
             System.Action<int> step = index => { m_Host.Until(() => (int)GameHost.Field(game.Tutorial.ActiveLesson, "m_CurrentStepIndex") == index, 3000); m_Host.Frames(120); };
@@ -285,7 +267,7 @@ namespace Annecto.Tests
 
             // Options > Replay Tutorial plays them again.
             m_Host.ToMainMenu();
-            m_Host.Choose(4);
+            m_Host.Choose(OPTIONS);
             m_Host.Until(() => GameState.Active() is Options, 60);
             m_Host.Press(Keys.Down);
             m_Host.Press(Keys.Enter);

@@ -14,23 +14,8 @@ namespace Annecto.Tests
     public class ScreenTests
     {
         const int SINGLE_PLAYER = 0, SPELLBOOK = 2, HIGH_SCORES = 3, OPTIONS = 4, CREDITS = 5;
-        const int SEED = 13;   // the same random board each run
         readonly GameHost m_Host;
         public ScreenTests(GameHost host) { m_Host = host; }
-
-        InGame StartSinglePlayer()
-        {
-            m_Host.ToMainMenu();
-            m_Host.Run(() =>
-            {
-                Gameplay.Rand = new System.Random(SEED);
-                for (int i = 0; i < LocalData.Data.Lessons.Length; ++i) LocalData.Data.Lessons[i].State = LocalData.TutorialState.Disabled;
-            });
-            m_Host.Choose(SINGLE_PLAYER);
-            m_Host.Until(() => GameState.Active() is InGame, 120);
-            m_Host.Frames(600);
-            return m_Host.Get(() => (InGame)GameState.Active());
-        }
 
         void Expect<T>(int maxFrames = 120) where T : GameState
         {
@@ -40,7 +25,7 @@ namespace Annecto.Tests
         [Fact]
         public void ThePauseMenuResumesAndQuitsOnlyWhenTheQuitIsConfirmed()
         {
-            StartSinglePlayer();
+            m_Host.StartGame(SINGLE_PLAYER, GameHost.SEED);
             m_Host.Press(Keys.Escape);
             Expect<PauseMenu>();
             m_Host.Press(Keys.Enter);   // Resume
@@ -62,7 +47,7 @@ namespace Annecto.Tests
         [Fact]
         public void WhenTheTimeRunsOutTheGameIsOverAndAHighScoreIsShownInTheTable()
         {
-            var game = StartSinglePlayer();
+            var game = m_Host.StartGame(SINGLE_PLAYER, GameHost.SEED);
             m_Host.Run(() =>
             {
                 game.Players[Gameplay.PrimaryPlayerIndex].Score = LocalData.Data.HighScores.Max(r => r.Score) + 1000;
