@@ -5,6 +5,8 @@ using Annecto;
 using Annecto.CursedBlocks;
 using DaldeDex;
 using DaldeDex.Logic;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -100,12 +102,41 @@ namespace Annecto.Tests
         [Fact]
         public void MultiplayerPlaysTheSameBoardWithTheSignedInPlayersAndItsOwnLevelStats()
         {
-            var game = m_Host.StartGame(MULTI_PLAYER, GameHost.SEED);
-            Assert.Equal(Gameplay.Mode.Multiplayer, m_Host.Get(() => (Gameplay.Mode)GameHost.Field(game, "m_StartingMode")));
-            Assert.NotNull(Primary(game));
-            m_Host.Run(() => { while (LevelManager.LevelNumber == 1) LevelManager.IncrementCyclesCompleted(); });
-            SeeText("Most Points:", 900);
+            // Signed in on the second and fourth pads: the first slot stays empty, and the fourth
+            // player's panel is mirrored on the right.
             m_Host.ToMainMenu();
+            m_Host.Run(() =>
+            {
+                Gameplay.PrimaryPlayerIndex = 1;
+                Gamer.SignedInGamers.Clear();
+                Gamer.SignedInGamers.Add(new SignedInGamer(PlayerIndex.Two));
+                Gamer.SignedInGamers.Add(new SignedInGamer(PlayerIndex.Four));
+            });
+            try
+            {
+                var game = m_Host.StartGame(MULTI_PLAYER, GameHost.SEED);
+                Assert.Equal(Gameplay.Mode.Multiplayer, m_Host.Get(() => (Gameplay.Mode)GameHost.Field(game, "m_StartingMode")));
+                Assert.NotNull(Primary(game));
+                Assert.NotNull(m_Host.Get(() => game.Players[3]));
+
+                // A right-hand player with no gamer picture sets up its panel, and sets it up again.
+                m_Host.Run(() =>
+                {
+                    var player = new Player(2);
+                    player.Init();
+                    player.Reset();
+                    Assert.Equal(3, ((System.Collections.IList)GameHost.Field(player, "m_TextShadows")).Count);
+                    player.ShutDown();
+                });
+
+                m_Host.Run(() => { while (LevelManager.LevelNumber == 1) LevelManager.IncrementCyclesCompleted(); });
+                SeeText("Most Points:", 900);
+            }
+            finally
+            {
+                m_Host.Run(() => { Gameplay.PrimaryPlayerIndex = 0; Gamer.SignedInGamers.Clear(); });
+                m_Host.ToMainMenu();
+            }
         }
 
         [Fact]

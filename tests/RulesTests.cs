@@ -163,6 +163,17 @@ namespace Annecto.Tests
                 Assert.Equal(8, LocalData.Data.VersionNumber);
                 Assert.Equal("RuneRunner", LocalData.Data.HighScores[0].Gamertag);
             });
+
+            // So is a save that cannot be read at all.
+            for (int i = 0; i < 100 && !Saved(file, "RuneRunner"); ++i) Thread.Sleep(50);
+            lock (s_SaveLock) File.WriteAllText(file, "<?xml version=\"1.0\"?><LocalData><Versi");
+            m_Host.Run(() =>
+            {
+                LocalData.Data.HighScores[0] = new LocalData.HighScoreRecord("Kept", 1, 999999);
+                LocalData.Load();
+            });
+            m_Host.Until(() => !LocalData.IsLoading, 100);
+            Assert.Equal("RuneRunner", m_Host.Get(() => LocalData.Data.HighScores[0].Gamertag));
         }
 
         [Fact]
@@ -185,6 +196,47 @@ namespace Annecto.Tests
                     entries[0] = first;
                     LevelManager.Reset();
                 }
+            });
+        }
+
+        [Fact]
+        public void ADoomBlockFallingAsTheLevelChangesIsNotCountedOffTheNextLevel()
+        {
+            m_Host.Run(() =>
+            {
+                Gameplay.Rand = new System.Random(GameHost.SEED);
+                System.Func<int> pending = () => (int)GameHost.Field(typeof(LevelManager), "s_PendingDoomCurseCount");
+                var board = new DaldeDex.Logic.Board();
+                var spawned = new List<uint>();
+                System.Action onLand = null;
+                LevelManager.JumpTo(4);   // doom falls from level 5 on
+                while (pending() == 0)
+                {
+                    var block = Entity.Create();
+                    spawned.Add(block.Id);
+                    LevelManager.SpawnBlock(block, new DaldeDex.Logic.Coord(0, InGame.SPAWN_Y), DaldeDex.Logic.Coord.Zero, board, true, out onLand);
+                }
+                LevelManager.Next();   // the level ends while the doom block falls
+                onLand();
+                Assert.Equal(0, pending());
+                spawned.ForEach(id => Entity.Kill(id));
+                LevelManager.Reset();
+            });
+        }
+
+        [Fact]
+        public void TheColourTweakerKeepsAGreysValueAndLaysEachGradientOnItsBackdrop()
+        {
+            var grey = new Color(128, 128, 128);
+            Assert.Equal(grey, Funcs.Hsv2Color(Funcs.Color2Hsv(grey)));
+            m_Host.Run(() =>
+            {
+                var gradient = new SimpleLinearGradient(DaldeDex.Graphics.Graphics.DrawLayerType.LOW, Color.Black, Color.White);
+                gradient.Init();
+                gradient.Scale = new Vector2(2.0f, 0.75f);
+                gradient.Position = Vector2.One;
+                Assert.Equal(Entity.Find((uint)GameHost.Field(gradient, "m_BackId")).Position, Entity.Find((uint)GameHost.Field(gradient, "m_ForeId")).Position);
+                gradient.ShutDown();
             });
         }
     }

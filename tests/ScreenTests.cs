@@ -44,6 +44,12 @@ namespace Annecto.Tests
             Expect<MainMenu>();
         }
 
+        /// <summary>The high score table takes input once its intro has run.</summary>
+        void TableTakesInput()
+        {
+            m_Host.Until(() => (bool)GameHost.Field(GameState.Active(), "m_Active"), 300);
+        }
+
         [Fact]
         public void WhenTheTimeRunsOutTheGameIsOverAndAHighScoreIsShownInTheTable()
         {
@@ -60,7 +66,7 @@ namespace Annecto.Tests
             Expect<HighScores>();
             var rows = m_Host.Get(() => ((System.Collections.Generic.IEnumerable<int>)GameHost.Field(GameState.Active(), "m_NewlyEarnedIndices")).ToList());
             Assert.Equal(new[] { 0 }, rows);
-            m_Host.Frames(60);
+            TableTakesInput();
             Assert.Contains("Player 1", m_Host.Texts());
             m_Host.Press(Keys.Escape);
             Expect<MainMenu>();
@@ -72,7 +78,7 @@ namespace Annecto.Tests
             m_Host.ToMainMenu();
             m_Host.Choose(HIGH_SCORES);
             Expect<HighScores>();
-            m_Host.Frames(60);
+            TableTakesInput();
             string best = m_Host.Get(() => LocalData.Data.HighScores[0].Gamertag);
             Assert.Contains(best, m_Host.Texts());
             m_Host.Press(Keys.Escape);

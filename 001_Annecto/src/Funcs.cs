@@ -61,11 +61,10 @@ namespace Annecto
             float minComponent = MathHelper.Min (c.X, MathHelper.Min (c.Y, c.Z));
             float chroma = maxComponent - minComponent;
 
-            // Greys and black have no hue; they return all zeros, so even white's value of 1 is
-            // lost.
+            // Greys, black and white have no hue or saturation; only their value is kept.
             if (Math.Abs (chroma) < 0.0001f)
             {
-                return new Vector3 (0.0f, 0.0f, 0.0f);
+                return new Vector3 (0.0f, 0.0f, maxComponent);
             }
 
             float hue;

@@ -280,10 +280,11 @@ namespace Annecto
 
         protected override void Update(GameTime gameTime)
         {
-            // Escape, B or Back on this player's pad leaves the screen with the back sound.
-            if (Gameplay.IsTriggered(Keys.Escape) ||
+            // Once the intro has run, Escape, B or Back on this player's pad leaves the screen
+            // with the back sound.
+            if (m_Active && (Gameplay.IsTriggered(Keys.Escape) ||
                    Gameplay.IsTriggered(m_PlayerIndex, Buttons.B) ||
-                   Gameplay.IsTriggered(m_PlayerIndex, Buttons.Back)) 
+                   Gameplay.IsTriggered(m_PlayerIndex, Buttons.Back))) 
             {
                 AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/MenuBack");
                 Pop();

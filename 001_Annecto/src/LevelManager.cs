@@ -281,13 +281,15 @@ namespace Annecto
                         onLand = () => Curse.Add(spawnedEntity.Id, new CursedBlocks.DiseaseCurse(spawnedEntity.Id), board, Curse.AddFlags.PlaySound);
                         break;
                     case SpawnType.DoomCrumbler:
-                        // Counted when spawned and released only when the block lands. If onLand
-                        // is never invoked, further doom spawns stay blocked until the next
-                        // JumpTo.
+                        // Counted when spawned and released only when the block lands, unless a
+                        // JumpTo has cleared the count since. If onLand is never invoked, further
+                        // doom spawns stay blocked until the next JumpTo.
                         s_PendingDoomCurseCount++;
+                        int spawnLevelIndex = s_CurrentLevelIndex;
                         onLand = () =>
                         {
-                            s_PendingDoomCurseCount--;
+                            if (spawnLevelIndex == s_CurrentLevelIndex)
+                                s_PendingDoomCurseCount--;
                             Curse.Add(spawnedEntity.Id, new CursedBlocks.DoomCurse(spawnedEntity.Id), board, Curse.AddFlags.PlaySound);
                         };
                         break;

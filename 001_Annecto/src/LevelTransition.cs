@@ -221,13 +221,11 @@ namespace Annecto
 
                 if (Gameplay.CurrentMode == Gameplay.Mode.Multiplayer)
                 {
-                    // These start at 0, not -1, so the "== -1" branches below never run.
-                    // Players[0] is read even when it is null, because null entries are skipped
-                    // only as i. If every entry is null, the Players[...] reads further down use
-                    // index 0.
-                    var mostPointIndex = 0;
-                    var mostCyclesIndex = 0;
-                    var mostLargestCycleIndex = 0;
+                    // -1 until the first player in the list is met, so an empty first slot is
+                    // never compared against.
+                    var mostPointIndex = -1;
+                    var mostCyclesIndex = -1;
+                    var mostLargestCycleIndex = -1;
 
                     for (int i = 0; i < inGameState.Players.Count; i++)
                     {

@@ -199,7 +199,9 @@ namespace Annecto
 			// left null after this point.
 			if (Storage.Exists(FILENAME))
 			{
-				Storage.Load<LocalData>(ref s_Data, FILENAME);
+				// An unreadable file loads nothing and is replaced like a missing one.
+				if (!Storage.Load<LocalData>(ref s_Data, FILENAME))
+					s_Data = new LocalData();
 			}
 			else
 			{
@@ -289,6 +291,7 @@ namespace Annecto
 			// Returns true iff the given storage device has the appropriate session GUID for this Annecto session
 			private static bool HasCorrectSessionId(StorageDevice device)
 			{
+				lock (s_DeviceLock)
 				using(var container = OpenContainer(device))
 				if (container.FileExists(SESSION_ID_FILENAME))
 				{
@@ -344,7 +347,7 @@ namespace Annecto
 				}
 			}
 
-			private static void HeyBuddyWrongDevice(Action onDelayedConnect)
+			private static void HeyBuddyWrongDevice(Action tryAgain)
 			{
 				try
 				{
@@ -368,14 +371,14 @@ namespace Annecto
 										if (buttonPressed.HasValue && buttonPressed.Value == 1)
 											AnnectoGame.TheGame.Exit();
 										else
-											Gameplay.UiActions.QFunc(() => ConfirmDevice(onDelayedConnect));
+											Gameplay.UiActions.QFunc(tryAgain);
 									},
 									null);
 				}
 				catch (GuideAlreadyVisibleException)
 				{
 					// If the title safe prompt is already open, then just wait for now.
-					Gameplay.UiActions.QFunc(() => HeyBuddyWrongDevice(onDelayedConnect));
+					Gameplay.UiActions.QFunc(() => HeyBuddyWrongDevice(tryAgain));
 				}
 			}
 
@@ -451,7 +454,7 @@ namespace Annecto
 							// The player chose a device, so check to see if it's the RIGHT device...
 							else if (!HasCorrectSessionId(device))
 							{
-								Gameplay.UiActions.QFunc(() => HeyBuddyWrongDevice(onDelayedConnect));
+								Gameplay.UiActions.QFunc(() => HeyBuddyWrongDevice(tryAgain));
 								return;
 							}
 							// It is the correct device, yay!
@@ -653,8 +656,15 @@ namespace Annecto
 							using(var stream = container.OpenFile(filename, FileMode.Open))
 							{
 								XmlSerializer deserializer = new XmlSerializer(typeof(DataType));
-								data = (DataType)deserializer.Deserialize(stream);
-								success = true;
+								try
+								{
+									data = (DataType)deserializer.Deserialize(stream);
+									success = true;
+								}
+								catch (InvalidOperationException)
+								{
+									// A corrupt or truncated file is reported as not loaded.
+								}
 							}
 						}
 					}

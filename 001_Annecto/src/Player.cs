@@ -326,10 +326,11 @@ namespace Annecto
             {
                 m_Name = gamer.Gamertag;
                 
-                Stream picStream = gamer.GetProfile().GetGamerPicture();
-       
-                // gamer pics are PNGs, Texture2D can load that way
-                m_Picture = Texture2D.FromStream(AnnectoGame.TheGame.GraphicsDevice, picStream);
+                using (Stream picStream = gamer.GetProfile().GetGamerPicture())
+                {
+                    // gamer pics are PNGs, Texture2D can load that way
+                    m_Picture = Texture2D.FromStream(AnnectoGame.TheGame.GraphicsDevice, picStream);
+                }
             }
         }
 
@@ -1073,7 +1074,7 @@ namespace Annecto
         /// <summary>
         /// Mirrors an element about the panel's vertical centre line and swaps left/right text
         /// justification. Centred justifications are left as they are. It dereferences element, so
-        /// a null element, as in the missing gamer pic case, throws.
+        /// a null element throws.
         /// </summary>
         void FlipPanelElement(Entity element)
         {
@@ -1331,8 +1332,8 @@ namespace Annecto
                 if (m_StatusPanelSignX == -1)
                 {
                     FlipPanelElement(gamerTag);
-                    // In a flipped panel with no gamer pic this passes null to FlipPanelElement.
-                    FlipPanelElement(Entity.Find(m_GamerPicEntityId));
+                    if (m_GamerPicEntityId != 0)
+                        FlipPanelElement(Entity.Find(m_GamerPicEntityId));
                     FlipPanelElement(spellControl);
                     FlipPanelElement(spellText);
                     FlipPanelElement(score);
@@ -1985,6 +1986,10 @@ namespace Annecto
 
             Entity.Kill(m_LifeLinkId);
             m_LifeLinkId = 0;
+
+            // Init registers the shadows and spells anew.
+            m_TextShadows.Clear();
+            m_SpellMethods.Clear();
         }
     }
 }

@@ -47,9 +47,7 @@ namespace Annecto
             set
             {
                 m_Position = value;
-                // The fore quad is moved down by half the height, so it does not sit on the same
-                // centre as the back quad.
-                Entity.Find( m_ForeId ).Position = m_Position - m_Scale.Y*0.5f*Vector2.UnitY;
+                Entity.Find( m_ForeId ).Position = m_Position;
                 Entity.Find( m_BackId ).Position = m_Position;
             }
         }
@@ -62,8 +60,6 @@ namespace Annecto
                 m_Scale = value;
                 Entity.Find( m_ForeId ).Scale = m_Scale;
                 Entity.Find( m_BackId ).Scale = m_Scale;
-                // Reapplies Position so that the fore quad's offset, which depends on the height,
-                // follows the new scale.
                 Position = Position;
             }
         }

@@ -583,14 +583,16 @@ namespace Annecto
             s_TransitionActions.QAction(m_LabelCurses, new Translate(
                 LIST_CURSES_ORIGIN + LIST_HEADER_OFFSET + tslide, new SmoothStep()),
                 delay: null, duration: OUTRO_SLIDE_TIME);
-            s_TransitionActions.QKill(m_LabelCurses, delay: OUTRO_FADE_TIME);
+            // The labels' kills go on the UI queue, which a Spellbook reopened meanwhile does not
+            // abort along with this outro.
+            Gameplay.UiActions.QKill(m_LabelCurses, delay: OUTRO_FADE_TIME);
 
             s_TransitionActions.QAction(m_LabelSpells, new FadeText(0), delay: null,
                 duration: OUTRO_FADE_TIME);
             s_TransitionActions.QAction(m_LabelSpells, new Translate(
                 LIST_SPELLS_ORIGIN + LIST_HEADER_OFFSET + tslide, new SmoothStep()),
                 delay: null, duration: OUTRO_SLIDE_TIME);
-            s_TransitionActions.QKill(m_LabelSpells, delay: OUTRO_FADE_TIME);
+            Gameplay.UiActions.QKill(m_LabelSpells, delay: OUTRO_FADE_TIME);
 
             s_TransitionActions.QAction(s_Background, new FadeAlpha(0), delay: null,
                 duration: OUTRO_FADE_TIME);

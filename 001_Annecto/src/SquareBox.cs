@@ -75,15 +75,15 @@ namespace Annecto
         {
             var lt = Entity.Find (m_LineIdT);
             lt.Position = m_Position + 0.5f * m_Scale.Y * Vector2.UnitY;
-            // The top and bottom lines are widened by the line width so they cover the corners
-            // where they meet the side lines.
+            // The top and bottom lines are widened by the line width so they cover the corners;
+            // the side lines are shortened by it so they stop where those begin.
             lt.Scale = new Vector2 (m_Scale.X + m_LineWidth, m_LineWidth);
             lt.Drawable.ModulationColor = m_Color;
             lt.Drawable.ZOrder = m_ZOrder;
 
             var lr = Entity.Find (m_LineIdR);
             lr.Position = m_Position + 0.5f * m_Scale.X * Vector2.UnitX;
-            lr.Scale = new Vector2 (m_LineWidth, m_Scale.Y + m_LineWidth);
+            lr.Scale = new Vector2 (m_LineWidth, m_Scale.Y - m_LineWidth);
             lr.Drawable.ModulationColor = m_Color;
             lr.Drawable.ZOrder = m_ZOrder;
 
@@ -95,7 +95,7 @@ namespace Annecto
 
             var ll = Entity.Find (m_LineIdL);
             ll.Position = m_Position - 0.5f * m_Scale.X * Vector2.UnitX;
-            ll.Scale = new Vector2 (m_LineWidth, m_Scale.Y + m_LineWidth);
+            ll.Scale = new Vector2 (m_LineWidth, m_Scale.Y - m_LineWidth);
             ll.Drawable.ModulationColor = m_Color;
             ll.Drawable.ZOrder = m_ZOrder;
         }

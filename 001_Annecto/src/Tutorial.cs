@@ -843,6 +843,7 @@ namespace Annecto
             };
 
             inGameState.ReplaceWithPartialRandomBoard(partialDesc);
+            m_CycleDetected = false;
 
             // This is subscribed with a method-group delegate and removed in the post step with an
             // equal new delegate. Delegate equality by target and method makes that removal work.
@@ -865,6 +866,7 @@ namespace Annecto
         void Core_PreCompleteLargeCycle(InGame inGameState)
         {
             ReplaceWithPartiallyDescribedBoard(inGameState, m_BoardBigCycle);
+            m_CycleDetected = false;
 
             inGameState.OnCycleAwarded += OnExpectedCycle;
         }
@@ -964,11 +966,11 @@ namespace Annecto
                 }
 
                 // These event flags are cleared every frame, after the lesson update and trigger
-                // checks. A cycle or curse reported by a handler therefore counts only during the
-                // frame that reports it. A predicate must see it in that same Update call, and a
-                // flag raised while no step is watching is discarded.
+                // checks. A curse or spell reported by a handler therefore counts only during the
+                // frame that reports it, and a flag raised while no trigger is watching is
+                // discarded. The cycle flag is cleared instead when a cycle step begins, so a cycle
+                // closed while the step's text is still fading in is not lost.
                 m_CurseAdded = false;
-                m_CycleDetected = false;
                 m_SpellAcquired = false;
             }
         }

@@ -135,7 +135,7 @@ namespace Annecto
             m_LinearishPickers[ 0 ].Right = new Color(255,   0,   0, 255 );
             m_LinearishPickers[ 1 ].Right = new Color(  0, 255,   0, 255 );
             m_LinearishPickers[ 2 ].Right = new Color(  0,   0, 255, 255 );
-            m_LinearishPickers[ 0 ].OutlineColor = Color.Goldenrod;
+            m_LinearishPickers[ s_SelectedPicker ].OutlineColor = Color.Goldenrod;
             
 
             // Hue wraps, so both ends are red; with the five mid colours the bar spans six equal

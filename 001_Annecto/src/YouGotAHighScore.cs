@@ -49,11 +49,11 @@ namespace Annecto
 
             m_Background = background.Id;
             
-            // Queued steps run in order, so the sound plays once the background has faded in.
+            // The sound waits out the background's fade-in, then plays.
             m_TransitionActions.QAction(m_Background, new FadeAlpha(1.0f), null, 0.25);
 
             m_TransitionActions.QFunc(delegate
-                { AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/SpellFound"); }, null);
+                { AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/SpellFound"); }, 0.25);
 
             // The effect runs on this screen's queue through a proxy and is tied to this screen's
             // lifetime.
