@@ -72,6 +72,31 @@ namespace Annecto.Tests
             Assert.Equal(new[] { "now" }, log);   // "after" waits at the sync for "late"
             for (int i = 0; i < 3; ++i) queue.Update(step);
             Assert.Equal(new[] { "now", "late", "after" }, log);
+
+            // An action that aborts its own queue ends the walk, and drops what was queued before it.
+            var aborting = new ActionQueue();
+            aborting.QFunc(() => log.Add("first"));
+            aborting.QFunc(() => { aborting.QFunc(() => log.Add("dropped")); aborting.Abort(); });
+            aborting.QFunc(() => log.Add("aborted"));
+            aborting.Update(step);
+            aborting.Update(step);
+            Assert.Equal(0, aborting.Count);
+            Assert.Equal(new[] { "now", "late", "after", "first" }, log);
+
+            // A throb grows its subject half as large again, then shrinks it back, before it ends.
+            m_Host.Run(() =>
+            {
+                var subject = Entity.Create();
+                subject.Scale = Vector2.One;
+                var throbbing = new ActionQueue();
+                throbbing.QAction(subject, new DaldeDex.Control.Throb());
+                var frame = new GameTime(System.TimeSpan.Zero, System.TimeSpan.FromSeconds(1 / 60.0));
+                for (int i = 0; i < 15; ++i) throbbing.Update(frame);
+                Assert.True(subject.Scale.X > 1.4f);
+                for (int i = 0; i < 20; ++i) throbbing.Update(frame);
+                Assert.Equal(0, throbbing.Count);
+                Entity.Kill(subject.Id);
+            });
         }
 
         [Fact]
@@ -225,6 +250,35 @@ namespace Annecto.Tests
         }
 
         [Fact]
+        public void ABlockThatMeetsOnePathOnTwoSidesAddsItToTheLongerPathOnce()
+        {
+            m_Host.Run(() =>
+            {
+                // A short path touching (0,0) on its right and top, and a longer one reaching its left.
+                var board = new DaldeDex.Logic.Board();
+                var ids = new List<uint>();
+                System.Func<int, int, DaldeDex.Logic.Block> make = (x, y) =>
+                {
+                    var e = Entity.Create();
+                    ids.Add(e.Id);
+                    e.Attach(new DaldeDex.Logic.Block(DaldeDex.Logic.Block.EdgeType.OrthogonalFour, DaldeDex.Logic.Block.Direction.Up));
+                    e.Block.GridPosition = new DaldeDex.Logic.Coord(x, y);
+                    return e.Block;
+                };
+                foreach (var at in new[] { (1, 0), (1, 1), (0, 1), (-1, 0), (-2, 0), (-3, 0), (-4, 0) })
+                    board[new DaldeDex.Logic.Coord(at.Item1, at.Item2)] = make(at.Item1, at.Item2);
+
+                // The board takes a closed ring off at once, so the closing block is inserted by itself.
+                var closing = make(0, 0);
+                string trace;
+                Assert.True(closing.Insert(board, out trace));
+                var path = closing.m_Path.Blocks;
+                Assert.Equal(8, path.Count);
+                ids.ForEach(id => Entity.Kill(id));
+            });
+        }
+
+        [Fact]
         public void TheColourTweakerKeepsAGreysValueAndLaysEachGradientOnItsBackdrop()
         {
             var grey = new Color(128, 128, 128);
@@ -237,6 +291,24 @@ namespace Annecto.Tests
                 gradient.Position = Vector2.One;
                 Assert.Equal(Entity.Find((uint)GameHost.Field(gradient, "m_BackId")).Position, Entity.Find((uint)GameHost.Field(gradient, "m_ForeId")).Position);
                 gradient.ShutDown();
+            });
+        }
+
+        [Fact]
+        public void AnAnimationWithNoRunTimeHoldsItsCellAndALightScalesPastOne()
+        {
+            m_Host.Run(() =>
+            {
+                var sheet = AnnectoGame.TheGame.Graphics.GetTextureByName("Textures/Animations/scroll");
+                var animation = new DaldeDex.Graphics.Animation(sheet, 6, 5, 30, 0.0);
+                var update = System.Threading.Tasks.Task.Run(() => animation.Update(new GameTime(System.TimeSpan.Zero, System.TimeSpan.FromSeconds(1 / 60.0))));
+                Assert.True(update.Wait(2000), "the animation never finished its update");
+
+                var light = Entity.Create();
+                light.Attach(new DaldeDex.Graphics.LightObject());
+                light.Scale = 3 * Vector2.One;
+                Assert.Equal(3f, light.LightObject.ComputeScale());
+                Entity.Kill(light.Id);
             });
         }
     }

@@ -142,6 +142,17 @@ namespace Annecto.Tests
             m_Host.ToMainMenu();
             var sounds = m_Host.Get(() => ((System.Collections.IDictionary)GameHost.Field(AnnectoGame.TheGame.Audio, "m_AllSounds")).Keys.Cast<string>().ToList());
             Assert.Equal(32, sounds.Count);
+
+            // A sound's limit outlasts a change of its volume.
+            m_Host.Run(() =>
+            {
+                var audio = AnnectoGame.TheGame.Audio;
+                audio.SetSoundLimit("Audio/SFX/MenuBack", System.TimeSpan.FromSeconds(1));
+                audio.SetSoundVolume("Audio/SFX/MenuBack", 0.5f);
+                audio.PlaySound("Audio/SFX/MenuBack");
+                Assert.True(((System.Collections.IDictionary)GameHost.Field(audio, "m_PlayingLimitedSounds")).Contains("Audio/SFX/MenuBack"));
+                audio.SetSoundLimit("Audio/SFX/MenuBack", System.TimeSpan.Zero);
+            });
             m_Host.Run(() => { foreach (var sound in sounds) AnnectoGame.TheGame.Audio.PlaySound(sound); });
             Assert.Equal(MediaState.Playing, m_Host.MusicAtTitle);
         }
@@ -165,7 +176,9 @@ namespace Annecto.Tests
             Expect<GaldalinState>();
             var titleSong = m_Host.Get(() => MediaPlayer.Queue.ActiveSong);
             m_Host.Press(Keys.Enter);   // next song, once the title music has faded out
+            m_Host.Press(Keys.Enter);   // and the one after it, asked for while the music fades
             m_Host.Until(() => MediaPlayer.Queue.ActiveSong != null && MediaPlayer.Queue.ActiveSong != titleSong, 180);
+            Assert.Equal(DaldeDex.Audio.Audio.DEFAULT_BGM_VOLUME, m_Host.Get(() => AnnectoGame.TheGame.Audio.MasterMusicVolume));
             m_Host.Press(Keys.Right);
             Assert.True(m_Host.Get(() => AnnectoGame.TheGame.Graphics.RenderToPositionOffset.X) > 0);
             m_Host.Run(() => AnnectoGame.TheGame.Graphics.RenderToPositionOffset = Vector2.Zero);

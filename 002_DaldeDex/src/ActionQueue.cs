@@ -251,6 +251,7 @@ namespace DaldeDex
 		public void Abort()
 		{
 			m_Queue.Clear();
+			m_ToBeQueued.Clear();
 		}
 
 		private void InsertAction(Action action)
@@ -402,7 +403,8 @@ namespace DaldeDex
 				{
 					// Oldest to newest: the first queued actions are updated first, and removing
 					// at i leaves the lower indices still unvisited.
-					for (int i = m_Queue.Count - 1; i >= 0; --i) {
+					// An action that aborts this queue empties it, and the walk ends there.
+					for (int i = m_Queue.Count - 1; i >= 0 && i < m_Queue.Count; --i) {
 
 						Action action = m_Queue[i];
 					
@@ -456,7 +458,8 @@ namespace DaldeDex
 								// Shut the action down on unsuccessful result
 								if (shutDownError == false) {
 									action.ShutDown();
-									m_Queue.RemoveAt(i);
+									if (m_Queue.Count > 0)
+										m_Queue.RemoveAt(i);
 								}
 							}
 						}

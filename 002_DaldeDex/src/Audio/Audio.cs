@@ -175,7 +175,8 @@ namespace DaldeDex.Audio
       m_AllSounds = new Dictionary<string, Sound>();
       m_PlayingLimitedSounds = new Dictionary<string, LimitedSound>();
       m_UpdateFunc = this.UpdateNop;
-      m_CurrSongIndex = 0;
+      // Advanced before each play, so the first song played is the first one added.
+      m_CurrSongIndex = -1;
       m_PlaylistEnabled = false;
       
       //Initilaze the media player
@@ -248,8 +249,6 @@ namespace DaldeDex.Audio
         //If there isn't a song playing, then go ahead and start playing the song we want.
         if (MediaPlayer.State == MediaState.Stopped)
         {
-          // The first song played is at index 1, not 0, because the index is advanced before
-          // playing; with one song, 1 % 1 gives 0.
           AdvancePlaylist();
         }
         else
@@ -346,10 +345,9 @@ namespace DaldeDex.Audio
     public void SetSoundVolume(string soundName, float volume)
     {
         Sound sound = m_AllSounds[soundName];
-        float clampedVolume = MathHelper.Clamp(volume, 0.0f, 1.0f);
-        // A new Sound is built here, and its constructor resets minInterval to zero, so any limit
-        // set earlier is removed.
-        m_AllSounds[soundName] = new Sound(sound.name, clampedVolume, sound.soundEffect);
+        sound.volume = MathHelper.Clamp(volume, 0.0f, 1.0f);
+        // The write-back is required because Sound is a copied struct.
+        m_AllSounds[soundName] = sound;
     }
 
     public void FadeToStop()
@@ -357,7 +355,8 @@ namespace DaldeDex.Audio
       //Store off the current volume for the media player, fade out downwards, and then 
       //put the volume level back to where it was (m_ReturnToVolume), have no current song (null), 
       //and change the update logic to sit back and wait for further instructions
-      m_ReturnToVolume = m_MusicVolume; 
+      if (m_UpdateFunc == (UpdateDelegate)UpdateNop)
+        m_ReturnToVolume = m_MusicVolume; 
       // The fade starts from the current volume, which is restored once the song stops.
       m_UpdateFunc = UpdateFadeOut;
     }
@@ -419,8 +418,10 @@ namespace DaldeDex.Audio
         m_QueuedSong = songName; 
 
         //We store off the volume the media player was at so that we
-        //know where to set it back to after switching to the new song
-        m_ReturnToVolume = m_MusicVolume;
+        //know where to set it back to after switching to the new song;
+        //a fade already under way has stored it before it started
+        if (m_UpdateFunc == (UpdateDelegate)UpdateNop)
+          m_ReturnToVolume = m_MusicVolume;
 
         //Getting here assumes that you've passed in a song that differs from the
         //song that's playing (if a song is playing).  Otherwise, you wouldn't be fading out of the

@@ -46,7 +46,8 @@ namespace DaldeDex.Control
 
             m_TotalDuration = Math.Sqrt(deltaDistance);
 
-            if (m_TotalDuration <= 0 && m_TotalDuration != null)
+            // A subject already at its destination has no axis, and its duration is NaN.
+            if (m_TotalDuration <= 0 || double.IsNaN(m_TotalDuration.Value))
             {
                 throw new InvalidOperationException();
             }

@@ -18,10 +18,10 @@ namespace DaldeDex.Control
 			m_PeakTime = 0.5;
 			m_ScaleFactor = 1.5f;
 
-			// A default of 0.5 s is set when no duration was given; the queue decides before Init
-			// whether the action is timed.
+			// A default of 0.5 s is set when no duration was given, and the queue then times the
+			// action like one given that duration.
 			if (m_TotalDuration == null)
-				m_TotalDuration = 0.5;
+				m_TotalDuration = m_RemainingDuration = 0.5;
 
 			m_OriginalScale = Subject.Scale;
 			m_PeakScale = m_OriginalScale * m_ScaleFactor;
@@ -36,9 +36,8 @@ namespace DaldeDex.Control
 		public override bool Update(GameTime gameTime)
 		{
 			m_Actions.Update(gameTime);
-			// True means keep going, so this ends the action while the inner queue still has steps
-			// and keeps it once the queue is empty.
-			return m_Actions.Count <= 0;
+			// True means keep going, so the action lasts while the inner queue still has steps.
+			return m_Actions.Count > 0;
 		}
 
 		public override void ShutDown()

@@ -123,8 +123,8 @@ namespace DaldeDex.Graphics
             m_SecondsSinceUpdate += gt.ElapsedGameTime.TotalSeconds;
             // Several cells may be stepped in one frame when the elapsed time spans more than one
             // cell, keeping playback speed independent of frame rate. The leftover time carries
-            // into the next update.
-            while (m_SecondsSinceUpdate > m_SecondsPerCell)
+            // into the next update. A run time of zero leaves the animation on its cell.
+            while (m_SecondsPerCell > 0 && m_SecondsSinceUpdate > m_SecondsPerCell)
             {
                 m_SecondsSinceUpdate -= m_SecondsPerCell;
                 Step();

@@ -117,9 +117,10 @@ namespace DaldeDex.Graphics
 
         public float ComputeScale()
         {
-            // Averages the owner's X and Y scale and clamps to [0, 1]; scales 0.5 and 1.5 give 1.
+            // Averages the owner's X and Y scale and clamps to [0, MAX_LIGHT_SCALE]; scales 0.5 and
+            // 1.5 give 1.
             float scale = ((Owner.Scale.X + Owner.Scale.Y) / 2);
-            return MathHelper.Clamp(scale, 0.0f, 1.0f);
+            return MathHelper.Clamp(scale, 0.0f, MAX_LIGHT_SCALE);
         }
 
         void UpdateCenterAndPrescale()

@@ -348,11 +348,11 @@ namespace DaldeDex.Logic
                         Path path = paths[i];
                         if (path != null)
                         {
-                            // Every block of a smaller path is repointed to the dominant path.
-                            // Later sides that held the same old path compare equal to it through
-                            // the paths array, which still holds the old references, so they take
-                            // part in the cycle test below.
-                            if (paths[i] != dominantPath)
+                            // Every block of a smaller path is repointed to the dominant path, once
+                            // for the first side that reaches it. Later sides that held the same
+                            // old path compare equal to it through the paths array, which still
+                            // holds the old references, so they take part in the cycle test below.
+                            if (paths[i] != dominantPath && Array.IndexOf(paths, path) == i)
                             {
                                 foreach (var blockId in path.Blocks)
                                 {

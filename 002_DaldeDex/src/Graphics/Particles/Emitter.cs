@@ -251,7 +251,7 @@ namespace DaldeDex.Graphics.Particles
                     // The loop still advances the timing after the lifetime has passed; only the
                     // particle creation stops.
                     if (m_ElapsedTime < m_ParticleSystem.Settings.lifetime)
-                        m_ParticleSystem.AddParticle(position, entityVelocity);
+                        m_ParticleSystem.AddParticle(position + m_PositionGen(), entityVelocity + m_VelocityGen());
                 }
                 // The remainder, below one period, is carried to the next frame.
                 m_TimeLeftOver = timeToCompute;

@@ -183,15 +183,20 @@ namespace DaldeDex.Graphics.Particles
         }
 
         /// <summary>
-        /// Only the references are dropped; the static index buffer and the ContentManager are not
-        /// unloaded here. A later Init call adds new pool entries on top of the cleared lists.
+        /// The pooled buffers and effects and the static index buffer are disposed; the
+        /// ContentManager is not unloaded here. A later Init call adds new pool entries on top of
+        /// the cleared lists.
         /// </summary>
         public static void ShutDown()
         {
             s_ParticleShader = null;
+            s_ClonedEffectPool.ForEach(effect => effect.Dispose());
             s_ClonedEffectPool.Clear();
+            s_LargeVertexBufferPool.ForEach(buffer => buffer.Dispose());
             s_LargeVertexBufferPool.Clear();
+            s_SmallVertexBufferPool.ForEach(buffer => buffer.Dispose());
             s_SmallVertexBufferPool.Clear();
+            s_StaticIndexBuffer.Dispose();
             s_Content = null;
         }
 
