@@ -175,14 +175,14 @@ namespace Annecto
             return null;
         }
         /// <summary>
-        /// With a null block or an unknown id, the node comes back as NothingFound with
+        /// With a null block or an unknown id, the node comes back as Invalid with
         /// NoDirection.
         /// </summary>
         public static SpellPatternNode GetSpellPatternNode(Block block, uint fromId, uint toId)
         {
             SpellPatternNode result = new SpellPatternNode();
             result.StepToNextNode = SpellDirection.NoDirection;
-            result.Type = SpellConnectionType.NothingFound;
+            result.Type = SpellConnectionType.Invalid;
 
             Block fromBlock = Block.FromId(fromId);
             Block toBlock = Block.FromId(toId);
@@ -231,20 +231,20 @@ namespace Annecto
                     switch (steps)
                     {
                         case 2:
-                            result.Type = SpellConnectionType.DiagonalTurn;
+                            result.Type = SpellConnectionType.DiagonalTwo;
                             break;
                         case 3:
-                            result.Type = SpellConnectionType.DiagonalToCardinal;
+                            result.Type = SpellConnectionType.DiagonalThree;
                             break;
                         case 4:
-                            result.Type = SpellConnectionType.DiagonalToDiagonal;
+                            result.Type = SpellConnectionType.DiagonalFour;
                             break;
                         default:
                             System.Diagnostics.Debug.Fail("Invalid number of transitions in "
                                 + "Board::GetSpellPatternNode, with diagonal. Either it is less "
                                 + "than 2 or greater than 4 belowe. This should have been caught"
                                 + " previously on a tougher path drawing, before we get here.");
-                            result.Type = SpellConnectionType.NothingFound;
+                            result.Type = SpellConnectionType.Invalid;
                             break;
                     }
                 }
@@ -253,11 +253,11 @@ namespace Annecto
                     // The exit faces the entry, so the path goes straight across the block.
                     if (fromDir == Block.MirrorDirection(toDir))
                     {
-                        result.Type = SpellConnectionType.CardinalThrough;
+                        result.Type = SpellConnectionType.Vertical;
                     }
                     else
                     {
-                        result.Type = SpellConnectionType.CardinalTurn;
+                        result.Type = SpellConnectionType.OrthogonalTwo;
                     }
                 }
             }

@@ -197,7 +197,7 @@ namespace Annecto
                     result = s_SpawnTable[Gameplay.Rand.Next(100)];
 
                     // Filtering
-                    if (result == SpawnType.DoomCrumbler)
+                    if (result == SpawnType.CurseDoom)
                     {
                         // Don't allow too many DoomCurse blocks on the board
                         // NOTE: our timing isn't perfect, so we account for the pending doom curse blocks
@@ -216,9 +216,9 @@ namespace Annecto
                     if (!curseAllowed)
                     {
                         // Filter out all curse types
-                        if (result == SpawnType.DoomCrumbler ||
-                            result == SpawnType.DiseaseCrumbler ||
-                            result == SpawnType.FrostyCrumbler)
+                        if (result == SpawnType.CurseDoom ||
+                            result == SpawnType.CurseDisease ||
+                            result == SpawnType.CurseFrost)
                         {
                             validSpawn = false;
                         }
@@ -248,11 +248,11 @@ namespace Annecto
                 {
                     switch (spawnType)
                     {
-                        case SpawnType.FrostyCrumbler:
-                        case SpawnType.DiseaseCrumbler:
+                        case SpawnType.CurseFrost:
+                        case SpawnType.CurseDisease:
                             edgeType = Block.EdgeType.RAINBOW;
                             break;
-                        case SpawnType.DoomCrumbler:
+                        case SpawnType.CurseDoom:
                             edgeType = Block.EdgeType.DIAGONAL;
                             break;
                     }
@@ -274,13 +274,13 @@ namespace Annecto
 
                 switch (spawnType)
                 {
-                    case SpawnType.FrostyCrumbler:
+                    case SpawnType.CurseFrost:
                         onLand = () => Curse.Add(spawnedEntity.Id, new CursedBlocks.FrostCurse(spawnedEntity.Id), board, Curse.AddFlags.PlaySound);
                         break;
-                    case SpawnType.DiseaseCrumbler:
+                    case SpawnType.CurseDisease:
                         onLand = () => Curse.Add(spawnedEntity.Id, new CursedBlocks.DiseaseCurse(spawnedEntity.Id), board, Curse.AddFlags.PlaySound);
                         break;
-                    case SpawnType.DoomCrumbler:
+                    case SpawnType.CurseDoom:
                         // Counted when spawned and released only when the block lands, unless a
                         // JumpTo has cleared the count since. If onLand is never invoked, further
                         // doom spawns stay blocked until the next JumpTo.

@@ -23,10 +23,7 @@ namespace DaldeDex.Logic
         CurseDoom,
         CurseSpite,
 
-        // Names the game uses: the curses, and where they start after the plain blocks.
-        FrostyCrumbler = CurseFrost,
-        DiseaseCrumbler = CurseDisease,
-        DoomCrumbler = CurseDoom,
+        // Where the curses start, after the plain blocks.
         STANDARD_MAX = CurseFrost,
     }
 
@@ -54,7 +51,7 @@ namespace DaldeDex.Logic
 
             public SpawnEntry(int percent, SpawnType type)
             {
-                this.Percent = percent;
+                Percent = percent;
                 SpawnType = type;
             }
         }

@@ -22,13 +22,5 @@ namespace DaldeDex.Logic
         DiagonalTwo = 5,
         DiagonalThree = 6,
         DiagonalFour = 7,
-
-        // Names the game uses for the types above.
-        NothingFound = Invalid,
-        CardinalThrough = Vertical,
-        CardinalTurn = OrthogonalTwo,
-        DiagonalTurn = DiagonalTwo,
-        DiagonalToCardinal = DiagonalThree,
-        DiagonalToDiagonal = DiagonalFour,
     }
 }
