@@ -285,7 +285,7 @@ namespace Annecto.Tests
             Assert.Equal(grey, Funcs.Hsv2Color(Funcs.Color2Hsv(grey)));
             m_Host.Run(() =>
             {
-                var gradient = new SimpleLinearGradient(DaldeDex.Graphics.Graphics.DrawLayerType.LOW, Color.Black, Color.White);
+                var gradient = new SimpleLinearGradient(DaldeDex.Graphics.Graphics.DrawLayerType.HUDLayer, Color.Black, Color.White);
                 gradient.Init();
                 gradient.Scale = new Vector2(2.0f, 0.75f);
                 gradient.Position = Vector2.One;

@@ -26,7 +26,7 @@ namespace Annecto
             {
                 var e = Entity.Create();
 
-                e.Attach( new Drawable( Graphics.DrawLayerType.Backdrop ) );
+                e.Attach( new Drawable( Graphics.DrawLayerType.BackgroundLayer ) );
 
                 e.Drawable.IsDiffuseMapped         = true;
 
@@ -62,7 +62,7 @@ namespace Annecto
 
                 var e = Entity.Create();
 
-                e.Attach( new Emitter( Graphics.DrawLayerType.Backdrop, psys ) );
+                e.Attach( new Emitter( Graphics.DrawLayerType.BackgroundLayer, psys ) );
                 e.ParticleEmitter.EmissionRate          = 3;
                 // Left emitter spawns in a small rectangle on the left side of the screen.
                 e.ParticleEmitter.PositionGenOverride   = Emitter.EmitRectangle( new Vector2(-6.75f, -1.5f), new Vector2(0.4f, 1.1f));
@@ -84,7 +84,7 @@ namespace Annecto
                 psys.velocityScale      = 0.1f;
                 var e = Entity.Create();
 
-                e.Attach( new Emitter( Graphics.DrawLayerType.Backdrop, psys ) );
+                e.Attach( new Emitter( Graphics.DrawLayerType.BackgroundLayer, psys ) );
                 e.ParticleEmitter.EmissionRate          = 4;
                 // Right emitter spawns in a tall rectangle at the right edge.
                 e.ParticleEmitter.PositionGenOverride   = Emitter.EmitRectangle( new Vector2(7.0f, 0.25f ), new Vector2(1.0f, 3.25f) );
@@ -95,7 +95,7 @@ namespace Annecto
             {
                 var e = Entity.Create();
 
-                e.Attach( new Drawable( Graphics.DrawLayerType.Foreground ) );
+                e.Attach( new Drawable( Graphics.DrawLayerType.ForegroundLayer ) );
 
                 e.Drawable.IsGlowMapped         = true;
                 e.Drawable.IsNormalMapped       = false;
@@ -117,7 +117,7 @@ namespace Annecto
             {
                 var e = Entity.Create();
 
-                e.Attach( new Drawable( Graphics.DrawLayerType.Foreground ) );
+                e.Attach( new Drawable( Graphics.DrawLayerType.ForegroundLayer ) );
 
                 e.Drawable.IsDiffuseMapped         = true;
                 e.Drawable.DiffuseMapName          = "Textures/Background/Foreground";

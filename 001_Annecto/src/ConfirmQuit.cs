@@ -30,7 +30,7 @@ namespace Annecto
             Gameplay.UiActions.QQ(m_TransitionActions, null);
 
             Entity background = Entity.Create();
-            background.Attach(new Drawable(Graphics.DrawLayerType.UI));
+            background.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             background.Drawable.DiffuseMapName = "Textures/UI/ConfirmQuit";
             background.Drawable.GlowMapName = "Textures/UI/ConfirmQuit";
             background.Drawable.GlowCoefficient = 0f;

@@ -79,7 +79,7 @@ namespace Annecto
 		protected override void Init ()
 		{
 			Entity background = Entity.Create ();
-			background.Attach (new Drawable (Graphics.DrawLayerType.PARTICLE_EFFECTS));
+			background.Attach (new Drawable (Graphics.DrawLayerType.GameBoardLayer));
 			background.Drawable.DiffuseMapName = "Textures/Misc/White1x1";
 			background.Drawable.IsGlowMapped = true;
 			background.Drawable.IsNormalMapped = false;
@@ -131,7 +131,7 @@ namespace Annecto
 
 			m_Actions.QAction (m_Background, new FadeAlpha (1.0f), 0.0, 1.5);
 
-			Effect.Fire ("Credits", Vector2.Zero, Graphics.DrawLayerType.PARTICLE_EFFECTS, 0.0f, 0.0, 
+			Effect.Fire ("Credits", Vector2.Zero, Graphics.DrawLayerType.GameBoardLayer, 0.0f, 0.0, 
 				new RestrictedActionQueueProxy(m_Actions), LifeLink);
 
 			for (int i = 0; i < m_EntityList.Count; ++i) {

@@ -150,7 +150,7 @@ namespace Annecto
         private static void DebugFlare(Vector2 origin, Vector2 delta, Color color, double lifeTime)
         {
             Entity spark = Entity.Create();
-            spark.Attach(new Drawable(Graphics.DrawLayerType.UI));
+            spark.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             spark.Position = origin;
             spark.Scale = Vector2.One * (9.0f / 13.0f) * 0.125f;
             spark.Drawable.Alpha = 1.0f;

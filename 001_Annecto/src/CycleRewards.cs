@@ -81,7 +81,7 @@ namespace Annecto
                         rewardTextEntity.Position = cycleCenter;
                         rewardTextEntity.Scale = Vector2.One * 0.01f;
                         rewardTextEntity.Attach(new TextObject());
-                        rewardTextEntity.TextObject.Justification = TextObject.JustificationType.Center;
+                        rewardTextEntity.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
                         rewardTextEntity.TextObject.TextColor = rewardVisZ.Color;
                         rewardTextEntity.TextObject.Text = rewardVisZ.Text;
                         rewardTextEntity.TextObject.Alpha = 0f;
@@ -111,7 +111,7 @@ namespace Annecto
                         // such as disease, skip this call.
                         if (!String.IsNullOrEmpty(rewardVisZ.Effect.Name))
                         {
-                            Effect.Fire(rewardVisZ.Effect.Name, cycleCenter, Graphics.DrawLayerType.LightWorld, 0f, offset,
+                            Effect.Fire(rewardVisZ.Effect.Name, cycleCenter, Graphics.DrawLayerType.GameBoardLayer, 0f, offset,
                                 new RestrictedActionQueueProxy(aq), lifeLink, rewardVisZ.Effect.Hook);
                         }
 

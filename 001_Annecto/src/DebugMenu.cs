@@ -54,8 +54,8 @@ namespace Annecto
                 e.Position = ORIGIN - ( Vector2.UnitY * VERT_SPACE * m_Index );
                 e.Scale    = SCALE * Vector2.One;
 
-                e.Attach( new DaldeDex.Graphics.TextObject( Graphics.DrawLayerType.UI ) );
-                e.TextObject.Justification = DaldeDex.Graphics.TextObject.JustificationType.Left;
+                e.Attach( new DaldeDex.Graphics.TextObject( Graphics.DrawLayerType.HUDLayer ) );
+                e.TextObject.Justification = DaldeDex.Graphics.TextObject.JustificationType.TopLeft;
                 e.TextObject.ZOrder        = 1.0f;
                 e.TextObject.FontName      = "SpriteFonts/Pescadero";
                 e.TextObject.Alpha         = 1.0f;
@@ -115,7 +115,7 @@ namespace Annecto
             if( DaldeDex.Entity.Find( m_Background ) == null )
             {
                 var e = DaldeDex.Entity.Create();
-                e.Attach( new DaldeDex.Graphics.Drawable( Graphics.DrawLayerType.UI ) );
+                e.Attach( new DaldeDex.Graphics.Drawable( Graphics.DrawLayerType.HUDLayer ) );
 
                 e.Drawable.DiffuseMapName       = "Textures/Misc/White1x1";
                 e.Drawable.ModulationColor      = Color.Black;

@@ -33,7 +33,7 @@ namespace Annecto
                 {
                     Coord c = new Coord(x, y);
                     Entity ent = Entity.Create();
-                    ent.Attach(new Block(Block.EdgeType.STRAIGHT, Block.Direction.NORTH));
+                    ent.Attach(new Block(Block.EdgeType.Vertical, Block.Direction.Up));
                     Gameplay.SetDrawableBlockProperties(ent);
                     ent.Block.GridPosition = c;
                     ent.Position = Gameplay.BlockToWorld(c);

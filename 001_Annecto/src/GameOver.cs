@@ -32,9 +32,9 @@ namespace Annecto
             Gameplay.UiActions.QQ(m_TransitionActions);
 
             Entity text = Entity.Create();
-            text.Attach(new TextObject(Graphics.DrawLayerType.UI));
+            text.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
             text.TextObject.FontName = "SpriteFonts/Pescadero";
-            text.TextObject.Justification = TextObject.JustificationType.Center;
+            text.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
             text.TextObject.TextColor = Color.White;
             text.TextObject.ZOrder = 1.0f;
             text.TextObject.Alpha = 0f;

@@ -118,14 +118,14 @@ namespace Annecto
 
                 // Edge types after OrthoFour are the diagonal ones. This relies on the enum order
                 // matching the texture name lists, where diag2 to diag4 come last.
-                if (block.Type > Block.EdgeType.OrthoFour)      // Diagonal blocks
+                if (block.Type > Block.EdgeType.OrthogonalFour)      // Diagonal blocks
                 {
                     Block.RotationType rotationType = s_DiagonalEdgeWalkTable[
                        (int)fromDir, (int)toDir, (int)block.Orientation];
 
                     // NoRotation walks in increasing direction order and any other value walks in
                     // decreasing order, so AvoidCompletion is treated the same as Clockwise here.
-                    int dir = (rotationType == Block.RotationType.NoRotation) ? ( 1) : (-1);
+                    int dir = (rotationType == Block.RotationType.None) ? ( 1) : (-1);
                     List<Vector2> blockpoints = new List<Vector2>();
 
                     // Starting one step behind fromDir means the first pass of the loop lands
@@ -139,11 +139,11 @@ namespace Annecto
                         // Wrap 0 and 3 if it goes out of bounds
                         if ((int)iter < 0)
                         {
-                            iter = Block.Direction.DownLeft;
+                            iter = Block.Direction.Down;
                         }
                         else if ((int)iter > 3)
                         {
-                            iter = Block.Direction.UpLeft;
+                            iter = Block.Direction.Right;
                         }
                         blockpoints.Add(DirToVec(iter));
                     } while (iter != toDir);
@@ -198,12 +198,12 @@ namespace Annecto
                 
                 result.StepToNextNode = (SpellDirection)toDir;
                                 
-                if (edge > Block.EdgeType.OrthoFour)      // Diagonal blocks
+                if (edge > Block.EdgeType.OrthogonalFour)      // Diagonal blocks
                 {
                     Block.RotationType rotationType = s_DiagonalEdgeWalkTable[
                        (int)fromDir, (int)toDir, (int)block.Orientation];
 
-                    int dir = (rotationType == Block.RotationType.NoRotation) ? (1) : (-1);
+                    int dir = (rotationType == Block.RotationType.None) ? (1) : (-1);
                     int steps = 0;
 
                     // The step counting mirrors the walk in GetBlockPolyline. Steps counts every
@@ -217,11 +217,11 @@ namespace Annecto
                         // Wrap 0 and 3 if it goes out of bounds
                         if ((int)iter < 0)
                         {
-                            iter = Block.Direction.DownLeft;
+                            iter = Block.Direction.Down;
                         }
                         else if ((int)iter > 3)
                         {
-                            iter = Block.Direction.UpLeft;
+                            iter = Block.Direction.Right;
                         }
                         ++steps;
                     } while (iter != toDir);
@@ -600,9 +600,8 @@ namespace Annecto
         /// <summary>
         /// A matrix that is indexed by X and Y from 0-3, where each is a Block::BlockDirection (with value 0-3) from which an agent has arrived at the current position, 
         /// and where it wants to travel to from there. The value at [X][Y] (where X=Y is ignored, and where these are a reflectional due to requiriment of different entry and exit directions)
-        /// describes what kind of edge you need to travel across to get from X to Y, as represented by the Block.RotationType enum type. A value of Block.RotationType.AvoidCompletion
-        /// indicates that the method should try its best to not let the edge be created at that time, but the method cannot guarantee
-        /// that one will not be created.
+        /// describes what kind of edge you need to travel across to get from X to Y, as represented by the Block.RotationType enum type. A value of Block.RotationType.None
+        /// walks round the block's sides counterclockwise (Right, Up, Left, Down), and Block.RotationType.Right walks them clockwise.
         /// </summary>
         private static Block.RotationType[,,] s_DiagonalEdgeWalkTable = new Block.RotationType[4, 4, 4];
 
@@ -617,31 +616,31 @@ namespace Annecto
             // next phase, and so we don't reference that state.
             SetDiagonalEdgeWalkRow(0, new Block.RotationType[]
             {
-                    Block.RotationType.AvoidCompletion,
-                    Block.RotationType.NoRotation,
-                    Block.RotationType.Clockwise,
-                    Block.RotationType.Clockwise
+                    Block.RotationType.Right,
+                    Block.RotationType.None,
+                    Block.RotationType.Right,
+                    Block.RotationType.Right
             });
             SetDiagonalEdgeWalkRow(1, new Block.RotationType[]
             {
-                    Block.RotationType.Clockwise,
-                    Block.RotationType.AvoidCompletion,
-                    Block.RotationType.Clockwise,
-                    Block.RotationType.Clockwise
+                    Block.RotationType.Right,
+                    Block.RotationType.Right,
+                    Block.RotationType.Right,
+                    Block.RotationType.Right
             });
             SetDiagonalEdgeWalkRow(2, new Block.RotationType[]
             {
-                    Block.RotationType.NoRotation,
-                    Block.RotationType.NoRotation,
-                    Block.RotationType.AvoidCompletion,
-                    Block.RotationType.NoRotation
+                    Block.RotationType.None,
+                    Block.RotationType.None,
+                    Block.RotationType.Right,
+                    Block.RotationType.None
             });
             SetDiagonalEdgeWalkRow(3, new Block.RotationType[]
             {
-                    Block.RotationType.NoRotation,
-                    Block.RotationType.NoRotation,
-                    Block.RotationType.Clockwise,
-                    Block.RotationType.AvoidCompletion
+                    Block.RotationType.None,
+                    Block.RotationType.None,
+                    Block.RotationType.Right,
+                    Block.RotationType.Right
             });
         }
 

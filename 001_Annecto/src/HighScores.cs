@@ -127,7 +127,7 @@ namespace Annecto
             if (Entity.Find(s_Background) == null)
             {
                 var background = Entity.Create();
-                background.Attach(new Drawable(Graphics.DrawLayerType.Ui));
+                background.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 background.Drawable.DiffuseMapName = "Textures/UI/HighScores";
                 background.Drawable.IsGlowMapped = true;
                 background.Drawable.GlowMapName = background.Drawable.DiffuseMapName;
@@ -217,7 +217,7 @@ namespace Annecto
             // Headers are tied to this screen's lifetime, unlike the row text.
             this.LifeLink.AddChild(labelGamertag);
 
-            labelGamertag.Attach(new TextObject(Graphics.DrawLayerType.Ui));
+            labelGamertag.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
             labelGamertag.TextObject.FontName = "SpriteFonts/Pescadero";
             labelGamertag.TextObject.Justification = TextObject.JustificationType.BottomLeft;
             labelGamertag.TextObject.TextColor = TEXT_COLOR_NORMAL;
@@ -236,7 +236,7 @@ namespace Annecto
             m_LabelScore = labelScore.Id;
             this.LifeLink.AddChild(labelScore);
 
-            labelScore.Attach(new TextObject(Graphics.DrawLayerType.Ui));
+            labelScore.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
             labelScore.TextObject.FontName = "SpriteFonts/Pescadero";
             labelScore.TextObject.Justification = TextObject.JustificationType.BottomRight;
             labelScore.TextObject.TextColor = TEXT_COLOR_NORMAL;
@@ -255,7 +255,7 @@ namespace Annecto
             m_LabelLevel = labelLevel.Id;
             this.LifeLink.AddChild(labelLevel);
 
-            labelLevel.Attach(new TextObject(Graphics.DrawLayerType.Ui));
+            labelLevel.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
             labelLevel.TextObject.FontName = "SpriteFonts/Pescadero";
             labelLevel.TextObject.Justification = TextObject.JustificationType.BottomRight;
             labelLevel.TextObject.TextColor = TEXT_COLOR_NORMAL;
@@ -377,9 +377,9 @@ namespace Annecto
 
                 var gamertagTextEntity = Entity.Create();
                 GamertagTextId = gamertagTextEntity.Id;
-                gamertagTextEntity.Attach(new TextObject(Graphics.DrawLayerType.Ui));
+                gamertagTextEntity.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
                 gamertagTextEntity.TextObject.FontName = "SpriteFonts/Pescadero";
-                gamertagTextEntity.TextObject.Justification = TextObject.JustificationType.CenterLeft;
+                gamertagTextEntity.TextObject.Justification = TextObject.JustificationType.MiddleLeft;
                 gamertagTextEntity.TextObject.Text = record.Gamertag;
                 gamertagTextEntity.TextObject.ZOrder = 0.4f;
                 gamertagTextEntity.Scale = LIST_TEXT_SCALE;
@@ -388,9 +388,9 @@ namespace Annecto
 
                 var scoreTextEntity = Entity.Create();
                 ScoreTextId = scoreTextEntity.Id;
-                scoreTextEntity.Attach(new TextObject(Graphics.DrawLayerType.Ui));
+                scoreTextEntity.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
                 scoreTextEntity.TextObject.FontName = "SpriteFonts/Pescadero";
-                scoreTextEntity.TextObject.Justification = TextObject.JustificationType.CenterRight;
+                scoreTextEntity.TextObject.Justification = TextObject.JustificationType.MiddleRight;
                 // Invariant culture keeps the digits free of locale-specific group separators.
                 scoreTextEntity.TextObject.Text = record.Score.ToString(CultureInfo.InvariantCulture);
                 scoreTextEntity.TextObject.ZOrder = 0.4f;
@@ -400,9 +400,9 @@ namespace Annecto
 
                 var levelTextEntity = Entity.Create();
                 LevelTextId = levelTextEntity.Id;
-                levelTextEntity.Attach(new TextObject(Graphics.DrawLayerType.Ui));
+                levelTextEntity.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
                 levelTextEntity.TextObject.FontName = "SpriteFonts/Pescadero";
-                levelTextEntity.TextObject.Justification = TextObject.JustificationType.CenterRight;
+                levelTextEntity.TextObject.Justification = TextObject.JustificationType.MiddleRight;
                 levelTextEntity.TextObject.Text = record.LevelReached.ToString(CultureInfo.InvariantCulture);
                 levelTextEntity.TextObject.ZOrder = 0.4f;
                 levelTextEntity.Scale = LIST_TEXT_SCALE;
@@ -415,7 +415,7 @@ namespace Annecto
                     // Create the "new-high-score" bar.
                     var newBg = Entity.Create();
                     NewBarId = newBg.Id;
-                    newBg.Attach(new Drawable(Graphics.DrawLayerType.Ui));
+                    newBg.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                     newBg.Drawable.IsDiffuseMapped = true;
                     newBg.Drawable.DiffuseMapName = "Textures/UI/HighScoresNewBar";
                     newBg.Drawable.GlowCoefficient = 0f;

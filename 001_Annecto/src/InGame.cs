@@ -167,7 +167,7 @@ namespace Annecto
 
 				// For any winding other than CCW, the step is overwritten to point at the previous
 				// block, so the pattern reads the same direction whatever the winding.
-				if (completedCycle.Winding != Block.CycleWinding.CCW)
+				if (completedCycle.Winding != Block.CycleWinding.Counterclockwise)
 				{
 					Coord diff = Block.FromId(blocks[prevIndex]).GridPosition - thisBlock.GridPosition;
 					completedCycle.SpellPattern[i].StepToNextNode = (SpellDirection)(Block.Direction)diff;
@@ -277,7 +277,7 @@ namespace Annecto
 				// replace. Continuing would score blocks that no longer exist.
 				if (b == null) { throw new InvalidOperationException("Looks like a cycle was completed the frame before the level ended!"); }
 				blocksInCycle.Add(b);
-				b.BlockState = Block.BlockGameState.UI_BLOCK;
+				b.BlockState = Block.BlockGameState.CyclePath;
 				// Path blocks are worth 101 and interior blocks 503. A 4-block loop with 1
 				// interior block scores 4*101 + 503 = 907 before the combo multiplier.
 				cycleScore += 101;
@@ -285,7 +285,7 @@ namespace Annecto
 			foreach (Block b in completedCycle.InteriorBlocks)
 			{
 				blocksInCycle.Add(b);
-				b.BlockState = Block.BlockGameState.UI_INTERIOR_BLOCK;
+				b.BlockState = Block.BlockGameState.CycleInterior;
 				cycleScore += 503;
 			}
 
@@ -593,7 +593,7 @@ namespace Annecto
 				uint blockId = block.OwnerId;
 				Coord blockPos = block.GridPosition;
 				// Rotated blocks can't be moved, that's just cheating
-				block.BlockState = Block.BlockGameState.UI_SELECTABLE;
+				block.BlockState = Block.BlockGameState.Rotating;
 				block.LogicalRotate(m_Board, rotationType, false);
 				// Scaling constants
 				Vector2 idleScale = Vector2.One * Gameplay.REGULAR_BLOCK_DRAW_SCALE;
@@ -681,7 +681,7 @@ namespace Annecto
 
 						if (asdf != null)
 						{
-							asdf.Block.BlockState = Block.BlockGameState.TICKING;
+							asdf.Block.BlockState = Block.BlockGameState.Normal;
 							asdf.Drawable.ZOrder = .5f;
 						}
 
@@ -783,7 +783,7 @@ namespace Annecto
                     }
                 }, fallDelay + fallDuration);
             // GridPosition is set right away, while the board insert waits for insertDelay.
-            fallingBlock.BlockState = Block.BlockGameState.COMPACTING;
+            fallingBlock.BlockState = Block.BlockGameState.Falling;
             fallingBlock.GridPosition = fallToHere;
 
             // Drop the block into the board as it lands
@@ -792,7 +792,7 @@ namespace Annecto
                     Entity fallingEntity = Entity.Find(fallingBlockId);
                     if (fallingEntity != null)
                     {
-                        fallingEntity.Block.BlockState = Block.BlockGameState.TICKING;
+                        fallingEntity.Block.BlockState = Block.BlockGameState.Normal;
 
                         // A cursed block that suspends from the board lands without being
                         // inserted.
@@ -824,8 +824,8 @@ namespace Annecto
                                 if (!cycleInProgress)
                                 {
                                     Block.BlockGameState blockState = block.Block.BlockState;
-                                    if (blockState != Block.BlockGameState.UI_INTERIOR_BLOCK
-                                        && blockState != Block.BlockGameState.UI_BLOCK)
+                                    if (blockState != Block.BlockGameState.CycleInterior
+                                        && blockState != Block.BlockGameState.CyclePath)
                                     {
                                         onLand();
                                     }
@@ -1370,7 +1370,7 @@ namespace Annecto
 		{
 			// Darken the scene with the curtain
 			Entity curtain = Entity.Create();
-			curtain.Attach(new Drawable(Graphics.DrawLayerType.UI));
+			curtain.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
 			curtain.Drawable.IsDiffuseMapped = true;
 			curtain.Drawable.IsGlowMapped = false;
 			curtain.Drawable.IsLit = false;

@@ -237,7 +237,7 @@ namespace Annecto
                 spawnedEntity.Position = Gameplay.BlockToWorld(spawnCoord);
                 SpawnType spawnType = LevelManager.SelectSpawnType(projectedLandingCoord, board, curseAllowed);
 
-                Block.EdgeType edgeType = Block.EdgeType.DIAGONAL;
+                Block.EdgeType edgeType = Block.EdgeType.DiagonalFour;
                 // Spawn types below STANDARD_MAX share their numbering with the edge types, so
                 // they are cast directly.
                 if ((int)spawnType < (int)SpawnType.STANDARD_MAX)
@@ -250,10 +250,10 @@ namespace Annecto
                     {
                         case SpawnType.CurseFrost:
                         case SpawnType.CurseDisease:
-                            edgeType = Block.EdgeType.RAINBOW;
+                            edgeType = Block.EdgeType.OrthogonalFour;
                             break;
                         case SpawnType.CurseDoom:
-                            edgeType = Block.EdgeType.DIAGONAL;
+                            edgeType = Block.EdgeType.DiagonalFour;
                             break;
                     }
                 }

@@ -78,7 +78,7 @@ namespace Annecto
                     m_ScrollId = scrollEntity.Id;
                     inGameState.LifeLink.AddChild(scrollEntity);
 
-                    scrollEntity.Attach(new Drawable(Graphics.DrawLayerType.Start));
+                    scrollEntity.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                     scrollEntity.Drawable.IsDiffuseMapped = true;
                     scrollEntity.Drawable.DiffuseMapName = "Textures/UI/LevelUp";
                     scrollEntity.Drawable.ModulationColor = Color.White;
@@ -116,7 +116,7 @@ namespace Annecto
                     Effect.Fire(
                     "LevelTransition",
                     -3.5f * Vector2.UnitX,
-                    Graphics.DrawLayerType.Background,
+                    Graphics.DrawLayerType.ForegroundLayer,
                     0,
                     0,
                     new RestrictedActionQueueProxy(m_Actions),
@@ -124,7 +124,7 @@ namespace Annecto
                     Effect.Fire(
                     "LevelTransition",
                     -1.75f * Vector2.UnitX,
-                    Graphics.DrawLayerType.Background,
+                    Graphics.DrawLayerType.ForegroundLayer,
                     0,
                     0.2,
                     new RestrictedActionQueueProxy(m_Actions),
@@ -132,7 +132,7 @@ namespace Annecto
                     Effect.Fire(
                     "LevelTransition",
                     0f * Vector2.UnitX,
-                    Graphics.DrawLayerType.Background,
+                    Graphics.DrawLayerType.ForegroundLayer,
                     0,
                     0.4,
                     new RestrictedActionQueueProxy(m_Actions),
@@ -140,7 +140,7 @@ namespace Annecto
                     Effect.Fire(
                     "LevelTransition",
                     1.75f * Vector2.UnitX,
-                    Graphics.DrawLayerType.Background,
+                    Graphics.DrawLayerType.ForegroundLayer,
                     0,
                     0.6,
                     new RestrictedActionQueueProxy(m_Actions),
@@ -148,7 +148,7 @@ namespace Annecto
                     Effect.Fire(
                     "LevelTransition",
                     3.5f * Vector2.UnitX,
-                    Graphics.DrawLayerType.Background,
+                    Graphics.DrawLayerType.ForegroundLayer,
                     0,
                     0.8,
                     new RestrictedActionQueueProxy(m_Actions),
@@ -180,7 +180,7 @@ namespace Annecto
                     blackoutEntity = Entity.Create();
                     inGameState.LifeLink.AddChild(blackoutEntity);
 
-                    blackoutEntity.Attach(new Drawable(Graphics.DrawLayerType.Background));
+                    blackoutEntity.Attach(new Drawable(Graphics.DrawLayerType.ForegroundLayer));
                     blackoutEntity.Drawable.IsDiffuseMapped = true;
                     blackoutEntity.Drawable.DiffuseMapName = "Textures/Misc/White1x1";
                     blackoutEntity.Drawable.ModulationColor = Color.Black;
@@ -327,10 +327,10 @@ namespace Annecto
                             m_TextIds.Add(entity.Id);
                             inGameState.LifeLink.AddChild(entity);
 
-                            entity.Attach(new TextObject(Graphics.DrawLayerType.Start));
+                            entity.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
                             entity.TextObject.AutoScaleLength = true;
                             entity.TextObject.FontName = "SpriteFonts/Pescadero";
-                            entity.TextObject.Justification = TextObject.JustificationType.RightBottom; // this is an anchor, seeing as how we don't have a corner origin
+                            entity.TextObject.Justification = TextObject.JustificationType.BottomRight; // this is an anchor, seeing as how we don't have a corner origin
                             entity.TextObject.Text = infoTextLines[i].Key + ":";
                             entity.TextObject.TextColor = textColor;
                             entity.TextObject.ZOrder = 0.10f;
@@ -363,10 +363,10 @@ namespace Annecto
                             m_TextIds.Add(entity.Id);
                             inGameState.LifeLink.AddChild(entity);
 
-                            entity.Attach(new TextObject(Graphics.DrawLayerType.Start));
+                            entity.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
                             entity.TextObject.AutoScaleLength = true;
                             entity.TextObject.FontName = "SpriteFonts/Pescadero";
-                            entity.TextObject.Justification = TextObject.JustificationType.LeftBottom; // this is an anchor, seeing as how we don't have a corner origin
+                            entity.TextObject.Justification = TextObject.JustificationType.BottomLeft; // this is an anchor, seeing as how we don't have a corner origin
                             entity.TextObject.Text = infoTextLines[i].Value;
                             entity.TextObject.TextColor = textColor;
                             entity.TextObject.ZOrder = 0.10f;

@@ -84,7 +84,7 @@ namespace Annecto
                 float lominatedWidth = segmentLength * scaleFactor;
                 float partialWidth = m_Value - colorIndex * segmentLength;
                 float nStarted = partialWidth * scaleFactor;
-                SimpleLinearGradient gradient = new SimpleLinearGradient(Graphics.DrawLayerType.LOW, m_Colors[colorIndex], middle);
+                SimpleLinearGradient gradient = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_Colors[colorIndex], middle);
                 gradient.Init();
                 gradient.Position = m_Position - new Vector2(nStarted * 0.5f, 0);
                 gradient.Scale = new Vector2(nStarted, m_Scale.Y);
@@ -93,7 +93,7 @@ namespace Annecto
                 // solid right-colour strip.
                 if (m_Value >= 1f)
                 {
-                    SimpleLinearGradient gradient2 = new SimpleLinearGradient(Graphics.DrawLayerType.LOW, m_RightColor, m_RightColor);
+                    SimpleLinearGradient gradient2 = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_RightColor, m_RightColor);
                     gradient2.Init();
                     float start = gradient.Position.X + gradient.Scale.X * 0.5f;
                     float end = m_Position.X + m_Scale.X * 0.5f;
@@ -106,7 +106,7 @@ namespace Annecto
                 {
                     float leftPoint = m_Position.X - m_Scale.X * 0.5f + i * lominatedWidth;
                     float rightPoint = leftPoint + lominatedWidth;
-                    SimpleLinearGradient grad = new SimpleLinearGradient(Graphics.DrawLayerType.LOW, m_Colors[i], m_Colors[i + 1]);
+                    SimpleLinearGradient grad = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_Colors[i], m_Colors[i + 1]);
                     grad.Init();
                     grad.Position = new Vector2((leftPoint + rightPoint) * 0.5f, m_Position.Y);
                     grad.Scale = new Vector2(lominatedWidth, m_Scale.Y);
@@ -122,7 +122,7 @@ namespace Annecto
 
                 float nStarted = rPartial * scaleFactor;
 
-                SimpleLinearGradient gradient = new SimpleLinearGradient(Graphics.DrawLayerType.LOW, middle, m_Colors[colorIndex + 1]);
+                SimpleLinearGradient gradient = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, middle, m_Colors[colorIndex + 1]);
                 gradient.Init();
                 gradient.Position = m_Position + new Vector2(nStarted * 0.5f, 0);
                 gradient.Scale = new Vector2(nStarted, m_Scale.Y);
@@ -132,7 +132,7 @@ namespace Annecto
                 // strip.
                 if (m_Value <= 0)
                 {
-                    SimpleLinearGradient gradient2 = new SimpleLinearGradient(Graphics.DrawLayerType.LOW, m_LeftColor, m_LeftColor);
+                    SimpleLinearGradient gradient2 = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_LeftColor, m_LeftColor);
                     gradient2.Init();
                     float start = m_Position.X - m_Scale.X * 0.5f;
                     float end = gradient.Position.X - gradient.Scale.X * 0.5f;
@@ -147,7 +147,7 @@ namespace Annecto
                 {
                     float leftPoint = m_Position.X + nStarted + (i - colorIndex - 1) * lominatedWidth;
                     float rightPoint = leftPoint + lominatedWidth;
-                    SimpleLinearGradient grad = new SimpleLinearGradient(Graphics.DrawLayerType.LOW, m_Colors[i], m_Colors[i + 1]);
+                    SimpleLinearGradient grad = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_Colors[i], m_Colors[i + 1]);
                     grad.Init();
                     grad.Position = new Vector2((leftPoint + rightPoint) * 0.5f, m_Position.Y);
                     grad.Scale = new Vector2(lominatedWidth, m_Scale.Y);

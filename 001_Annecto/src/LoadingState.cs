@@ -324,7 +324,7 @@ namespace Annecto
 			// to cover the whole view, and a ZOrder of 0.998 sorts it relative to the animation's
 			// 0.999.
 			Entity backGround = Entity.Create();
-			backGround.Attach(new Drawable(DaldeDex.Graphics.Graphics.DrawLayerType.Unlitted));
+			backGround.Attach(new Drawable(DaldeDex.Graphics.Graphics.DrawLayerType.HUDLayer));
 			backGround.Drawable.ModulationColor = Microsoft.Xna.Framework.Color.Black;
 			backGround.Drawable.Alpha = 1;
 			backGround.Drawable.EmitGodRays = true;
@@ -344,7 +344,7 @@ namespace Annecto
 			m_Background = backGround.Id;
 
 			Entity animEntity = Entity.Create();
-			animEntity.Attach(new Drawable(DaldeDex.Graphics.Graphics.DrawLayerType.Unlitted));
+			animEntity.Attach(new Drawable(DaldeDex.Graphics.Graphics.DrawLayerType.HUDLayer));
 			animEntity.Drawable.IsGlowMapped = false;
 			animEntity.Drawable.IsNormalMapped = false;
 			animEntity.Drawable.IsLit = false;

@@ -57,7 +57,7 @@ namespace Annecto
                 entity.Position = ORIGIN - Vector2.UnitY * VERT_SPACE * m_Index;
                 entity.Scale = new Vector2(SCALE);
                 entity.Attach(new TextObject());
-                entity.TextObject.Justification = TextObject.JustificationType.Center;
+                entity.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
                 entity.TextObject.TextColor = (Color)Colors.MenuChoiceNormal;
                 entity.TextObject.ZOrder = 0.3f;
                 entity.TextObject.FontName = "SpriteFonts/Pescadero";
@@ -220,7 +220,7 @@ namespace Annecto
             {
                 // Bracket is over first selection
                 Entity e = Entity.Create();
-                e.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                e.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 e.Drawable.DiffuseMapName = "Textures/UI/BracketMainMenu";
                 e.Drawable.IsGlowMapped = true;
                 e.Drawable.GlowMapName = "Textures/UI/BracketMainMenu";

@@ -52,7 +52,7 @@ namespace Annecto
             if (Entity.Find(m_Background) == null)
             {
                 Entity e = Entity.Create();
-                e.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                e.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 e.Drawable.DiffuseMapName = "Textures/UI/options";
                 e.Drawable.IsGlowMapped = true;
                 e.Drawable.GlowMapName = "Textures/UI/options";
@@ -69,7 +69,7 @@ namespace Annecto
             if (Entity.Find(m_Bracket) == null)
             {
                 Entity e = Entity.Create();
-                e.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                e.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 e.Drawable.DiffuseMapName = "Textures/UI/BracketSmallMenu";
                 e.Drawable.IsGlowMapped = true;
                 e.Drawable.GlowMapName = "Textures/UI/BracketSmallMenu";
@@ -369,8 +369,8 @@ namespace Annecto
                 // at y = 1.6 - 2.4 = -0.8.
                 entity.Position = ORIGIN - Vector2.UnitY * VERT_SPACE * m_Index;
                 entity.Scale = new Vector2(SCALE);
-                entity.Attach(new TextObject(Graphics.DrawLayerType.UI));
-                entity.TextObject.Justification = TextObject.JustificationType.CenterRight;
+                entity.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
+                entity.TextObject.Justification = TextObject.JustificationType.MiddleRight;
                 entity.TextObject.TextColor = Colors.MenuChoiceNormal;
                 entity.TextObject.ZOrder = 0.30f;
                 entity.TextObject.FontName = "SpriteFonts/Pescadero";

@@ -108,7 +108,7 @@ namespace Annecto
             if (Entity.Find(m_Background) == null)
             {
                 Entity background = Entity.Create();
-                background.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                background.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 background.Drawable.DiffuseMapName = "Textures/UI/pausemenu";
                 background.Drawable.IsGlowMapped = true;
                 background.Drawable.GlowMapName = "Textures/UI/pausemenu";
@@ -126,7 +126,7 @@ namespace Annecto
             if (Entity.Find(m_Bracket) == null)
             {
                 Entity bracket = Entity.Create();
-                bracket.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                bracket.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 bracket.Drawable.DiffuseMapName = "Textures/UI/BracketSmallMenu";
                 bracket.Drawable.IsGlowMapped = true;
                 bracket.Drawable.GlowMapName = "Textures/UI/BracketSmallMenu";
@@ -357,8 +357,8 @@ namespace Annecto
                 // 2.4 - 4 * 0.96 = -1.44.
                 entity.Position = ORIGIN - Vector2.UnitY * VERT_SPACE * m_Index;
                 entity.Scale = new Vector2(SCALE);
-                entity.Attach(new TextObject(Graphics.DrawLayerType.UI));
-                entity.TextObject.Justification = TextObject.JustificationType.Center;
+                entity.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
+                entity.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
                 entity.TextObject.TextColor = (Color)Colors.MenuChoiceNormal;
                 entity.TextObject.ZOrder = 0.3f;
                 entity.TextObject.FontName = "SpriteFonts/Pescadero";

@@ -34,7 +34,7 @@ namespace Annecto
 
         static readonly Vector2 SPELL_TEXT_OFFSET = SPELL_PIC_OFFSET + Vector2.UnitX * SPELL_PIC_SCALE.X / 2.0f;
         static readonly Vector2 SPELL_TEXT_SCALE = new Vector2(1.0f, 0.4f);
-        static readonly TextObject.JustificationType SPELL_TEXT_ALIGN = TextObject.JustificationType.XLeftYCenter;
+        static readonly TextObject.JustificationType SPELL_TEXT_ALIGN = TextObject.JustificationType.MiddleLeft;
 
         static readonly Vector2 SPIDER_NORMAL_OFFSET = new Vector2(1.75f, -1.3375f);
         static readonly Vector2 SPIDER_FLIPPED_OFFSET = new Vector2(-0.975f, -1.3375f);
@@ -700,7 +700,7 @@ namespace Annecto
                 // This is a deferred query, so each FirstOrDefault below sees the current cleared
                 // blocks.
                 var clearedBlocks = from Block b in Entity.AllBlocks
-                                                where b.BlockState == Block.BlockGameState.Cleared
+                                                where b.BlockState == Block.BlockGameState.Falling
                                                 select b;
                 while (acidTarget.y >= -5)
                 {
@@ -871,7 +871,7 @@ namespace Annecto
         bool CastShield(Board board, InGame inGameState)
         {
             var clearedBlocks = from Block b in Entity.AllBlocks
-                                where b.BlockState == Block.BlockGameState.Cleared
+                                where b.BlockState == Block.BlockGameState.Falling
                                 select b;
             for (int i = 0; i < 11; ++i)
             {
@@ -1011,7 +1011,7 @@ namespace Annecto
             // create panel (with glowing selection box)
             string panelTexName = (m_StatusPanelSignX == -1) ? "Textures/UI/transform_flipped" : "Textures/UI/transform";
             Entity panel = Entity.Create();
-            panel.Attach(new Drawable(Graphics.DrawLayerType.UI));
+            panel.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             panel.Drawable.IsDiffuseMapped = true;
             panel.Drawable.IsGlowMapped = false;
             panel.Drawable.IsNormalMapped = false;
@@ -1027,7 +1027,7 @@ namespace Annecto
             panel.Scale = statusPanel.Scale;
             
             Entity panelGlow = Entity.Create();
-            panelGlow.Attach(new Drawable(Graphics.DrawLayerType.UI));
+            panelGlow.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             panelGlow.Drawable.IsDiffuseMapped = false;
             panelGlow.Drawable.IsGlowMapped = false; // not starting with any glow
             panelGlow.Drawable.HackSetPreScaleAndTextureRectForGlowMap();
@@ -1087,23 +1087,23 @@ namespace Annecto
             {
                 switch(element.TextObject.Justification)
                 {
-                    case TextObject.JustificationType.XLeftYCenter:
-                        element.TextObject.Justification = TextObject.JustificationType.XRightYCenter;
+                    case TextObject.JustificationType.MiddleLeft:
+                        element.TextObject.Justification = TextObject.JustificationType.MiddleRight;
                         break;
-                    case TextObject.JustificationType.XRightYCenter:
-                        element.TextObject.Justification = TextObject.JustificationType.XLeftYCenter;
+                    case TextObject.JustificationType.MiddleRight:
+                        element.TextObject.Justification = TextObject.JustificationType.MiddleLeft;
                         break;
-                    case TextObject.JustificationType.XLeftYBottom:
-                        element.TextObject.Justification = TextObject.JustificationType.XRightYBottom;
+                    case TextObject.JustificationType.BottomLeft:
+                        element.TextObject.Justification = TextObject.JustificationType.BottomRight;
                         break;
-                    case TextObject.JustificationType.XRightYBottom:
-                        element.TextObject.Justification = TextObject.JustificationType.XLeftYBottom;
+                    case TextObject.JustificationType.BottomRight:
+                        element.TextObject.Justification = TextObject.JustificationType.BottomLeft;
                         break;
-                    case TextObject.JustificationType.XLeftYTop:
-                        element.TextObject.Justification = TextObject.JustificationType.XRightYTop;
+                    case TextObject.JustificationType.TopLeft:
+                        element.TextObject.Justification = TextObject.JustificationType.TopRight;
                         break;
-                    case TextObject.JustificationType.XRightYTop:
-                        element.TextObject.Justification = TextObject.JustificationType.XLeftYTop;
+                    case TextObject.JustificationType.TopRight:
+                        element.TextObject.Justification = TextObject.JustificationType.TopLeft;
                         break;
                 }
             }
@@ -1210,7 +1210,7 @@ namespace Annecto
                 Entity gamerTag = Entity.Create();
                 m_GamerTagEntityId = gamerTag.Id;
                 gamerTag.Attach(new TextObject());
-                gamerTag.TextObject.Justification = TextObject.JustificationType.XCenterYCenter;
+                gamerTag.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
                 gamerTag.TextObject.TextColor = Colors.StatusTextNormal;
                 gamerTag.TextObject.FontName = "SpriteFonts/Pescadero";
                 gamerTag.TextObject.Text = m_Name;
@@ -1262,7 +1262,7 @@ namespace Annecto
                 spellControl.Drawable.Alpha = 0.0f;
 
                 Entity spider = Entity.Create();
-                spider.Attach(new Drawable(Graphics.DrawLayerType.Effects));
+                spider.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 spider.Drawable.IsGlowMapped = true;
                 spider.Drawable.IsNormalMapped = false;
                 spider.Drawable.GlowMapName = "Textures/Misc/white";
@@ -1300,7 +1300,7 @@ namespace Annecto
                 Entity score = Entity.Create();
                 m_ScoreTextEntityId = score.Id;
                 score.Attach(new TextObject());
-                score.TextObject.Justification = TextObject.JustificationType.XCenterYCenter;
+                score.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
                 score.TextObject.ZOrder = 0.5f;
                 score.TextObject.TextColor = Colors.StatusTextNormal;
                 score.Position = m_StatusPanelCenter + new Vector2(0.084615365f, -2.0f);
@@ -1581,20 +1581,20 @@ namespace Annecto
             // they have a selection & they're trying to use the corresponding block position
             if (Gameplay.IsTriggered(Index, Buttons.Y) || Gameplay.IsTriggered(Index, Buttons.A))
             {
-                Block.EdgeType edgeType = Block.EdgeType.CLEAR;
+                Block.EdgeType edgeType = Block.EdgeType.None;
                 switch (m_WishSelection)
                 {
                     case WishSelection.Down:
-                        edgeType = Block.EdgeType.DOWN;
+                        edgeType = Block.EdgeType.OrthogonalFour;
                         break;
                     case WishSelection.Left:
-                        edgeType = Block.EdgeType.LEFT;
+                        edgeType = Block.EdgeType.OrthogonalThree;
                         break;
                     case WishSelection.Up:
-                        edgeType = Block.EdgeType.UP;
+                        edgeType = Block.EdgeType.Vertical;
                         break;
                     case WishSelection.Right:
-                        edgeType = Block.EdgeType.RIGHT;
+                        edgeType = Block.EdgeType.OrthogonalTwo;
                         break;
                     default: // do nothing, when it's None
                         break;
@@ -1907,7 +1907,7 @@ namespace Annecto
 
                 if (ControlRotateLeft())
                 {
-                    inGameState.RotateBlock(this, Block.RotationType.LEFT);
+                    inGameState.RotateBlock(this, Block.RotationType.Left);
                     if (OnBlockRotate != null)
                     {
                         OnBlockRotate();
@@ -1915,7 +1915,7 @@ namespace Annecto
                 }
                 if (ControlRotateRight())
                 {
-                    inGameState.RotateBlock(this, Block.RotationType.RIGHT);
+                    inGameState.RotateBlock(this, Block.RotationType.Right);
                     if (OnBlockRotate != null)
                     {
                         OnBlockRotate();

@@ -26,7 +26,7 @@ namespace Annecto
             Entity text = Entity.Create();
             text.Attach(new TextObject());
             text.Scale = Vector2.One;
-            text.TextObject.Justification = TextObject.JustificationType.Center;
+            text.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
             text.TextObject.ZOrder = 1.0f;
             text.TextObject.TextColor = Color.White;
             text.TextObject.Alpha = 0.0f;

@@ -35,7 +35,7 @@ namespace Annecto
             Gameplay.UiActions.QQ(m_TransitionActions);
 
             Entity background = Entity.Create();
-            background.Attach(new Drawable(Graphics.DrawLayerType.Ui));
+            background.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             background.Drawable.DiffuseMapName = "Textures/UI/ScreenRectInstructions";
             background.Drawable.GlowMapName = "Textures/UI/ScreenRectInstructions";
             background.Drawable.GlowCoefficient = 0.0f;
@@ -52,7 +52,7 @@ namespace Annecto
             m_Background = background.Id;
 
             Entity fade = Entity.Create();
-            fade.Attach(new Drawable(Graphics.DrawLayerType.PostUi));
+            fade.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             fade.Drawable.IsDiffuseMapped = true;
             fade.Drawable.DiffuseMapName = "Textures/Misc/ScreenOutline";
             fade.Drawable.ModulationColor = Color.Yellow;

@@ -88,7 +88,7 @@ namespace Annecto
                             if (completeCycle.SpellPattern[j].Equals(spellPattern[0]))
                             {
                                 int j2 = j;
-                                int delta = completeCycle.Winding == Block.CycleWinding.CLOCKWISE ? 1 : -1;
+                                int delta = completeCycle.Winding == Block.CycleWinding.Clockwise ? 1 : -1;
 
                                 bool matches = true;
                                 for (int k = 0; k < spellPattern.Length; ++k)

@@ -167,7 +167,7 @@ namespace Annecto
             if (Entity.Find(s_Background) == null)
             {
                 var background = Entity.Create();
-                background.Attach(new Drawable(Graphics.DrawLayerType.OrthographicProjection));
+                background.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 background.Drawable.DiffuseMapName = "Textures/UI/spellbook";
                 background.Drawable.IsGlowMapped = true;
                 background.Drawable.GlowMapName = "Textures/UI/spellbook";
@@ -305,9 +305,9 @@ namespace Annecto
 
             var labelSpells = Entity.Create();
             m_LabelSpells = labelSpells.Id;
-            labelSpells.Attach(new TextObject(Graphics.DrawLayerType.OrthographicProjection));
+            labelSpells.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
             labelSpells.TextObject.FontName = "SpriteFonts/Pescadero";
-            labelSpells.TextObject.Justification = TextObject.JustificationType.LeftBaseline;
+            labelSpells.TextObject.Justification = TextObject.JustificationType.BottomLeft;
             labelSpells.TextObject.TextColor = TEXT_COLOR_NORMAL;
             labelSpells.TextObject.ZOrder = 0.4F;
             labelSpells.TextObject.Text = "Spells";
@@ -320,9 +320,9 @@ namespace Annecto
 
             var labelCurses = Entity.Create();
             m_LabelCurses = labelCurses.Id;
-            labelCurses.Attach(new TextObject(Graphics.DrawLayerType.OrthographicProjection));
+            labelCurses.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
             labelCurses.TextObject.FontName = "SpriteFonts/Pescadero";
-            labelCurses.TextObject.Justification = TextObject.JustificationType.LeftBaseline;
+            labelCurses.TextObject.Justification = TextObject.JustificationType.BottomLeft;
             labelCurses.TextObject.TextColor = TEXT_COLOR_NORMAL;
             labelCurses.TextObject.ZOrder = 0.4F;
             labelCurses.TextObject.Text = "Curses";
@@ -644,7 +644,7 @@ namespace Annecto
                 var icon = Entity.Create();
                 IconId = icon.Id;
 
-                icon.Attach(new Drawable(Graphics.DrawLayerType.OrthographicProjection));
+                icon.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 icon.Drawable.IsDiffuseMapped = true;
                 icon.Drawable.DiffuseMapName = iconTextureName;
                 icon.Drawable.GlowCoefficient = 0.0F;
@@ -662,9 +662,9 @@ namespace Annecto
                 var text = Entity.Create();
                 TextId = text.Id;
 
-                text.Attach(new TextObject(Graphics.DrawLayerType.OrthographicProjection));
+                text.Attach(new TextObject(Graphics.DrawLayerType.HUDLayer));
                 text.TextObject.FontName = "SpriteFonts/Pescadero";
-                text.TextObject.Justification = TextObject.JustificationType.LeftMiddle;
+                text.TextObject.Justification = TextObject.JustificationType.MiddleLeft;
                 text.TextObject.Text = displayName;
                 text.TextObject.ZOrder = 0.4F;
                 text.Scale = LIST_TEXT_SCALE;
@@ -690,7 +690,7 @@ namespace Annecto
                 var description = Entity.Create();
                 DescriptionIds.Add(description.Id);
 
-                description.Attach(new Drawable(Graphics.DrawLayerType.OrthographicProjection));
+                description.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                 description.Drawable.IsDiffuseMapped = true;
                 description.Drawable.DiffuseMapName = descTextureName;
                 description.Drawable.IsGlowMapped = false;

@@ -22,7 +22,7 @@ namespace Annecto
             Gameplay.UiActions.QQ(m_TransitionActions);
 
             Entity logo = Entity.Create();
-            logo.Attach(new Drawable(Graphics.DrawLayerType.UI));
+            logo.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             logo.Drawable.DiffuseMapName = "Textures/Splash/TeamLogo";
             logo.Drawable.GlowMapName = "Textures/Splash/TeamLogoGlow";
             logo.Drawable.GlowCoefficient = 0f;

@@ -39,7 +39,7 @@ namespace Annecto
         private uint CreateLine ()
         {
             Entity line = Entity.Create ();
-            line.Attach (new Drawable (Graphics.DrawLayerType.PARTICLE_EFFECTS));
+            line.Attach (new Drawable (Graphics.DrawLayerType.GameBoardLayer));
             line.Drawable.IsDiffuseMapped = true;
             line.Drawable.IsGlowMapped = false;
             line.Drawable.IsLit = false;

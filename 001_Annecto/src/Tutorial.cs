@@ -330,7 +330,7 @@ namespace Annecto
                             if (step.HasArrow == true)
                             {
                                 Entity arrowEntity = Entity.Create();
-                                arrowEntity.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                                arrowEntity.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                                 arrowEntity.Drawable.IsDiffuseMapped = true;
                                 arrowEntity.Drawable.IsGlowMapped = false;
                                 arrowEntity.Drawable.IsLit = false;
@@ -348,7 +348,7 @@ namespace Annecto
                             }
 
                             Entity textEntity = Entity.Create();
-                            textEntity.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                            textEntity.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                             textEntity.Drawable.IsDiffuseMapped = true;
                             textEntity.Drawable.IsGlowMapped = false;
                             textEntity.Drawable.IsLit = false;
@@ -363,7 +363,7 @@ namespace Annecto
                             if (step.AllowSkip == true)
                             {
                                 Entity skipEntity = Entity.Create();
-                                skipEntity.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                                skipEntity.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                                 skipEntity.Drawable.IsDiffuseMapped = true;
                                 skipEntity.Drawable.IsGlowMapped = false;
                                 skipEntity.Drawable.IsLit = false;
@@ -381,7 +381,7 @@ namespace Annecto
                             }
 
                             Entity scrollEntity = Entity.Create();
-                            scrollEntity.Attach(new Drawable(Graphics.DrawLayerType.UI));
+                            scrollEntity.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
                             scrollEntity.Drawable.IsGlowMapped = false;
                             scrollEntity.Drawable.IsLit = false;
                             scrollEntity.Drawable.IsNormalMapped = false;
@@ -818,19 +818,19 @@ namespace Annecto
             // Four ConstantFive blocks are preset as a 2x2 group at grid (0..1, 0..1). They start
             // at row 8 and are handed to the board, which places them at those cells.
             Entity blockA = Entity.Create();
-            blockA.Attach(new Block(Block.EdgeType.ConstantFive, Block.Direction.Left));
+            blockA.Attach(new Block(Block.EdgeType.DiagonalTwo, Block.Direction.Left));
             blockA.Block.GridPosition = new Coord(1, 8);
             blockA.Position = Gameplay.BlockToWorld(blockA.Block.GridPosition);
             Entity blockB = Entity.Create();
-            blockB.Attach(new Block(Block.EdgeType.ConstantFive, Block.Direction.Up));
+            blockB.Attach(new Block(Block.EdgeType.DiagonalTwo, Block.Direction.Up));
             blockB.Block.GridPosition = new Coord(1, 8);
             blockB.Position = Gameplay.BlockToWorld(blockB.Block.GridPosition);
             Entity blockC = Entity.Create();
-            blockC.Attach(new Block(Block.EdgeType.ConstantFive, Block.Direction.Right));
+            blockC.Attach(new Block(Block.EdgeType.DiagonalTwo, Block.Direction.Right));
             blockC.Block.GridPosition = new Coord(0, 8);
             blockC.Position = Gameplay.BlockToWorld(blockC.Block.GridPosition);
             Entity blockD = Entity.Create();
-            blockD.Attach(new Block(Block.EdgeType.ConstantFive, Block.Direction.Left));
+            blockD.Attach(new Block(Block.EdgeType.DiagonalTwo, Block.Direction.Left));
             blockD.Block.GridPosition = new Coord(0, 8);
             blockD.Position = Gameplay.BlockToWorld(blockD.Block.GridPosition);
 

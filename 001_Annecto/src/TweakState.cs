@@ -78,7 +78,7 @@ namespace Annecto
 
             Entity _label = Entity.Create();
             this.LifeLink.AddChild( _label );
-            _label.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+            _label.Attach( new TextObject( Graphics.DrawLayerType.HUDLayer ) );
             _label.TextObject.Text = label;
             _label.TextObject.TextColor = Color.LightGray;
             _label.TextObject.Justification = TextObject.JustificationType.BottomCenter;
@@ -89,10 +89,10 @@ namespace Annecto
             // The value text is parsed back as an integer by TweakCurChannelBox, so it must hold
             // only the channel number; OnColorChange overwrites the label placed here.
             m_ColorBoxTextIds[ channel ] = _tweakValue.Id;
-            _tweakValue.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+            _tweakValue.Attach( new TextObject( Graphics.DrawLayerType.HUDLayer ) );
             _tweakValue.TextObject.Text = label;
             _tweakValue.TextObject.TextColor = Color.White;
-            _tweakValue.TextObject.Justification = TextObject.JustificationType.Center;
+            _tweakValue.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
             _tweakValue.Position = _box.Position;
             _tweakValue.Scale = Vector2.One * BOX_TEXT_SCALE;
         }
@@ -120,7 +120,7 @@ namespace Annecto
 
                 Entity _pickerLabel = Entity.Create();
                 this.LifeLink.AddChild( _pickerLabel );
-                _pickerLabel.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _pickerLabel.Attach( new TextObject( Graphics.DrawLayerType.HUDLayer ) );
                 _pickerLabel.TextObject.Text = m_PickerLabels[ i ];
                 _pickerLabel.TextObject.TextColor = Color.LightGray;
                 _pickerLabel.TextObject.Justification = TextObject.JustificationType.MiddleRight;
@@ -155,7 +155,7 @@ namespace Annecto
 
             Entity _swatch = Entity.Create();
             m_SwatchId = _swatch.Id;
-            _swatch.Attach( new Drawable( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+            _swatch.Attach( new Drawable( Graphics.DrawLayerType.HUDLayer ) );
             _swatch.Drawable.IsDiffuseMapped = true;
             _swatch.Drawable.IsGlowMapped = false;
             _swatch.Drawable.IsLit = false;
@@ -171,7 +171,7 @@ namespace Annecto
             {
                 Entity _pickerArrow = Entity.Create();
                 m_PickerArrowId = _pickerArrow.Id;
-                _pickerArrow.Attach( new Drawable( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _pickerArrow.Attach( new Drawable( Graphics.DrawLayerType.HUDLayer ) );
                 _pickerArrow.Drawable.IsDiffuseMapped = true;
                 _pickerArrow.Drawable.IsGlowMapped = false;
                 _pickerArrow.Drawable.IsLit = false;
@@ -189,10 +189,10 @@ namespace Annecto
             {
                 Entity _e = Entity.Create();
                 this.LifeLink.AddChild( _e );
-                _e.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _e.Attach( new TextObject( Graphics.DrawLayerType.HUDLayer ) );
                 _e.TextObject.Text = "TWEAK MODE";
                 _e.TextObject.TextColor = Color.White;
-                _e.TextObject.Justification = TextObject.JustificationType.Center;
+                _e.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
                 _e.Position = TITLE_ORIGIN;
                 _e.Scale = Vector2.One * TITLE_TEXT_SCALE;
             }
@@ -201,10 +201,10 @@ namespace Annecto
             {
                 Entity _e = Entity.Create();
                 m_CurVarNameTextId = _e.Id;
-                _e.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _e.Attach( new TextObject( Graphics.DrawLayerType.HUDLayer ) );
                 _e.TextObject.Text = "???";
                 _e.TextObject.TextColor = Color.White;
-                _e.TextObject.Justification = TextObject.JustificationType.Left;
+                _e.TextObject.Justification = TextObject.JustificationType.TopLeft;
                 _e.Position = VARNAME_ORIGIN;
                 _e.Scale = Vector2.One * VARNAME_TEXT_SCALE;
             }
@@ -212,10 +212,10 @@ namespace Annecto
             {
                 Entity _e = Entity.Create();
                 this.LifeLink.AddChild( _e );
-                _e.Attach( new TextObject( Graphics.DrawLayerType.COLOR_CONTROL_LAYER ) );
+                _e.Attach( new TextObject( Graphics.DrawLayerType.HUDLayer ) );
                 _e.TextObject.Text = "Color To Tweak:";
                 _e.TextObject.TextColor = Color.LightGray;
-                _e.TextObject.Justification = TextObject.JustificationType.LeftBaseline;
+                _e.TextObject.Justification = TextObject.JustificationType.BottomLeft;
                 // Shares position and scale with the name text; base versus left justification
                 // keeps this caption on a separate line from the name.
                 _e.Position = Entity.Find( m_CurVarNameTextId ).Position;

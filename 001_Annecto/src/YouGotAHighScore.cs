@@ -33,7 +33,7 @@ namespace Annecto
             Gameplay.UiActions.QQ(m_TransitionActions);
 
             var background = Entity.Create();
-            background.Attach(new Drawable(Graphics.DrawLayerType.Ui));
+            background.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             background.Drawable.DiffuseMapName = "Textures/UI/NewHighScore";
             background.Drawable.GlowMapName = background.Drawable.DiffuseMapName;
             background.Drawable.GlowCoefficient = 0.0f;
@@ -57,7 +57,7 @@ namespace Annecto
 
             // The effect runs on this screen's queue through a proxy and is tied to this screen's
             // lifetime.
-            Effect.Fire("NewHighScore", background.Position, Graphics.DrawLayerType.Effects1, 0f, 0.25,
+            Effect.Fire("NewHighScore", background.Position, Graphics.DrawLayerType.HUDLayer, 0f, 0.25,
                         new RestrictedActionQueueProxy(m_TransitionActions), this.LifeLink);
         }
 

@@ -103,7 +103,7 @@ namespace Annecto.CursedBlocks
             numberEntity.Scale = Vector2.One * 0.6923077f;
             numberEntity.Attach(new TextObject());
             numberEntity.TextObject.Text = m_Countdown.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            numberEntity.TextObject.Justification = TextObject.JustificationType.Center;
+            numberEntity.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
             // The id is kept because the countdown text is looked up again on each Advance and
             // Update, and it must be killed in ShutDown.
             m_CountdownEntityId = numberEntity.Id;

@@ -20,24 +20,7 @@ namespace DaldeDex.Graphics
 			BackgroundLayer = 0,
 			GameBoardLayer,
 			ForegroundLayer,
-			HUDLayer,
-
-			// Names the screens use for the four layers above.
-			Backdrop = BackgroundLayer,
-			PARTICLE_EFFECTS = GameBoardLayer,
-			LightWorld = GameBoardLayer,
-			Foreground = ForegroundLayer,
-			Background = ForegroundLayer,
-			UI = HUDLayer,
-			Ui = HUDLayer,
-			PostUi = HUDLayer,
-			Start = HUDLayer,
-			OrthographicProjection = HUDLayer,
-			COLOR_CONTROL_LAYER = HUDLayer,
-			LOW = HUDLayer,
-			Unlitted = HUDLayer,
-			Effects = HUDLayer,
-			Effects1 = HUDLayer
+			HUDLayer
 		}
 		#endregion
 

@@ -28,24 +28,7 @@ namespace DaldeDex.Graphics
             MiddleRight,
             BottomLeft,
             BottomCenter,
-            BottomRight,
-
-            // Names the screens use for the nine above.
-            Center = MiddleCenter,
-            XCenterYCenter = MiddleCenter,
-            Left = TopLeft,
-            CenterLeft = MiddleLeft,
-            LeftMiddle = MiddleLeft,
-            XLeftYCenter = MiddleLeft,
-            CenterRight = MiddleRight,
-            XRightYCenter = MiddleRight,
-            LeftBottom = BottomLeft,
-            LeftBaseline = BottomLeft,
-            XLeftYBottom = BottomLeft,
-            RightBottom = BottomRight,
-            XRightYBottom = BottomRight,
-            XLeftYTop = TopLeft,
-            XRightYTop = TopRight,
+            BottomRight
         }
 
         public delegate SpriteFont GetFontDelegate(string n);

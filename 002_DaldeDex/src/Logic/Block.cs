@@ -34,15 +34,7 @@ namespace DaldeDex.Logic
             Rotating,
             Falling,
             CyclePath,
-            CycleInterior,
-
-            // Names the game uses for the states above.
-            UI_SELECTABLE = Rotating,
-            COMPACTING = Falling,
-            Cleared = Falling,
-            TICKING = Normal,
-            UI_BLOCK = CyclePath,
-            UI_INTERIOR_BLOCK = CycleInterior
+            CycleInterior
         };
 
         /// <summary>
@@ -68,19 +60,6 @@ namespace DaldeDex.Logic
             DiagonalTwo = 5,
             DiagonalThree = 6,
             DiagonalFour = 7,
-
-            // Names the game uses for the types above.
-            CLEAR = None,
-            STRAIGHT = Vertical,
-            OrthoFour = OrthogonalFour,
-            ConstantFive = DiagonalTwo,
-            RAINBOW = OrthogonalFour,
-            DIAGONAL = DiagonalFour,
-            // The wish panel's four choices, "transform 1" to "transform 4".
-            UP = Vertical,
-            RIGHT = OrthogonalTwo,
-            LEFT = OrthogonalThree,
-            DOWN = OrthogonalFour,
         }
 
         // The directions that the block could be rotated in. The blocks are
@@ -97,11 +76,6 @@ namespace DaldeDex.Logic
             Up = 1,
             Left = 2,
             Down = 3,
-
-            // Names the game uses: the north side, and the ends that a walk round the sides wraps to.
-            NORTH = Up,
-            DownLeft = Down,
-            UpLeft = Right,
         }
 
         public enum RotationType : int
@@ -112,23 +86,14 @@ namespace DaldeDex.Logic
             /// </summary>
             Left = 0,
             Right = 1,
-            None,
-
-            // Names the game uses: a player's turn, and the diagonal edge walk (Gameplay).
-            LEFT = Left,
-            RIGHT = Right,
-            Clockwise = Right,
-            AvoidCompletion = Right,
-            NoRotation = None
+            None
         }
 
         public enum CycleWinding
         {
             Counterclockwise,
             Clockwise,
-            FigureEight,
-            CCW = Counterclockwise,
-            CLOCKWISE = Clockwise
+            FigureEight
         }
 
         /// <summary>
