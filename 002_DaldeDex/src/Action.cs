@@ -30,11 +30,11 @@ namespace DaldeDex
         public void Abort() { m_Aborted = true; }
 
         // Update function used by ActionSystem
-        // Returns true if the action should be marked as finished, false otherwise
+        // Returns false if the action should be marked as finished, true otherwise
         virtual public bool Update(GameTime gameTime)
         {
-            // Returning true here finishes the action after a single update unless a subclass
-            // overrides it.
+            // Returning true here keeps the action running until its duration ends or it is
+            // aborted, unless a subclass overrides it.
             return true;
         }
 

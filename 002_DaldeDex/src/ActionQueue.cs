@@ -420,11 +420,11 @@ namespace DaldeDex
 
 								// Assume success until we find out if we fail (returns false)
 								double x = 0.0;
-								bool shutDownError = true;
+								bool keepRunning = true;
 
 								// Aborted?
 								if (action.m_Aborted) {
-									shutDownError = false;
+									keepRunning = false;
 								}
 								// Do we have a specific duration?
 								else if (action.m_TotalDuration.HasValue) {
@@ -436,7 +436,7 @@ namespace DaldeDex
 									if (x >= 1.0) {
 										// In the frame the time runs out the action still gets a
 										// final Update(1.0) before it is shut down.
-										shutDownError = false;
+										keepRunning = false;
 										x = 1.0;
 									}
 
@@ -452,11 +452,11 @@ namespace DaldeDex
 								else {
 
 									// Update and check if we succeed
-									shutDownError = action.Update(gameTime);
+									keepRunning = action.Update(gameTime);
 								}
 
 								// Shut the action down on unsuccessful result
-								if (shutDownError == false) {
+								if (keepRunning == false) {
 									action.ShutDown();
 									if (m_Queue.Count > 0)
 										m_Queue.RemoveAt(i);

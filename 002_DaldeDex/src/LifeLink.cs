@@ -92,12 +92,12 @@ namespace DaldeDex
             {
                 if (parent.m_FirstChild == OwnerId)
                     parent.m_FirstChild = m_NextSibling;
-                LifeLink next = FromId(m_PrevSibling);
-                if (next != null)
-                    next.m_NextSibling = m_NextSibling;
-                LifeLink prev = FromId(m_NextSibling);
+                LifeLink prev = FromId(m_PrevSibling);
                 if (prev != null)
-                    prev.m_PrevSibling = m_PrevSibling;
+                    prev.m_NextSibling = m_NextSibling;
+                LifeLink next = FromId(m_NextSibling);
+                if (next != null)
+                    next.m_PrevSibling = m_PrevSibling;
             }
             // If we have children, kill every one of them.
             Entity child;

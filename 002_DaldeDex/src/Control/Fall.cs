@@ -36,15 +36,15 @@ namespace DaldeDex.Control
 
             // Solves d = g*t^2/2 for t along the start-to-destination axis. Example: a distance of
             // 8 with gravity 4 gives sqrt(2*8/4) = 2. A gravity of 0 would divide by zero.
-            double deltaDistance = (2.0f * (m_ProjectedDest - m_ProjectedStart)) / m_Gravity;
+            double durationSquared = (2.0f * (m_ProjectedDest - m_ProjectedStart)) / m_Gravity;
 
-            if (deltaDistance < 0)
+            if (durationSquared < 0)
             {
                 m_Gravity = -m_Gravity;
-                deltaDistance = -deltaDistance;
+                durationSquared = -durationSquared;
             }
 
-            m_TotalDuration = Math.Sqrt(deltaDistance);
+            m_TotalDuration = Math.Sqrt(durationSquared);
 
             // A subject already at its destination has no axis, and its duration is NaN.
             if (m_TotalDuration <= 0 || double.IsNaN(m_TotalDuration.Value))
@@ -57,8 +57,8 @@ namespace DaldeDex.Control
         {
             // Convert the unit range t, to the correct duration
 
-            double _t = t * m_TotalDuration.Value;
-            Subject.Position = m_Start + (0.5f * m_Axis * (float)m_Gravity * (float)(_t * _t));
+            double seconds = t * m_TotalDuration.Value;
+            Subject.Position = m_Start + (0.5f * m_Axis * (float)m_Gravity * (float)(seconds * seconds));
         }
 
         public override void ShutDown()
