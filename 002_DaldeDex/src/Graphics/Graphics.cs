@@ -611,10 +611,9 @@ namespace DaldeDex.Graphics
 			get { return new Vector2((m_CrepRayDirection.X - 0.5f) * 16, -(m_CrepRayDirection.Y - 0.5f) * 9); }
 			set
 			{
-				var tempVec = value;
 				// This is the inverse of the getter. World (8, -4.5) maps to (1, 1). NaN
 				// components are reset to 0 so that they never reach the shader.
-				m_CrepRayDirection = new Vector2((tempVec.X / 16f) + 0.5f, -(tempVec.Y / 9f) + 0.5f);
+				m_CrepRayDirection = new Vector2((value.X / 16f) + 0.5f, -(value.Y / 9f) + 0.5f);
 				if (Single.IsNaN(m_CrepRayDirection.X))
 					m_CrepRayDirection.X = 0;
 				if (Single.IsNaN(m_CrepRayDirection.Y))
@@ -1045,7 +1044,7 @@ namespace DaldeDex.Graphics
 			m_LightEffect.Parameters["NormalMap"].SetValue(m_NormalTarget);
 			m_LightEffect.Parameters["DiffuseMap"].SetValue(m_DiffuseTarget);
 			m_LightEffect.Parameters["WorldToScreenData"].SetValue(new Vector3(m_WorldToScreen.M41 * 2, m_WorldToScreen.M42 * 2, m_WorldToScreen.M22));
-			m_LightEffect.Parameters["ScaleMax"].SetValue(5f);
+			m_LightEffect.Parameters["ScaleMax"].SetValue(LightObject.MAX_LIGHT_SCALE);
 			m_LightEffect.CurrentTechnique.Passes[0].Apply();
 			
 			m_AuxSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.Additive, null, null, null, m_LightEffect, m_WorldToScreen);
@@ -1058,7 +1057,6 @@ namespace DaldeDex.Graphics
 				
 			foreach (var lightObj in m_AllLightObjects) {
 				posColor = new Color(0, 0, 0, 0);
-				invPos = 1f/16f;
 				lightPosition = lightObj.Value.ComputePosition();
 				lightScale = lightObj.Value.ComputeScale();
 				// Light position is encoded into the vertex colour as 0..255, using 1/16 as the
@@ -1077,7 +1075,7 @@ namespace DaldeDex.Graphics
 				// The low six bits hold lightScale / 5 scaled to 0..63, so a scale of 5 (the
 				// ScaleMax sent to the shader) gives 63 and a scale of 2.5 gives 31. Scales above
 				// 5 produce bits that are ORed into the attenuation bits.
-				posColor.A |= (Byte)((lightScale / 5f) * 63);
+				posColor.A |= (Byte)((lightScale / LightObject.MAX_LIGHT_SCALE) * 63);
 				
 				
 				m_AuxSpriteBatch.Draw(lightObj.Value.Texture,

@@ -944,14 +944,11 @@ namespace DaldeDex.Logic
 
         static void SetConn(EdgeType type, Direction dir, bool openEdge)
         {
-            int _dir = (int)dir;
-            int _type = (int)type;
-
             for (int i = 0; i < 4; i++)
             {
                 // In orientation i, the edge that was on side dir moves to side (dir+i)%4.
                 // Example: Vertical's Up edge (1) in orientation Left (2) ends up on side 3, Down.
-                connectionLookup[_type, i, (_dir + i) % 4] = openEdge;
+                connectionLookup[(int)type, i, ((int)dir + i) % 4] = openEdge;
             }
         }
 

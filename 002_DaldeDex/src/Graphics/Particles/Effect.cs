@@ -216,7 +216,7 @@ namespace DaldeDex.Graphics.Particles
 
 	                // Stash the follow-id and whether we're using it on the stack
 	                // since we're using the lambda capture patterns (similar to block closures)
-	                uint followId = (uint)(followEntity != null ? followEntity.Id : 0);
+	                uint followId = followEntity != null ? followEntity.Id : 0;
 
 	                // Captures ids, not references, and everything inside this delegate runs later
 	                // on the queue, when these entities may no longer exist.
