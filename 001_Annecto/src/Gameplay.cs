@@ -295,18 +295,17 @@ namespace Annecto
         }
         static public CardinalDirection SnapToDirection(Vector2 v)
         {
-            // I use Left and Right for booleans, it doesn't always mean left or right... misleading
             Vector2 BottomRightEdge = new Vector2(1, -1); // S = <1, -1>
             // The two dot products split the plane along the diagonals y = -x and y = x, so each
             // vector snaps to the nearest axis. For example, (0.2, 0.9) gives a P-dot of 1.1 (> 0)
             // and an S-dot of -0.7, which is Up. Vectors exactly on a diagonal fall to the side
             // where the test is not > 0.
-            bool curBoundsUpperLeft = Vector2.Dot(v, Vector2.One/*P = <1, 1>*/) > 0;
-            bool curBoundsBottomLeftE = Vector2.Dot(v, BottomRightEdge) > 0;
+            bool upperRight = Vector2.Dot(v, Vector2.One/*P = <1, 1>*/) > 0;
+            bool lowerRight = Vector2.Dot(v, BottomRightEdge) > 0;
             CardinalDirection comp;
-            if (curBoundsUpperLeft)
+            if (upperRight)
             {
-                if (curBoundsBottomLeftE)
+                if (lowerRight)
                 {
                     comp = CardinalDirection.Right;
                 }

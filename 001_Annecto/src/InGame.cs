@@ -636,7 +636,7 @@ namespace Annecto
 					});
 
 				// Flash the blocks' outline in its colors
-				Action outlineGuh = m_RotationActions.QAction(outlineId, new Control.PulseGlow(4, 0, 1.0), default(double?), ROTATE_POP_IN_DELAY);
+				Action outlinePulse = m_RotationActions.QAction(outlineId, new Control.PulseGlow(4, 0, 1.0), default(double?), ROTATE_POP_IN_DELAY);
 
 				// Rotate SFX:
 				AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/BlockRotate");
@@ -647,21 +647,21 @@ namespace Annecto
 				m_RotationActions.QAction(outlineId, new Control.Scale(poppedScale * 1.1f, new SineUp()), ROTATE_POP_OUT_DELAY, ROTATE_POP_OUT_TIME);
 
 				// Rotate
-				Action rotate1 = m_RotationActions.QAction(blockId, new Control.Rotate(finalAngle, new SineDown()), ROTATE_SPIN_DELAY, ROTATE_SPIN_TIME);
+				Action rotateBlock = m_RotationActions.QAction(blockId, new Control.Rotate(finalAngle, new SineDown()), ROTATE_SPIN_DELAY, ROTATE_SPIN_TIME);
 				// Rotate outline
-				Action rotate3 = m_RotationActions.QAction(outlineId, new Control.Rotate(finalAngle, new SineDown()), ROTATE_SPIN_DELAY, ROTATE_SPIN_TIME);
+				Action rotateOutline = m_RotationActions.QAction(outlineId, new Control.Rotate(finalAngle, new SineDown()), ROTATE_SPIN_DELAY, ROTATE_SPIN_TIME);
 
 
 				// Pop back in
-				Action scaleUpGuys1 = m_RotationActions.QAction(blockId, new Control.Scale(poppedScale, idleScale, new SineUp()), ROTATE_POP_IN_DELAY, ROTATE_POP_IN_TIME);
+				Action scaleBlock = m_RotationActions.QAction(blockId, new Control.Scale(poppedScale, idleScale, new SineUp()), ROTATE_POP_IN_DELAY, ROTATE_POP_IN_TIME);
 				// Outline pops back in
-				Action scaleUpGuys2 = m_RotationActions.QAction(outlineId, new Control.Scale(poppedScale * 1.1f, idleScale, new SineUp()), ROTATE_POP_IN_DELAY, ROTATE_POP_IN_TIME);
+				Action scaleOutline = m_RotationActions.QAction(outlineId, new Control.Scale(poppedScale * 1.1f, idleScale, new SineUp()), ROTATE_POP_IN_DELAY, ROTATE_POP_IN_TIME);
 
 				// Insert back into the board, reset draw priority, and begin ticking
 				int playerIndex = player.Index;
 				Action insertReturnToGame = m_RotationActions.QFunc(() =>
 					{
-						Entity asdf = Entity.Find(blockId);
+						Entity rotatedEntity = Entity.Find(blockId);
 						// The reinsert only happens if the map still holds this same block at this
 						// position. If a column fall has removed the entry, the block is not
 						// reinserted here; MakeBlockFallIn handles it instead.
@@ -672,17 +672,17 @@ namespace Annecto
                                 OnDoubleRotate(player.Index);
 							}
 							m_RotatingBlocks.Remove(blockPos);
-							if (asdf != null)
+							if (rotatedEntity != null)
 							{
 								// Reinserted at combo level 1, which leaves the score unchanged.
-								InsertBlock(asdf.Block, blockPos, playerIndex, 1);
+								InsertBlock(rotatedEntity.Block, blockPos, playerIndex, 1);
 							}
 						}
 
-						if (asdf != null)
+						if (rotatedEntity != null)
 						{
-							asdf.Block.BlockState = Block.BlockGameState.Normal;
-							asdf.Drawable.ZOrder = .5f;
+							rotatedEntity.Block.BlockState = Block.BlockGameState.Normal;
+							rotatedEntity.Drawable.ZOrder = .5f;
 						}
 
 						// Kill the outline
@@ -690,7 +690,7 @@ namespace Annecto
 					}, ROTATE_REINSERT_DELAY);
 
 				// Remember what's going on with this block
-				m_RotatingBlocks.Add(blockPos, new RotatingBlock(blockId, rotationType, player, new Action[] { rotate1, rotate3 }, new Action[] { syncOutlinePosition, outlineGuh }, new Action[] { scaleUpGuys1, scaleUpGuys2, insertReturnToGame }));
+				m_RotatingBlocks.Add(blockPos, new RotatingBlock(blockId, rotationType, player, new Action[] { rotateBlock, rotateOutline }, new Action[] { syncOutlinePosition, outlinePulse }, new Action[] { scaleBlock, scaleOutline, insertReturnToGame }));
 			}
 			else if (m_RotatingBlocks.ContainsKey(player.CursorTarget))
 			{
@@ -1495,8 +1495,8 @@ namespace Annecto
 						if (offset.LengthSquared() > 0.0001f) { offset.Normalize(); }
 						// The ray emitter follows a point 2.5 units from the center, on the side
 						// opposite the tip, and eases toward it at rate WIDTH each update.
-						Vector2 lesetp = m_CycleCenter.Value - offset * 2.5f;
-						AnnectoGame.TheGame.Graphics.CrepuscularRayEmissionPosition = Vector2.Lerp(AnnectoGame.TheGame.Graphics.CrepuscularRayEmissionPosition, lesetp, WIDTH);
+						Vector2 rayTarget = m_CycleCenter.Value - offset * 2.5f;
+						AnnectoGame.TheGame.Graphics.CrepuscularRayEmissionPosition = Vector2.Lerp(AnnectoGame.TheGame.Graphics.CrepuscularRayEmissionPosition, rayTarget, WIDTH);
 					}
 				}
 			}

@@ -67,27 +67,27 @@ namespace Annecto
             int count = m_Colors.Count - 1;
             float segmentLength = 1f / count;
             // At m_Value 1 this equals count, so it is pulled back to the last segment.
-            // segmentWidth then becomes 1 and the middle is the right colour.
+            // segmentFraction then becomes 1 and the middle is the right colour.
             int colorIndex = (int)(m_Value * count);
             if (colorIndex >= count)
             {
                 colorIndex = count - 1;
             }
-            float segmentWidth = m_Value * count - colorIndex;
-            Color middle = Color.Lerp(m_Colors[colorIndex], m_Colors[colorIndex + 1], segmentWidth);
+            float segmentFraction = m_Value * count - colorIndex;
+            Color middle = Color.Lerp(m_Colors[colorIndex], m_Colors[colorIndex + 1], segmentFraction);
             // The guards on 0 and 1 keep both scaleFactor divisions away from zero.
             if (m_Value > 0)
             {
                 // Stretches the range [0, m_Value] over half the bar. For example, with m_Value
                 // 0.25 one unit of value spans 2 * m_Scale.X.
                 float scaleFactor = m_Scale.X * 0.5f / m_Value;
-                float lominatedWidth = segmentLength * scaleFactor;
+                float segmentWidth = segmentLength * scaleFactor;
                 float partialWidth = m_Value - colorIndex * segmentLength;
-                float nStarted = partialWidth * scaleFactor;
+                float partialScreenWidth = partialWidth * scaleFactor;
                 SimpleLinearGradient gradient = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_Colors[colorIndex], middle);
                 gradient.Init();
-                gradient.Position = m_Position - new Vector2(nStarted * 0.5f, 0);
-                gradient.Scale = new Vector2(nStarted, m_Scale.Y);
+                gradient.Position = m_Position - new Vector2(partialScreenWidth * 0.5f, 0);
+                gradient.Scale = new Vector2(partialScreenWidth, m_Scale.Y);
                 m_Gradients.Add(gradient);
                 // At m_Value 1 the right half has no gradients of its own, so it is filled with a
                 // solid right-colour strip.
@@ -104,12 +104,12 @@ namespace Annecto
                 // Complete segments to the left of the split, laid out from the bar's left edge.
                 for (int i = 0; i < colorIndex; ++i)
                 {
-                    float leftPoint = m_Position.X - m_Scale.X * 0.5f + i * lominatedWidth;
-                    float rightPoint = leftPoint + lominatedWidth;
+                    float leftPoint = m_Position.X - m_Scale.X * 0.5f + i * segmentWidth;
+                    float rightPoint = leftPoint + segmentWidth;
                     SimpleLinearGradient grad = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_Colors[i], m_Colors[i + 1]);
                     grad.Init();
                     grad.Position = new Vector2((leftPoint + rightPoint) * 0.5f, m_Position.Y);
-                    grad.Scale = new Vector2(lominatedWidth, m_Scale.Y);
+                    grad.Scale = new Vector2(segmentWidth, m_Scale.Y);
                     m_Gradients.Add(grad);
                 }
             }
@@ -117,15 +117,15 @@ namespace Annecto
             {
                 float scaleFactor = m_Scale.X * 0.5f / (1f - m_Value);
 
-                float lominatedWidth = segmentLength * scaleFactor;
-                float rPartial = (colorIndex + 1) * segmentLength - m_Value;
+                float segmentWidth = segmentLength * scaleFactor;
+                float partialWidth = (colorIndex + 1) * segmentLength - m_Value;
 
-                float nStarted = rPartial * scaleFactor;
+                float partialScreenWidth = partialWidth * scaleFactor;
 
                 SimpleLinearGradient gradient = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, middle, m_Colors[colorIndex + 1]);
                 gradient.Init();
-                gradient.Position = m_Position + new Vector2(nStarted * 0.5f, 0);
-                gradient.Scale = new Vector2(nStarted, m_Scale.Y);
+                gradient.Position = m_Position + new Vector2(partialScreenWidth * 0.5f, 0);
+                gradient.Scale = new Vector2(partialScreenWidth, m_Scale.Y);
                 m_Gradients.Add(gradient);
 
                 // At m_Value 0 the left half is empty, so it is filled with a solid left-colour
@@ -145,12 +145,12 @@ namespace Annecto
                 // that starts at the centre.
                 for (int i = colorIndex + 1; i < count; ++i)
                 {
-                    float leftPoint = m_Position.X + nStarted + (i - colorIndex - 1) * lominatedWidth;
-                    float rightPoint = leftPoint + lominatedWidth;
+                    float leftPoint = m_Position.X + partialScreenWidth + (i - colorIndex - 1) * segmentWidth;
+                    float rightPoint = leftPoint + segmentWidth;
                     SimpleLinearGradient grad = new SimpleLinearGradient(Graphics.DrawLayerType.HUDLayer, m_Colors[i], m_Colors[i + 1]);
                     grad.Init();
                     grad.Position = new Vector2((leftPoint + rightPoint) * 0.5f, m_Position.Y);
-                    grad.Scale = new Vector2(lominatedWidth, m_Scale.Y);
+                    grad.Scale = new Vector2(segmentWidth, m_Scale.Y);
                     m_Gradients.Add(grad);
                 }
             }
