@@ -19,9 +19,9 @@ namespace Annecto
     /// </summary>
     public class Gameplay
     {
-        public const int MAX_Y = 5;
-        public const int MIN_Y = -5;
-        public const int BOARD_DIM = 11;
+        public const int MAX_Y = Board.MAX_Y;
+        public const int MIN_Y = Board.MIN_Y;
+        public const int BOARD_DIM = Board.BOARD_DIM;
         public const float BLOCK_SCALE = 0.6923077f;    // Size of one board cell in worldspace
         public const float REGULAR_BLOCK_DRAW_SCALE = BLOCK_SCALE;
         public const float BLOCK_Z = 0.5f;              // Z-order of blocks in the board state                                                      
@@ -316,7 +316,7 @@ namespace Annecto
             }
             else
             {
-                if (curBoundsBottomLeftE)
+                if (lowerRight)
                 {
                     comp = CardinalDirection.Down;
                 }

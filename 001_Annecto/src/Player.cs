@@ -695,14 +695,14 @@ namespace Annecto
         {
             {
                 Coord acidTarget = m_CursorTarget;
-                acidTarget.y = 5;
+                acidTarget.y = Gameplay.MAX_Y;
                 AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/CastAcid");
                 // This is a deferred query, so each FirstOrDefault below sees the current cleared
                 // blocks.
                 var clearedBlocks = from Block b in Entity.AllBlocks
                                                 where b.BlockState == Block.BlockGameState.Falling
                                                 select b;
-                while (acidTarget.y >= -5)
+                while (acidTarget.y >= Gameplay.MIN_Y)
                 {
                     Block block = board[acidTarget];
                     // An empty cell may still hold a block that a curse suspends above the board,
@@ -873,7 +873,7 @@ namespace Annecto
             var clearedBlocks = from Block b in Entity.AllBlocks
                                 where b.BlockState == Block.BlockGameState.Falling
                                 select b;
-            for (int i = 0; i < 11; ++i)
+            for (int i = 0; i < Gameplay.BOARD_DIM; ++i)
             {
                 foreach (int dir in new[] { -1, 1 })
                 {

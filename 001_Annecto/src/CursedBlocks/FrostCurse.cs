@@ -119,7 +119,7 @@ namespace Annecto.CursedBlocks
                     didFreeze = true;
 
                     // The game ends when the count reaches 121, that is 11 times 11 frost curses.
-                    if (frostCount == 11 * 11)
+                    if (frostCount == Gameplay.BOARD_DIM * Gameplay.BOARD_DIM)
                         GameState.Push(new GameOver(inGameState.Players));
                 }
             }
