@@ -19,10 +19,10 @@ namespace Annecto
         /// <param name="hsv">X = h within [ 0,1 ); Y = s within [ 0,1 ]; Z = v within [ 0,1 ]</param>
         public static Color Hsv2Color (Vector3 hsv)
         {
-            float maxComponent = hsv.Y * hsv.Z;
+            float chroma = hsv.Y * hsv.Z;
             // Mod wraps the hue, so 1.0 or negative values still land in a sector from 0 to 5.
             float hh = (hsv.X * 6.0f).Mod (6.0f);
-            float secondComponent = maxComponent * (1.0f - Math.Abs ((hh.Mod (2.0f) - 1.0f)));
+            float secondComponent = chroma * (1.0f - Math.Abs ((hh.Mod (2.0f) - 1.0f)));
             Vector3 withoutRestComponent;
 
             switch ((int)(hh)) {
@@ -31,27 +31,27 @@ namespace Annecto
                 withoutRestComponent = new Vector3 (0.0f, 0.0f, 0.0f);
                 break;
             case 0:
-                withoutRestComponent = new Vector3 (maxComponent, secondComponent, 0.0f);
+                withoutRestComponent = new Vector3 (chroma, secondComponent, 0.0f);
                 break;
             case 1:
-                withoutRestComponent = new Vector3 (secondComponent, maxComponent, 0.0f);
+                withoutRestComponent = new Vector3 (secondComponent, chroma, 0.0f);
                 break;
             case 2:
-                withoutRestComponent = new Vector3 (0.0f, maxComponent, secondComponent);
+                withoutRestComponent = new Vector3 (0.0f, chroma, secondComponent);
                 break;
             case 3:
-                withoutRestComponent = new Vector3 (0.0f, secondComponent, maxComponent);
+                withoutRestComponent = new Vector3 (0.0f, secondComponent, chroma);
                 break;
             case 4:
-                withoutRestComponent = new Vector3 (secondComponent, 0.0f, maxComponent);
+                withoutRestComponent = new Vector3 (secondComponent, 0.0f, chroma);
                 break;
             case 5:
-                withoutRestComponent = new Vector3 (maxComponent, 0.0f, secondComponent);
+                withoutRestComponent = new Vector3 (chroma, 0.0f, secondComponent);
                 break;
             }
 
             // Adds v minus the chroma to every channel, so the largest channel ends up equal to v.
-            return new Color (withoutRestComponent + (hsv.Z - maxComponent) * Vector3.One);
+            return new Color (withoutRestComponent + (hsv.Z - chroma) * Vector3.One);
         }
 
         public static Vector3 Color2Hsv (Color color)

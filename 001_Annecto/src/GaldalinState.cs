@@ -17,7 +17,7 @@ namespace Annecto
         private double counter;
         private const float DISPLACEMENT = .1f;
         private const int NUM_SONGS = 6;
-        private uint intCounter;
+        private uint songIndex;
         string[] songs = { "Audio/BGM/BGM0",
                              "Audio/BGM/BGM1", 
                              "Audio/BGM/BGM2", 
@@ -74,14 +74,14 @@ namespace Annecto
             }
             if (Gameplay.IsTriggered(Keys.Enter))
             {
-                // The pre-increment means the first press plays songs[1], not songs[0]. intCounter
+                // The pre-increment means the first press plays songs[1], not songs[0]. songIndex
                 // is unsigned, so the modulo stays in range 0..5 even on wraparound.
-                AnnectoGame.TheGame.Audio.PlaySong(songs[++intCounter % NUM_SONGS]);
+                AnnectoGame.TheGame.Audio.PlaySong(songs[++songIndex % NUM_SONGS]);
             }
             if (Gameplay.IsTriggered(Keys.RightShift))
             {
                 // Same cycling as Enter, but with a second argument of false.
-                AnnectoGame.TheGame.Audio.PlaySong(songs[++intCounter % NUM_SONGS], false);
+                AnnectoGame.TheGame.Audio.PlaySong(songs[++songIndex % NUM_SONGS], false);
             }
 
 

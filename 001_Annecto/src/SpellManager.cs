@@ -87,26 +87,26 @@ namespace Annecto
                             // point, since the loop has no fixed start.
                             if (completeCycle.SpellPattern[j].Equals(spellPattern[0]))
                             {
-                                int j2 = j;
+                                int cycleIndex = j;
                                 int delta = completeCycle.Winding == Block.CycleWinding.Clockwise ? 1 : -1;
 
                                 bool matches = true;
                                 for (int k = 0; k < spellPattern.Length; ++k)
                                 {
-                                    if (!spellPattern[k].Equals(completeCycle.SpellPattern[j2]))
+                                    if (!spellPattern[k].Equals(completeCycle.SpellPattern[cycleIndex]))
                                     {
                                         matches = false;
                                         break;
                                     }
 
-                                    j2 += delta;
+                                    cycleIndex += delta;
                                     // Wraps backward steps: from 0 with delta -1 goes to Length -
                                     // 1. Length equals cycle.Count, checked above.
-                                    if (j2 < 0)
+                                    if (cycleIndex < 0)
                                     {
-                                        j2 = spellPattern.Length - 1;
+                                        cycleIndex = spellPattern.Length - 1;
                                     }
-                                    j2 %= spellPattern.Length;
+                                    cycleIndex %= spellPattern.Length;
                                 }
 
                                 if (matches)
