@@ -37,8 +37,7 @@ namespace Annecto
             // Only the time spent here is measured. Nothing is added to m_Assets.
             TimerPreload.Start();
 
-            var rootDirectory = RootDirectory;
-            var path = Path.Combine(rootDirectory, assetName + ".xnb");
+            var path = Path.Combine(RootDirectory, assetName + ".xnb");
             path = Path.GetFullPath(path);
 
             TimerPreload.Stop();
@@ -59,8 +58,7 @@ namespace Annecto
         {
             if (UsePreloadedContent)
             {
-                var rootDirectory = RootDirectory;
-                var path = Path.Combine(rootDirectory, assetName + ".xnb");
+                var path = Path.Combine(RootDirectory, assetName + ".xnb");
                 // Keys are full paths, so different spellings of the same file resolve to one key.
                 path = Path.GetFullPath(path);
 
@@ -68,16 +66,14 @@ namespace Annecto
                 {
                     // The stream is not writable, and its reads come from the cached array without
                     // copying it.
-                    var byteStream = new MemoryStream(m_Assets[path], false);
-                    return byteStream;
+                    return new MemoryStream(m_Assets[path], false);
                 }
                 else
                     throw new ContentLoadException("'" + assetName + "' was not preloaded.");
             }
             else
             {
-                Stream s = base.OpenStream(assetName);
-                return s;
+                return base.OpenStream(assetName);
             }
         }
     }
