@@ -152,7 +152,7 @@ namespace Annecto
             Entity spark = Entity.Create();
             spark.Attach(new Drawable(Graphics.DrawLayerType.HUDLayer));
             spark.Position = origin;
-            spark.Scale = Vector2.One * (9.0f / 13.0f) * 0.125f;
+            spark.Scale = Vector2.One * Gameplay.BLOCK_SCALE * 0.125f;
             spark.Drawable.Alpha = 1.0f;
             spark.Drawable.IsDiffuseMapped = true;
             spark.Drawable.IsGlowMapped = false;

@@ -53,10 +53,10 @@ namespace Annecto
         const float CURSOR_TAP_THRESHOLD = 0.1f;
         /// <summary>
         /// CURSOR_MIN_SPEED is declared below this line but is a const, so the compiler folds it in
-        /// regardless of order. The result is 10 * 0.6923077, about 6.92 world units per second.
+        /// regardless of order. The result is 10 * BLOCK_SCALE, about 6.92 world units per second.
         /// </summary>
         const float CURSOR_MAX_SPEED = 10.0f * CURSOR_MIN_SPEED;
-        const float CURSOR_MIN_SPEED = 0.6923077f;
+        const float CURSOR_MIN_SPEED = Gameplay.BLOCK_SCALE;
 
         public delegate void ScoreChangeCallback(Player scoringPlayer, int deltaScore);
 

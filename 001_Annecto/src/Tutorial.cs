@@ -530,14 +530,14 @@ namespace Annecto
             LessonPlan coreLesson = new LessonPlan("Core Gameplay");
             coreLesson.Steps = new LessonStep[]
             {
-                new LessonStep("Textures/Tutorial/tutorial_step_0", 0.6923077f * new Vector2(-2.5f, -3.5f), Core_IsMoveAroundComplete, Core_PreMoveAround, Core_PostMoveAround, false),
-                new LessonStep("Textures/Tutorial/tutorial_step_1", 0.6923077f * new Vector2(0f, 4.5f), Core_IsRotateBlocksComplete, Core_PreRotateBlocks, Core_PostRotateBlocks, false),
-                new LessonStep("Textures/Tutorial/tutorial_step_2", 0.6923077f * new Vector2(4.5f, 0f), Core_IsDoubleTapComplete, Core_PreDoubleTap, Core_PostDoubleTap, false),
-                new LessonStep("Textures/Tutorial/tutorial_step_3", 0.6923077f * new Vector2(-2.5f, -3.0f), Core_IsCompleteSmallCycleComplete, Core_PreCompleteSmallCycle, Core_PostCompleteSmallCycle, new Vector2(-0.65384614f, 0f), Vector2.Zero, false),
+                new LessonStep("Textures/Tutorial/tutorial_step_0", Gameplay.BLOCK_SCALE * new Vector2(-2.5f, -3.5f), Core_IsMoveAroundComplete, Core_PreMoveAround, Core_PostMoveAround, false),
+                new LessonStep("Textures/Tutorial/tutorial_step_1", Gameplay.BLOCK_SCALE * new Vector2(0f, 4.5f), Core_IsRotateBlocksComplete, Core_PreRotateBlocks, Core_PostRotateBlocks, false),
+                new LessonStep("Textures/Tutorial/tutorial_step_2", Gameplay.BLOCK_SCALE * new Vector2(4.5f, 0f), Core_IsDoubleTapComplete, Core_PreDoubleTap, Core_PostDoubleTap, false),
+                new LessonStep("Textures/Tutorial/tutorial_step_3", Gameplay.BLOCK_SCALE * new Vector2(-2.5f, -3.0f), Core_IsCompleteSmallCycleComplete, Core_PreCompleteSmallCycle, Core_PostCompleteSmallCycle, new Vector2(-0.65384614f, 0f), Vector2.Zero, false),
                 new LessonStep("Textures/Tutorial/tutorial_step_4", Vector2.Zero, Misc_WaitShort, null, null, true),
                 new LessonStep("Textures/Tutorial/tutorial_step_5", panelCenter + 3 * Vector2.UnitX, Misc_WaitShort, null, null, panelCenter - Vector2.UnitY, panelCenter, true),
                 new LessonStep("Textures/Tutorial/tutorial_step_6", Vector2.Zero, Misc_WaitShort, null, null, true),
-                new LessonStep("Textures/Tutorial/tutorial_step_7", new Vector2(-5.0f, 0f), Core_IsCompleteLargeCycleComplete, Core_PreCompleteLargeCycle, Core_PostCompleteLargeCycle, 0.6923077f * new Vector2(-3, -4), 0.6923077f * new Vector2(-2, -4), false),
+                new LessonStep("Textures/Tutorial/tutorial_step_7", new Vector2(-5.0f, 0f), Core_IsCompleteLargeCycleComplete, Core_PreCompleteLargeCycle, Core_PostCompleteLargeCycle, Gameplay.BLOCK_SCALE * new Vector2(-3, -4), Gameplay.BLOCK_SCALE * new Vector2(-2, -4), false),
                 new LessonStep("Textures/Tutorial/tutorial_step_8", Vector2.Zero, Misc_WaitLong, null, null, true),
                 new LessonStep("Textures/Tutorial/tutorial_step_9", Vector2.Zero, Misc_WaitShort, null, null, true),
                 new LessonStep("Textures/Tutorial/tutorial_step_10", LevelUi.PROGRESS_POSITION + new Vector2(1, -2.5f), Misc_WaitLong, null, null, LevelUi.PROGRESS_POSITION + new Vector2(0.5f, -0.5f), LevelUi.PROGRESS_POSITION, true),
@@ -674,17 +674,17 @@ namespace Annecto
             m_Lessons[m_CurseLessonIndex].Steps[0].ArrowTargetEntityId = curse.OverlayEntity.Id;
 
             Vector2 blockPos = curse.BlockEntity.Position;
-            // This is the block's centre, half a block along each axis (0.6923077 units per
+            // This is the block's centre, half a block along each axis (BLOCK_SCALE units per
             // block). Text goes 5 units across, on the opposite side of the board from the block;
             // for example, centre x = 1.2 gives text x = -5.
-            Vector2 blockCenter = blockPos + Vector2.One * 0.5f * 0.6923077f;
+            Vector2 blockCenter = blockPos + Vector2.One * 0.5f * Gameplay.BLOCK_SCALE;
             float offsetX = -5 * Math.Sign(blockCenter.X);
             Vector2 arrowPos = new Vector2(offsetX, 0);
             Vector2 dir = arrowPos - blockPos;
             dir.Normalize();
             // The arrow starts 1.5 blocks out from the block, in the direction of the text (about
             // 1.04 units). It is stored as ArrowPosition and bobs toward its target from there.
-            Vector2 arrowTarget = blockPos + 1.5f * 0.6923077f * dir;
+            Vector2 arrowTarget = blockPos + 1.5f * Gameplay.BLOCK_SCALE * dir;
             m_Lessons[m_CurseLessonIndex].Steps[0].ArrowPosition = arrowTarget;
             m_Lessons[m_CurseLessonIndex].Steps[0].TextPosition = arrowPos;
         }

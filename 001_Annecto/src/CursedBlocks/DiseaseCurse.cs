@@ -64,9 +64,9 @@ namespace Annecto.CursedBlocks {
 
         private Vector2 GetFaceConnectionPt(Block.Direction dir)
         {
-            // Half of 0.6923077 along the face direction, so with a unit Coord the point sits
+            // Half of BLOCK_SCALE along the face direction, so with a unit Coord the point sits
             // about 0.346 from the block centre.
-            return this.BlockEntity.Position + (Vector2)(new Coord(dir)) * 0.6923077f * 0.5f;
+            return this.BlockEntity.Position + (Vector2)(new Coord(dir)) * Gameplay.BLOCK_SCALE * 0.5f;
         }
 
         public override void Init()

@@ -79,10 +79,10 @@ namespace Annecto.CursedBlocks
                         inGameState.LifeLink);
 
                     Actions.QFunc(() => { AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/DoomCountdown"); }, delay: null);
-                    // A quick pulse to about 1.04 scale, then a return to the resting 0.69 scale
+                    // A quick pulse to about 1.04 scale, then a return to the resting BLOCK_SCALE
                     // set in Init.
                     Actions.QAction(m_CountdownEntityId, new Scale(1.0384616f * Vector2.One, new Linear()), delay: 0.0d, duration: 0.125d);
-                    Actions.QAction(m_CountdownEntityId, new Scale(0.6923077f * Vector2.One, new Linear()), delay: 0.125d, duration: 0.25d);
+                    Actions.QAction(m_CountdownEntityId, new Scale(Gameplay.BLOCK_SCALE * Vector2.One, new Linear()), delay: 0.125d, duration: 0.25d);
                 }
             }
         }
@@ -100,7 +100,7 @@ namespace Annecto.CursedBlocks
 
             Entity numberEntity = Entity.Create();
             numberEntity.Position = BlockEntity.Position;
-            numberEntity.Scale = Vector2.One * 0.6923077f;
+            numberEntity.Scale = Vector2.One * Gameplay.BLOCK_SCALE;
             numberEntity.Attach(new TextObject());
             numberEntity.TextObject.Text = m_Countdown.ToString(System.Globalization.CultureInfo.InvariantCulture);
             numberEntity.TextObject.Justification = TextObject.JustificationType.MiddleCenter;

@@ -78,9 +78,9 @@ namespace Annecto.CursedBlocks
 
             // The radius grows by a sixteenth of a block each turn, from a starting radius of 0.5.
             m_Radius += 0.0625f;
-            // Converts block units to world units at 9/13 per block; after one turn the radius is
-            // 0.5625 blocks, about 0.389 world units.
-            float blockRadius = m_Radius * (9.0f / 13.0f);
+            // Converts block units to world units at BLOCK_SCALE (9/13) per block; after one turn
+            // the radius is 0.5625 blocks, about 0.389 world units.
+            float blockRadius = m_Radius * Gameplay.BLOCK_SCALE;
             float blockRadiusSq = blockRadius * blockRadius;
 
             Vector2 ourPos = OverlayEntity.Position;

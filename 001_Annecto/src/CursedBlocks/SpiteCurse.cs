@@ -67,8 +67,7 @@ namespace Annecto.CursedBlocks
 			public override void Update(double t)
 			{
 				base.Update(t);
-				// The bound 4 must match the length of LIGHTNING_FRAMES.
-				m_FrameIndex = Gameplay.Rand.Next(4);
+				m_FrameIndex = Gameplay.Rand.Next(LIGHTNING_FRAMES.Length);
 				SetTextures(m_OuterBoltId);
 				SetTextures(m_InnerBoltId);
 			}
@@ -102,8 +101,8 @@ namespace Annecto.CursedBlocks
 			// Sign is 0 when the panel and the block share an X, and then the end point is not
 			// shifted.
 			var sign = Math.Sign((start - end).X);
-			// Moves the end point toward the player's side of the block by half of 0.6923077.
-			end.X += sign * 0.6923077f * 0.5f;
+			// Moves the end point toward the player's side of the block by half a block.
+			end.X += sign * Gameplay.BLOCK_SCALE * 0.5f;
 
 			Actions.QAction(new LightningBolt(end, start), null, ZAP_DURATION);
 		}
