@@ -91,16 +91,16 @@ namespace Annecto
             timer.Position = TIMER_POSITION;
             timer.Rotation = 0.0f;
             timer.Scale = Gameplay.ComputeScaleFromTexelSize(200, 50) * 1.5f;
-            timer.Attach(new TextObject((Graphics.DrawLayerType)(1)));
+            timer.Attach(new TextObject(Graphics.DrawLayerType.GameBoardLayer));
             timer.TextObject.Text = "";
             timer.TextObject.FontName = "SpriteFonts/RuneFont";
-            timer.TextObject.Justification = (TextObject.JustificationType)(7);
+            timer.TextObject.Justification = TextObject.JustificationType.BottomCenter;
             timer.TextObject.Alpha = 0.0f;
             m_TimerDisplayId = timer.Id;
 
             Entity label = Entity.Create();
-            label.Attach(new TextObject((Graphics.DrawLayerType)(1)));
-            label.TextObject.Justification = (TextObject.JustificationType)(6);
+            label.Attach(new TextObject(Graphics.DrawLayerType.GameBoardLayer));
+            label.TextObject.Justification = TextObject.JustificationType.BottomLeft;
             label.TextObject.FontName = "SpriteFonts/RuneFont";
             label.TextObject.TextColor = Color.White;
             label.TextObject.ZOrder = 0.2f;
@@ -111,8 +111,8 @@ namespace Annecto
             m_LabelId = label.Id;
 
             Entity progress = Entity.Create();
-            progress.Attach(new TextObject((Graphics.DrawLayerType)(1)));
-            progress.TextObject.Justification = (TextObject.JustificationType)(8);
+            progress.Attach(new TextObject(Graphics.DrawLayerType.GameBoardLayer));
+            progress.TextObject.Justification = TextObject.JustificationType.BottomRight;
             progress.TextObject.FontName = "SpriteFonts/RuneFont";
             progress.TextObject.TextColor = Color.White;
             progress.TextObject.ZOrder = 0.2f;
@@ -126,11 +126,11 @@ namespace Annecto
             Gameplay.UiActions.QAction(label, new FadeText(1.0f), 0.0, 1.0);
             Gameplay.UiActions.QAction(progress, new FadeText(1.0f), 0.0, 1.0);
 
-            if (Annecto.Gameplay.CurrentMode == Gameplay.Mode.SinglePlayer)
+            if (Gameplay.CurrentMode == Gameplay.Mode.SinglePlayer)
             {
                 // Create controls graphic.
                 Entity controls = Entity.Create();
-                controls.Attach(new Drawable((Graphics.DrawLayerType)(1)));
+                controls.Attach(new Drawable(Graphics.DrawLayerType.GameBoardLayer));
                 controls.Drawable.IsDiffuseMapped = true;
                 controls.Drawable.IsGlowMapped = false;
                 controls.Drawable.IsLit = false;

@@ -45,7 +45,7 @@ namespace Annecto
             background.Drawable.EmitGodRays = true;
             background.Drawable.CrepuscularAttenuation = 0.0f;
             background.Drawable.Alpha = 0.0f;
-            background.Scale = Gameplay.ComputeScaleFromTexelSize(800, 600); ;
+            background.Scale = Gameplay.ComputeScaleFromTexelSize(800, 600);
             background.Position = Vector2.Zero;
             background.Drawable.ZOrder = 0.0f;
                     
@@ -64,7 +64,7 @@ namespace Annecto
             fade.Drawable.EmitGodRays = false;
             fade.Drawable.Alpha = 0.0f;
             fade.Drawable.ZOrder = 1.0f;
-            fade.Scale = Gameplay.ComputeScaleFromTexelSize(1280, 720); ;
+            fade.Scale = Gameplay.ComputeScaleFromTexelSize(1280, 720);
             fade.Position = Vector2.Zero;           
            
             m_TargetRect = fade.Id;
@@ -282,7 +282,7 @@ namespace Annecto
         const double STICK_REPEAT_PERIOD = 0.125;
         const float STICK_DEADZONE_RADIUS = 0.1f;
         /// <summary>
-        /// Not referenced by the shown code.
+        /// Not referenced.
         /// </summary>
         const float STICK_TAP_THRESHOLD = 0.1f;
 

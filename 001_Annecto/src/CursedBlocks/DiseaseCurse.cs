@@ -26,10 +26,10 @@ namespace Annecto.CursedBlocks {
         private float m_StartingRotation;
 
         /// <summary>
-        /// A direction of -1 marks the first curse, cast directly rather than spread; its lines run
+        /// A direction of NAD marks the first curse, cast directly rather than spread; its lines run
         /// from the block centre out to all four faces.
         /// </summary>
-        public DiseaseCurse(uint blockId) : this(blockId, (Block.Direction)(-1))
+        public DiseaseCurse(uint blockId) : this(blockId, Block.Direction.NAD)
         {
         }
 
@@ -103,7 +103,7 @@ namespace Annecto.CursedBlocks {
                 {
                     Vector2[] polyline;
                     
-                    if(m_SourceDirection == (Block.Direction)(-1))
+                    if(m_SourceDirection == Block.Direction.NAD)
                     {
                         polyline = new Vector2[] { this.BlockEntity.Position, GetFaceConnectionPt(nextDir) };
                     }
