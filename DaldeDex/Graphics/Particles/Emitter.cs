@@ -70,8 +70,7 @@ namespace DaldeDex.Graphics.Particles
                 // Each axis is uniform in [-1, 1), so positions fall inside center ± halfExt.
                 float x = 2.0f * (float)ParticleSystem.random.NextDouble() - 1.0f;
                 float y = 2.0f * (float)ParticleSystem.random.NextDouble() - 1.0f;
-                Vector2 pos = new Vector2(center.X + x * halfExt.X, center.Y + y * halfExt.Y);
-                return pos;
+                return new Vector2(center.X + x * halfExt.X, center.Y + y * halfExt.Y);
             };
         }
 
