@@ -626,7 +626,7 @@ namespace Annecto
 				// 1) Set the board space to null
 				// 2) If the player calls again with the same axis before a state finishes, rotate backwards
 				// 3) Animate rotation (translate to center of rotation arc, rotate 90, translate back)
-				Action syncOutlinePosition = m_RotationActions.QAction(new Control.SyncPosition(blockId, outlineId), default(double?), ROTATE_REINSERT_DELAY);
+				Action syncOutlinePosition = m_RotationActions.QAction(new Control.SyncPosition(blockId, outlineId), null, ROTATE_REINSERT_DELAY);
 
 				// Raise block draw-priority
 				m_RotationActions.QFunc(() =>
@@ -636,7 +636,7 @@ namespace Annecto
 					});
 
 				// Flash the blocks' outline in its colors
-				Action outlinePulse = m_RotationActions.QAction(outlineId, new Control.PulseGlow(4, 0, 1.0), default(double?), ROTATE_POP_IN_DELAY);
+				Action outlinePulse = m_RotationActions.QAction(outlineId, new Control.PulseGlow(4, 0, 1.0), null, ROTATE_POP_IN_DELAY);
 
 				// Rotate SFX:
 				AnnectoGame.TheGame.Audio.PlaySound("Audio/SFX/BlockRotate");
