@@ -1471,7 +1471,7 @@ namespace Annecto
             if (AnnectoGame.TheGame.Graphics.AllAnimations.ContainsKey(m_SpiderAnimId))
             {
                 spiderAnim = AnnectoGame.TheGame.Graphics.AllAnimations[m_SpiderAnimId];
-                spiderAnim.Looping = Animation.LoopStyle.Loop;
+                spiderAnim.Looping = Animation.LoopStyle.Forever;
                 spiderAnim.Paused = false;
             }
 
@@ -1496,7 +1496,7 @@ namespace Annecto
 
                     if(spiderAnim != null)
                     {
-                        spiderAnim.Looping = Animation.LoopStyle.Once; // don't loop while counting
+                        spiderAnim.Looping = Animation.LoopStyle.Finish; // don't loop while counting
                     }
                 }
                 else

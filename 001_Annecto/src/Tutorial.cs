@@ -394,10 +394,10 @@ namespace Annecto
                             scrollEntity.Position = step.TextPosition + SCROLL_OFFSET;
                             scrollEntity.Scale = Gameplay.ComputeScaleFromTexelSize(408, 240);
                             // The scroll animation starts paused on its first frame and holds its
-                            // last frame (LoopStyle.Pause). A queued action unpauses it once its
+                            // last frame (LoopStyle.Finish). A queued action unpauses it once its
                             // fade-in has started.
                             Animation animation = AnnectoGame.TheGame.Graphics.AllAnimations[scrollAnimId];
-                            animation.Looping = Animation.LoopStyle.Pause;
+                            animation.Looping = Animation.LoopStyle.Finish;
                             animation.Paused = true;
                             scrollEntity.Drawable.HackSetPreScaleForAnimation(animation);
 

@@ -11,10 +11,7 @@ namespace DaldeDex.Graphics
         public enum LoopStyle
         {
             Forever,
-            Finish,
-            Loop = Forever,
-            Once = Finish,
-            Pause = Finish
+            Finish
         }
         public enum PlayDirection
         {
