@@ -73,17 +73,15 @@ namespace Annecto
             return (aq, lifeLink) =>
                 {
                     double offset = 0.0d;
-                    foreach (RewardVisual item in earnedRewards)
+                    foreach (RewardVisual reward in earnedRewards)
                     {
-                        var rewardVisZ = item;
-
                         Entity rewardTextEntity = Entity.Create();
                         rewardTextEntity.Position = cycleCenter;
                         rewardTextEntity.Scale = Vector2.One * 0.01f;
                         rewardTextEntity.Attach(new TextObject());
                         rewardTextEntity.TextObject.Justification = TextObject.JustificationType.MiddleCenter;
-                        rewardTextEntity.TextObject.TextColor = rewardVisZ.Color;
-                        rewardTextEntity.TextObject.Text = rewardVisZ.Text;
+                        rewardTextEntity.TextObject.TextColor = reward.Color;
+                        rewardTextEntity.TextObject.Text = reward.Text;
                         rewardTextEntity.TextObject.Alpha = 0f;
 
                         // Timeline per reward, in seconds from offset: fade in and grow over 0 to
@@ -109,10 +107,10 @@ namespace Annecto
 
                         // A default effect has a null name, so rewards with no particle effect,
                         // such as disease, skip this call.
-                        if (!String.IsNullOrEmpty(rewardVisZ.Effect.Name))
+                        if (!String.IsNullOrEmpty(reward.Effect.Name))
                         {
-                            Effect.Fire(rewardVisZ.Effect.Name, cycleCenter, Graphics.DrawLayerType.GameBoardLayer, 0f, offset,
-                                new RestrictedActionQueueProxy(aq), lifeLink, rewardVisZ.Effect.Hook);
+                            Effect.Fire(reward.Effect.Name, cycleCenter, Graphics.DrawLayerType.GameBoardLayer, 0f, offset,
+                                new RestrictedActionQueueProxy(aq), lifeLink, reward.Effect.Hook);
                         }
 
                         // Rewards play one after another: 2.2 seconds apart, which leaves 0.25
@@ -281,7 +279,7 @@ namespace Annecto
                 // Loop blocks and interior blocks are counted against 121 board cells. For
                 // example, 61 blocks gives 0.504, which qualifies and shows "MASSIVE (50%)".
                 int blockCount = cycleInfo.CyclePath.Blocks.Count + cycleInfo.InteriorBlocks.Count;
-                float percentOfBoard = blockCount / 121.0f;
+                float percentOfBoard = blockCount / (float)(BOARD_DIM * BOARD_DIM);
                 if (percentOfBoard >= 0.5f)
                 {
                     Text = string.Format(

@@ -293,8 +293,6 @@ namespace Annecto
 
             // Background waits until the top choice has finished: 5 * 0.05 + 0.125 = 0.375 s.
             double backgroundDelay = m_Choices.Count * CHOICE_STAGGER_TIME + CHOICE_FADE_DURATION;
-            // Captured in a local so queued actions keep the id of this background.
-            uint background = m_Background;
 
             m_TransitionActions.QAction(m_Bracket, new FadeAlpha(0f), 0d, CHOICE_FADE_DURATION);
             m_TransitionActions.QKill(m_Bracket, CHOICE_FADE_DURATION);
@@ -306,11 +304,11 @@ namespace Annecto
                 m_TransitionActions.QKill(m_Choices[i].EntityId, stagger + CHOICE_FADE_DURATION);
             }
 
-            m_TransitionActions.QAction(background, new FadeAlpha(0f), backgroundDelay, BACKGROUND_MOVE_DURATION);
-            m_TransitionActions.QAction(background, new Translate(BACKGROUND_HIDE_POSITION, new SmoothStep()), backgroundDelay, BACKGROUND_MOVE_DURATION);
+            m_TransitionActions.QAction(m_Background, new FadeAlpha(0f), backgroundDelay, BACKGROUND_MOVE_DURATION);
+            m_TransitionActions.QAction(m_Background, new Translate(BACKGROUND_HIDE_POSITION, new SmoothStep()), backgroundDelay, BACKGROUND_MOVE_DURATION);
             // Kill waits for the background fade and slide to finish.
             m_TransitionActions.QSync();
-            m_TransitionActions.QKill(background, null);
+            m_TransitionActions.QKill(m_Background, null);
         }
 
         protected override void ShutDown()
