@@ -225,8 +225,8 @@ namespace Annecto
                 {
                     // Only the sign of Y is used; positive Y is up on the pad, which is the
                     // opposite of screen-row order.
-                    Vector2 flippedDir = dir / mag;
-                    if (flippedDir.Y > 0)
+                    Vector2 unitDir = dir / mag;
+                    if (unitDir.Y > 0)
                         MoveSelectionUp();
                     else
                         MoveSelectionDown();
@@ -238,8 +238,8 @@ namespace Annecto
                     // which fires at once.
                     if (repeatSeconds == 0.0 || repeatSeconds > CURSOR_REPEAT_PERIOD)
                     {
-                        Vector2 flippedDir = dir / mag;
-                        if (flippedDir.Y > 0)
+                        Vector2 unitDir = dir / mag;
+                        if (unitDir.Y > 0)
                             MoveSelectionUp();
                         else
                             MoveSelectionDown();
@@ -265,9 +265,8 @@ namespace Annecto
             Entity bracket = Entity.Find(m_Bracket);
             if (bracket != null)
             {
-                // Target row position uses the same 1.2 vertical spacing as MenuChoice.VERT_SPACE;
-                // the two must stay equal or the bracket will drift off its rows.
-                Vector2 newPos = new Vector2(0.0f, MenuChoice.ORIGIN.Y - 1.2f * m_SelectedIndex) + BRACKET_OFFSET;
+                // Target row position uses the same vertical spacing as the MenuChoice rows.
+                Vector2 newPos = new Vector2(0.0f, MenuChoice.ORIGIN.Y - MenuChoice.VERT_SPACE * m_SelectedIndex) + BRACKET_OFFSET;
                 // Moving a quarter of the remaining distance each frame gives an ease-out slide
                 // instead of a jump.
                 bracket.Position = Vector2.Lerp(bracket.Position, newPos, 0.25f);
@@ -299,11 +298,11 @@ namespace Annecto
 
             for (int i = m_Choices.Count - 1; i >= 0; i--)
             {
-                double oldDelay = (m_Choices.Count - (i + 1)) * delay;
+                double choiceDelay = (m_Choices.Count - (i + 1)) * delay;
 
                 FadeText fade = new FadeText(0f);
-                m_TransitionActions.QAction(m_Choices[i].EntityId, fade, oldDelay, CHOICE_FADE_DURATION);
-                m_TransitionActions.QKill(m_Choices[i].EntityId, oldDelay + CHOICE_FADE_DURATION);
+                m_TransitionActions.QAction(m_Choices[i].EntityId, fade, choiceDelay, CHOICE_FADE_DURATION);
+                m_TransitionActions.QKill(m_Choices[i].EntityId, choiceDelay + CHOICE_FADE_DURATION);
             }
 
             // Waits until every choice has faded and been killed before the background starts
