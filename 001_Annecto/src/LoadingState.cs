@@ -491,9 +491,7 @@ namespace Annecto
 			// right away, so the state is popped on the first Update after loading finishes.
 			if (m_Worker.Join(8))
 			{
-				DateTime n = DateTime.Now;
-
-				m_StartTime = n;
+				m_StartTime = DateTime.Now;
 
 				GameState.Pop();
 			}
