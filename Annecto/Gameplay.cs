@@ -116,15 +116,15 @@ namespace Annecto
             {
                 Vector2[] points;
 
-                // Edge types after OrthoFour are the diagonal ones. This relies on the enum order
+                // Edge types after OrthogonalFour are the diagonal ones. This relies on the enum order
                 // matching the texture name lists, where diag2 to diag4 come last.
                 if (block.Type > Block.EdgeType.OrthogonalFour)      // Diagonal blocks
                 {
                     Block.RotationType rotationType = s_DiagonalEdgeWalkTable[
                        (int)fromDir, (int)toDir, (int)block.Orientation];
 
-                    // NoRotation walks in increasing direction order and any other value walks in
-                    // decreasing order, so AvoidCompletion is treated the same as Clockwise here.
+                    // None walks in increasing direction order and Right walks in decreasing
+                    // order.
                     int dir = (rotationType == Block.RotationType.None) ? ( 1) : (-1);
                     List<Vector2> blockpoints = new List<Vector2>();
 

@@ -165,7 +165,7 @@ namespace Annecto
 				// 	Calculate
 				completedCycle.SpellPattern[i] = Gameplay.GetSpellPatternNode(thisBlock, blocks[prevIndex], blocks[nextIndex]);
 
-				// For any winding other than CCW, the step is overwritten to point at the previous
+				// For any winding other than Counterclockwise, the step is overwritten to point at the previous
 				// block, so the pattern reads the same direction whatever the winding.
 				if (completedCycle.Winding != Block.CycleWinding.Counterclockwise)
 				{

@@ -815,7 +815,7 @@ namespace Annecto
 
         void Core_PreCompleteSmallCycle(InGame inGameState)
         {
-            // Four ConstantFive blocks are preset as a 2x2 group at grid (0..1, 0..1). They start
+            // Four DiagonalTwo blocks are preset as a 2x2 group at grid (0..1, 0..1). They start
             // at row 8 and are handed to the board, which places them at those cells.
             Entity blockA = Entity.Create();
             blockA.Attach(new Block(Block.EdgeType.DiagonalTwo, Block.Direction.Left));
