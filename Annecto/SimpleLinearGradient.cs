@@ -60,7 +60,6 @@ namespace Annecto
                 m_Scale = value;
                 Entity.Find( m_ForeId ).Scale = m_Scale;
                 Entity.Find( m_BackId ).Scale = m_Scale;
-                Position = Position;
             }
         }
 
