@@ -1026,6 +1026,19 @@ namespace Annecto
 
 			// Once a cycle is found, remove it and then keep going with the list
             List<uint> desiredIds = desiredBlocks == null ? new List<uint>() : desiredBlocks.Select(kvPair => kvPair.Value.Id).ToList();
+            // Releases a block of a cycle so its cell is refilled; a desired block goes back in its
+            // cell instead, as the cycle stays broken without its generated blocks
+            System.Action<Block> release = thisBlock =>
+            {
+                if (desiredIds.Contains(thisBlock.OwnerId))
+                {
+                    generatedBoard[thisBlock.GridPosition] = thisBlock;
+                    return;
+                }
+                insertBlocksHere.Add(thisBlock.GridPosition);
+                generatedBoard[thisBlock.GridPosition] = null;
+                Entity.Kill(thisBlock.OwnerId);
+            };
             Board.CycleCallback onCycle = delegate(Path cyclePath, List<Block> interiorBlocks, Block.CycleWinding cycleWinding)
             {
                 using (new TimedBlock("GRB.onCycle"))
@@ -1040,21 +1053,13 @@ namespace Annecto
                     }
                 }
 
-                // Release the blocks in the cycle, and the blocks they replace; a desired block
-                // goes back in its cell, as the cycle stays broken without its generated blocks
+                // Release the blocks in the cycle, and the blocks they replace
                 foreach (uint id in cyclePath.Blocks)
                 {
                     Block thisBlock = Block.FromId(id);
                     if (thisBlock != null)
                     {
-                        if (desiredIds.Contains(id))
-                        {
-                            generatedBoard[thisBlock.GridPosition] = thisBlock;
-                            continue;
-                        }
-                        insertBlocksHere.Add(thisBlock.GridPosition);
-                        generatedBoard[thisBlock.GridPosition] = null;
-                        Entity.Kill(id);
+                        release(thisBlock);
                     }
                 }
 
@@ -1062,14 +1067,7 @@ namespace Annecto
                 foreach (Block thisBlock in interiorBlocks)
                 {
                     generatedBoard.UnSeal(thisBlock.GridPosition);
-                    if (desiredIds.Contains(thisBlock.OwnerId))
-                    {
-                        generatedBoard[thisBlock.GridPosition] = thisBlock;
-                        continue;
-                    }
-                    insertBlocksHere.Add(thisBlock.GridPosition);
-                    generatedBoard[thisBlock.GridPosition] = null;
-                    Entity.Kill(thisBlock.OwnerId);
+                    release(thisBlock);
                 }
             }
             };
