@@ -355,10 +355,8 @@ namespace DaldeDex.Audio
       //Store off the current volume for the media player, fade out downwards, and then 
       //put the volume level back to where it was (m_ReturnToVolume), have no current song (null), 
       //and change the update logic to sit back and wait for further instructions
-      if (m_UpdateFunc == (UpdateDelegate)UpdateNop)
-        m_ReturnToVolume = m_MusicVolume; 
       // The fade starts from the current volume, which is restored once the song stops.
-      m_UpdateFunc = UpdateFadeOut;
+      StartFade(UpdateFadeOut);
     }
 
     public void MediaEventHandler(Object s, EventArgs e)
@@ -417,16 +415,10 @@ namespace DaldeDex.Audio
         //something to play when the current song has been totaly faded out.
         m_QueuedSong = songName; 
 
-        //We store off the volume the media player was at so that we
-        //know where to set it back to after switching to the new song;
-        //a fade already under way has stored it before it started
-        if (m_UpdateFunc == (UpdateDelegate)UpdateNop)
-          m_ReturnToVolume = m_MusicVolume;
-
         //Getting here assumes that you've passed in a song that differs from the
         //song that's playing (if a song is playing).  Otherwise, you wouldn't be fading out of the
         //current song to play it again.
-        m_UpdateFunc = UpdateFadeOutAndContinue;  
+        StartFade(UpdateFadeOutAndContinue);
       }
       else
       {
@@ -434,6 +426,16 @@ namespace DaldeDex.Audio
         MediaPlayer.Play(m_AllSongs[songName]);
       }
     }    
+
+    void StartFade(UpdateDelegate fade)
+    {
+      //We store off the volume the media player was at so that we
+      //know where to set it back to after the fade;
+      //a fade already under way has stored it before it started
+      if (m_UpdateFunc == (UpdateDelegate)UpdateNop)
+        m_ReturnToVolume = m_MusicVolume;
+      m_UpdateFunc = fade;
+    }
 
     void UpdateNop(GameTime gt)
     {
