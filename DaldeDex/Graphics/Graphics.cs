@@ -1073,8 +1073,8 @@ namespace DaldeDex.Graphics
 				// cast.
 				posColor.A = (Byte)((Byte)(lightObj.Value.Attenuation * 3) << 6);
 				// The low six bits hold lightScale / 5 scaled to 0..63, so a scale of 5 (the
-				// ScaleMax sent to the shader) gives 63 and a scale of 2.5 gives 31. Scales above
-				// 5 produce bits that are ORed into the attenuation bits.
+				// ScaleMax sent to the shader) gives 63 and a scale of 2.5 gives 31. ComputeScale
+				// clamps to 5, so the scale never spills into the attenuation bits.
 				posColor.A |= (Byte)((lightScale / LightObject.MAX_LIGHT_SCALE) * 63);
 				
 				
